@@ -301,7 +301,7 @@ namespace VoiceRadio
                 Vector3 p0 = segment.a.Position;
                 Vector3 p3 = segment.b.Position;
                 Track.TrackSegment.ComputeBezierHandles(p0, segment.a.Rotation, p3,
-                    segment.b.Rotation, ref p1, ref p2);
+                    segment.b.Rotation, out p1, out p2);
 
                 // The control polygon is never shorter than the curve, so sampling by it keeps
                 // points at most 3 m apart. Example: estimate 100 gives ceil(33.3) = 34 steps, so

@@ -649,7 +649,8 @@ namespace VoiceRadio
             if (_updateCheckAt > 0f && now >= _updateCheckAt && !_updater.Busy)
             {
                 _updateCheckAt = 0f;
-                _updater.Check(true, _settings.testUpdates);
+                _updater.Check(!_updateCheckOnly, _settings.testUpdates);
+                _updateCheckOnly = false;
             }
             Updater.Status state = _updater.State;
             // The toast is shown only on the change into Installed, and it lasts 12 seconds.
@@ -679,11 +680,13 @@ namespace VoiceRadio
             // This doesn't call Check directly. It moves the pending check to now, so it takes the
             // same path as the startup check and waits until the updater isn't busy.
             _updateCheckAt = Time.unscaledTime;
+            _updateCheckOnly = true;
         }
 
         private void InstallUpdateNow()
         {
             _updateCheckAt = Time.unscaledTime;
+            _updateCheckOnly = false;
         }
 
         /// <summary>Turns RailWeb on or off and remembers the choice.</summary>

@@ -8,21 +8,6 @@ namespace VoiceRadio;
 
 public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 {
-	private struct TagItem
-	{
-		public Peer Peer;
-
-		public Vector3 Screen;
-
-		public float Distance;
-
-		public bool Radio;
-
-		public float Alpha;
-
-		public bool Right;
-	}
-
 	private string _cloudKey = "";
 
 	private readonly Dictionary<ulong, Peer> _peers = new Dictionary<ulong, Peer>();
@@ -481,7 +466,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 	{
 		if (_loopback == null)
 		{
-			_loopback = new Peer(1uL, isLoopback: true)
+			_loopback = new Peer(1uL, loopback: true)
 			{
 				Name = "You (test)",
 				HasMod = true,
@@ -557,9 +542,9 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		// Reset between renders, so each clip starts from the same effect state and not from where
 		// the previous clip left off.
 		fx.Reset();
-		_tailClip = MakeClip("VoiceRadio Tail", _fxScratch, fx.RenderTail(_fxScratch, 0, withBeep: false), _tailClip);
+		_tailClip = MakeClip("VoiceRadio Tail", _fxScratch, fx.RenderTail(_fxScratch, 0, rogerBeep: false), _tailClip);
 		fx.Reset();
-		_tailBeepClip = MakeClip("VoiceRadio TailBeep", _fxScratch, fx.RenderTail(_fxScratch, 0, withBeep: true), _tailBeepClip);
+		_tailBeepClip = MakeClip("VoiceRadio TailBeep", _fxScratch, fx.RenderTail(_fxScratch, 0, rogerBeep: true), _tailBeepClip);
 	}
 
 	private static AudioClip MakeClip(string name, float[] data, int count, AudioClip previous)
@@ -752,7 +737,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			SendToPlayers(length, reliable: false);
 		}
 		// The host hears website voice locally as its own, under id 0.
-		HearVoice(fromMe: true, 0uL, line.Speaker, line.TxId, line.Channel, _webChunk, 320, now);
+		HearVoice(web: true, 0uL, line.Speaker, line.TxId, line.Channel, _webChunk, 320, now);
 	}
 
 	private void EndWebLine(ModLine line, float now)
@@ -771,11 +756,11 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		{
 			if (voice.RadioTx == line.TxId)
 			{
-				CloseVoice(fromMe: true, voice, now, tap: true);
+				CloseVoice(web: true, voice, now, latch: true);
 			}
 			if (voice.QuietOpen && voice.QuietTx == line.TxId)
 			{
-				CloseVoiceQuietly(fromMe: true, voice, tap: true);
+				CloseVoiceQuietly(web: true, voice, latch: true);
 			}
 		}
 	}
@@ -800,7 +785,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		{
 			if (peer.RadioOpen)
 			{
-				RadioTap.Key(peer.Name + " (web)", on: false);
+				RadioTap.Key(peer.Name + WebTag, down: false);
 			}
 			peer.DestroyAudio();
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Briritor.LiveMap;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Network;
@@ -41,7 +42,7 @@ namespace VoiceRadio
             string tag = web ? WebTag : ModTag;
             if (!voices.TryGetValue(key, out Peer v))
             {
-                v = new Peer(key, isLoopback: false)
+                v = new Peer(key, loopback: false)
                 {
                     IsModVoice = true,
                     HasMod = true,
@@ -133,7 +134,7 @@ namespace VoiceRadio
             string tag = web ? WebTag : ModTag;
             if (!voices.TryGetValue(key, out Peer v))
             {
-                v = new Peer(key, isLoopback: false) { IsModVoice = true, HasMod = true, TunnelDepth = -1f };
+                v = new Peer(key, loopback: false) { IsModVoice = true, HasMod = true, TunnelDepth = -1f };
                 voices[key] = v;
             }
             if (v.HasClosedTx && v.LastClosedTx == txId) return;

@@ -9,6 +9,10 @@ namespace Briritor.LiveMap
     {
         private GameObject _root;
         private RectTransform _rect;
+        private readonly string _name;
+
+        // The name is the blocker's object in the scene, so each window's blocker can be told apart.
+        public ClickBlocker(string name = "BriritorMapClickBlocker") { _name = name; }
 
         public void Create(Transform parent)
         {
@@ -19,7 +23,7 @@ namespace Briritor.LiveMap
             // Falls back to 5, Unity's built-in UI layer, when no layer is named "UI".
             if (ui < 0) { ui = 5; }
 
-            _root = new GameObject("BriritorMapClickBlocker");
+            _root = new GameObject(_name);
             _root.layer = ui;
             _root.transform.SetParent(parent, false);
 

@@ -129,9 +129,9 @@ namespace Briritor.LiveMap
 
             // Not when the hub holds the radio.
             string radio = null;
-            // The radio is read here on the main thread and left out while the hub holds it; if
-            // reading it throws, only the radio is lost.
-            try { radio = Radio.HubOwns ? null : Radio.Take(); }
+            // The radio is read here on the main thread and left out while sharing it is off or the
+            // hub holds it; if reading it throws, only the radio is lost.
+            try { radio = !settings.shareRadio || Radio.HubOwns ? null : Radio.Take(); }
             catch (Exception e) { LiveMapMod.Log?.Error(e, "Live map: couldn't pack the radio"); }
 
             _packing = true;
@@ -368,8 +368,8 @@ namespace Briritor.LiveMap
             if (_requestOffline) { return; }
 
             Status = kind == "unlinked" ? ShareStatus.Unlinked
-                   : kind == "save" ? ShareStatus.ManyPlayers
-                   : ShareStatus.NoRoom;
+                   : kind == "save" ? ShareStatus.OtherSave
+                   : ShareStatus.Refused;
             StatusReason = reason;
             _holdUntil = Time.unscaledTime + (kind == "unlinked" ? UnlinkedRetrySeconds : KeyRetrySeconds);
             // Shares its flag with KeyRejected, so only one of the two warnings shows until it is

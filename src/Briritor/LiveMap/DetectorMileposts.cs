@@ -4,7 +4,7 @@ namespace Briritor.LiveMap {
   using System.Globalization;
   using Helpers;
   using Track;
-  using Track.Graph;
+  using static Track.Graph;
   using UnityEngine;
   using Object = UnityEngine.Object;
 

@@ -1,0 +1,57 @@
+using System.Collections.Generic;
+
+namespace VoiceRadio
+{
+    /// <summary>
+    /// The names of the radio's nine channels: what a new player starts with, and the one way every
+    /// list and name is made fit to keep, show and send.
+    /// </summary>
+    internal static class ChannelPlan
+    {
+        public const int Channels = 9;
+
+        /// <summary>A channel name keeps at most this many characters; the LCD shrinks its font to fit.</summary>
+        public const int MaxNameLength = 16;
+
+        public static readonly string[] Defaults =
+        {
+            "Dispatch", "Mainline", "Yard", "Switching", "Local", "Work train", "Maintenance", "Talk", "Emergency"
+        };
+
+        /// <summary>Always nine clean names: a missing list gives the defaults, a short one is filled with
+        /// blank names and a long one is cut.</summary>
+        public static List<string> Clean(List<string> names)
+        {
+            var clean = new List<string>(Channels);
+            for (int n = 1; n <= Channels; n++)
+                clean.Add(names == null ? Defaults[n - 1] : CleanName(Name(names, n)));
+            return clean;
+        }
+
+        /// <summary>The name of channel 1..9, "" when it has none.</summary>
+        public static string Name(IList<string> names, int channel)
+        {
+            if (names == null || channel < 1 || channel > Channels || channel > names.Count) return "";
+            return names[channel - 1] ?? "";
+        }
+
+        /// <summary>
+        /// Drops control characters and the angle brackets of rich text, keeps the first
+        /// <see cref="MaxNameLength"/> characters and trims, so the name fits the LCD and the plan packet.
+        /// </summary>
+        public static string CleanName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return "";
+            var sb = new System.Text.StringBuilder(name.Length);
+            foreach (char c in name)
+            {
+                if (char.IsControl(c) || c == '<' || c == '>') continue;
+                sb.Append(c);
+                if (sb.Length >= MaxNameLength) break;
+            }
+            // A character cut in two at the cap goes with its other half.
+            if (sb.Length > 0 && char.IsHighSurrogate(sb[sb.Length - 1])) sb.Length--;
+            return sb.ToString().Trim();
+        }
+    }
+}

@@ -1,0 +1,206 @@
+// The example host: stands in for the game's part and no more. It loads a world file, makes the
+// mod's folder, loads the mod, runs frames at about 30 a second, prints the mod's log, and reads one
+// command a line from standard input.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Railroader.Modding;
+using StandIn;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using VoiceRadio;
+
+namespace Host
+{
+    internal static class Program
+    {
+        private const string Usage =
+            "usage: Host <world file> <player name> [--dir <mod folder>] [--mic <wav>]";
+
+        private static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+        private static readonly List<(double at, Action act)> Later = new List<(double, Action)>();
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static double _waitUntil;
+        private static bool _inputEnded, _quit, _worldLoaded;
+        private static VoiceRadioMod _mod;
+
+        private static int Main(string[] args)
+        {
+            if (args.Length < 2) { Console.Error.WriteLine(Usage); return 2; }
+            string worldFile = args[0], player = args[1];
+            string dir = Path.Combine("run", player, "Mods", "VoiceRadio"), mic = null;
+            for (int i = 2; i + 1 < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--dir": dir = args[i + 1]; break;
+                    case "--mic": mic = args[i + 1]; break;
+                    default: Console.Error.WriteLine(Usage); return 2;
+                }
+            }
+            dir = Path.GetFullPath(dir);
+            Directory.CreateDirectory(dir);
+
+            // Steam is up before any mod loads: the local player's id and name, and every
+            // player's port, come from the world file.
+            JObject world = JObject.Parse(File.ReadAllText(worldFile));
+            var ports = new Dictionary<ulong, int>();
+            ulong localId = 0;
+            foreach (JToken p in world["players"] ?? new JArray())
+            {
+                ulong id = (ulong)p["steamId"];
+                ports[id] = (int)p["port"];
+                if (string.Equals((string)p["name"], player, StringComparison.OrdinalIgnoreCase)) localId = id;
+            }
+            if (localId == 0) { Console.Error.WriteLine("No player named " + player + " in " + worldFile); return 2; }
+            SteamHost.Configure(localId, player, ports, mic);
+
+            _mod = new VoiceRadioMod();
+            _mod.OnModLoad(new ModContext(dir));
+            World.Load(worldFile, player);
+            _mod.OnWorldLoad();
+            _worldLoaded = true;
+            Console.WriteLine("host: " + player + " in " + worldFile + ", mod folder " + dir);
+
+            var reader = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null) Lines.Enqueue(line);
+                _inputEnded = true;
+            }) { IsBackground = true };
+            reader.Start();
+
+            double last = Clock.Elapsed.TotalSeconds;
+            while (!_quit)
+            {
+                double now = Clock.Elapsed.TotalSeconds;
+                RunDue(now);
+                while (now >= _waitUntil && !_quit && Lines.TryDequeue(out string line)) Command(line.Trim(), now);
+                if (_inputEnded && Lines.IsEmpty && Later.Count == 0 && now >= _waitUntil) Quit();
+                if (_quit) break;
+                World.Tick((float)(now - last));
+                last = now;
+                Frames.Step();
+                Thread.Sleep(33);
+            }
+            Frames.Step();
+            Console.WriteLine("host: bye");
+            return 0;
+        }
+
+        private static void RunDue(double now)
+        {
+            for (int i = 0; i < Later.Count; i++)
+            {
+                if (Later[i].at > now) continue;
+                Action act = Later[i].act;
+                Later.RemoveAt(i--);
+                act();
+            }
+        }
+
+        private static void Command(string line, double now)
+        {
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string rest = line.Substring(w[0].Length).Trim();
+            try
+            {
+                switch (w[0])
+                {
+                    case "press": Hold(w[1], 0, now); break;
+                    case "hold": Hold(w[1], w.Length > 2 ? Num(w[2]) : 1, now); break;
+                    case "click": Click(rest, now); break;
+                    case "type": GuiInput.Type(rest); break;
+                    case "clip": GUIUtility.systemCopyBuffer = rest; break;
+                    case "wait": _waitUntil = now + Num(w[1]); break;
+                    case "gui": PrintGui(); break;
+                    case "move":
+                        if (!World.Move(w[1], (float)Num(w[2]))) Console.WriteLine("host: no train " + w[1]);
+                        break;
+                    case "unload":
+                        if (_worldLoaded) { _mod.OnWorldUnload(); _worldLoaded = false; }
+                        break;
+                    case "quit": Quit(); break;
+                    default: Console.WriteLine("host: commands are press, hold, click, type, clip, wait, gui, move, unload, quit"); break;
+                }
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+            {
+                Console.WriteLine("host: can't read \"" + line + "\"");
+            }
+        }
+
+        private static double Num(string text) => double.Parse(text, CultureInfo.InvariantCulture);
+
+        // A key goes down now and up after the given seconds (the next frame for a press).
+        private static void Hold(string name, double seconds, double now)
+        {
+            bool isKey = Enum.TryParse(name, true, out Key key) && key != Key.None;
+            bool isCode = Enum.TryParse(name, true, out KeyCode code) && code != KeyCode.None;
+            if (!isKey && !isCode) { Console.WriteLine("host: no key " + name); return; }
+            if (isKey) Keys.Down(key);
+            if (isCode) GuiInput.KeyDown(code);
+            if (isKey) Later.Add((now + Math.Max(seconds, 0.05), () => Keys.Up(key)));
+            _waitUntil = now + Math.Max(seconds, 0.05);
+        }
+
+        // "click 640 360" clicks a point; "click Connect" clicks the centre of the last drawn
+        // control whose text is (or else starts with) that text.
+        private static void Click(string what, double now)
+        {
+            float x, y;
+            string[] xy = what.Split(' ');
+            if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) { }
+            else
+            {
+                var drawn = GuiLoop.Drawn.ToList();
+                var hit = drawn.LastOrDefault(d => string.Equals(d.Text, what, StringComparison.OrdinalIgnoreCase))
+                    ?? drawn.LastOrDefault(d => d.Text != null && d.Text.StartsWith(what, StringComparison.OrdinalIgnoreCase));
+                if (hit == null) { Console.WriteLine("host: nothing drawn reads \"" + what + "\""); return; }
+                x = hit.Rect.center.x;
+                y = hit.Rect.center.y;
+            }
+            Pointer.Move(x, y);
+            Pointer.Button(0, true);
+            GuiInput.MouseDown(x, y);
+            Later.Add((now + 0.05, () => { Pointer.Button(0, false); GuiInput.MouseUp(x, y); }));
+            _waitUntil = now + 0.1;
+        }
+
+        private static void PrintGui()
+        {
+            foreach (var d in GuiLoop.Drawn)
+            {
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "gui: {0,-9} {1,6:0} {2,5:0} {3,5:0}x{4,-5:0} {5}",
+                    d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, (d.Text ?? "").Replace("\n", " / ")));
+            }
+        }
+
+        private static void Quit()
+        {
+            if (_quit) return;
+            if (_worldLoaded) { _mod.OnWorldUnload(); _worldLoaded = false; }
+            _mod.OnModUnload();
+            _quit = true;
+        }
+
+        private sealed class ModContext : IModContext, IModLogger
+        {
+            public ModContext(string dir) { ModDirectory = dir; }
+            public string ModDirectory { get; }
+            public IModLogger Log => this;
+            public void Info(string message) => Console.WriteLine("mod: " + message);
+            public void Warning(string message) => Console.WriteLine("mod: WARN " + message);
+            public void Error(string message) => Console.WriteLine("mod: ERROR " + message);
+            public void Error(Exception e, string message) => Console.WriteLine("mod: ERROR " + message + ": " + e);
+        }
+    }
+}
