@@ -86,6 +86,8 @@ namespace Host
                 if (_quit) break;
                 World.Tick((float)(now - last));
                 last = now;
+                // The game runs Steam's callbacks once a frame.
+                Steamworks.SteamAPI.RunCallbacks();
                 Frames.Step();
                 Thread.Sleep(33);
             }

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using Briritor.LiveMap;
+using StandIn;
 using Xunit;
 
 namespace VoiceRadio.Tests
 {
+    [Collection("Live map")]
     public class DetectorTests
     {
         [Fact]
@@ -38,6 +40,32 @@ namespace VoiceRadio.Tests
             Assert.Contains("hotbox", words);
             Assert.True(DetectorVoice.Seconds(words) > 0);
             Assert.Contains("Hot box", DetectorWatch.Words("Test Railroad", report));
+        }
+
+        [Fact]
+        public void ADetectorBetweenMilepostsReadsItsMileFromThem()
+        {
+            Snapshot.Forget();
+            DetectorMileposts.Forget();
+            // stubs/world.json has mile 0.0 near (5, 0) and 0.5 near (805, 0) along one track.
+            World.Load(WebShareTests.WorldFile(), "Ada");
+            try
+            {
+                var point = new DetectorPoint { X = 550, Z = 0 };
+                Assert.True(DetectorMileposts.Name(point, DetectorMileposts.Track(), new DetectorPoint[0], true));
+                Assert.Equal("MP 0.3", point.Name);
+                // Another at the same mile is told apart by its track.
+                var beside = new DetectorPoint { X = 552, Z = 3 };
+                Assert.True(DetectorMileposts.Name(beside, DetectorMileposts.Track(), new[] { point }, false));
+                Assert.Equal("MP 0.3 track 2", beside.Name);
+            }
+            finally
+            {
+                World.Unload();
+                Frames.Step();
+                Snapshot.Forget();
+                DetectorMileposts.Forget();
+            }
         }
     }
 }

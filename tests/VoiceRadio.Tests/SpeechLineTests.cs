@@ -36,5 +36,35 @@ namespace VoiceRadio.Tests
             Assert.Null(SpeechLine.ReadWav(Encoding.ASCII.GetBytes("<html>nope</html>"), out _, out string notWav));
             Assert.NotNull(notWav);
         }
+
+        // WindowsSpeech runs whatever stands for PowerShell with SpeechLine's arguments; the
+        // test's own script copies a prepared wav to the name the request file gives, or fails.
+        private static SpeechLine Run(string script)
+        {
+            string dir = Directory.CreateTempSubdirectory("vr-speech").FullName;
+            File.WriteAllBytes(Path.Combine(dir, "said.wav"), Wav(1, 8000, 16, new short[] { 0, 16384, -16384, 0 }));
+            string shell = Path.Combine(dir, "powershell");
+            File.WriteAllText(shell, "#!/bin/sh\nreq=$(echo \"$@\" | grep -o 'voiceradio-speech-[0-9a-f]*.txt')\n" + script.Replace("DIR", dir) + "\n");
+            File.SetUnixFileMode(shell, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            WindowsSpeech.PowerShell = shell;
+            var line = new SpeechLine(3, "Dispatch", "Hello", "");
+            WindowsSpeech.Make(line);
+            Directory.Delete(dir, true);
+            return line;
+        }
+
+        [Fact]
+        public void SpeechRunGivesSamplesOrItsError()
+        {
+            SpeechLine said = Run("cp DIR/said.wav \"$(head -n 1 \"$req\")\" && echo Test Voice");
+            Assert.Equal(SpeechStep.Waiting, said.Step);
+            Assert.Equal(8, said.Samples.Length);
+            Assert.Equal("Test Voice", said.VoiceUsed);
+
+            SpeechLine failed = Run("echo 'No voice here' >&2; exit 1");
+            Assert.Equal(SpeechStep.Failed, failed.Step);
+            Assert.Null(failed.Samples);
+            Assert.Equal("Windows' text-to-speech failed: No voice here", failed.Error);
+        }
     }
 }

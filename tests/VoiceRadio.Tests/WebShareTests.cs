@@ -44,7 +44,7 @@ namespace VoiceRadio.Tests
             Courier.Create();
         }
 
-        private static string WorldFile([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "world.json");
+        internal static string WorldFile([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "world.json");
 
         private void Serve()
         {
@@ -151,6 +151,28 @@ namespace VoiceRadio.Tests
             {
                 WebVoice.AddHandler = null;
                 WebVoice.EndHandler = null;
+            }
+        }
+
+        [Fact]
+        public void CourierLeavesTheRadioOutWhileSharingItIsOff()
+        {
+            _answer = path => "{\"ok\":true}";
+            var voice = new float[3200];
+            Radio.Start("test");
+            try
+            {
+                foreach (bool share in new[] { false, true })
+                {
+                    Settings.Current.shareRadio = share;
+                    RadioTap.SendOn(Radio.Channel, "Ann", voice, voice.Length);
+                    Courier.Shared.Send(new Batch { State = "{}" });
+                    Assert.Equal(share, Next().Body.Contains("name=\"radio\""));
+                }
+            }
+            finally
+            {
+                Radio.Stop("test");
             }
         }
     }

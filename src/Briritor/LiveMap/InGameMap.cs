@@ -1581,7 +1581,7 @@ namespace Briritor.LiveMap
             // The heading is stored to one decimal.
             var spot3 = new DetectorPoint { X = spot2.X, Z = spot2.Z, Heading = Math.Round(spot2.Heading, 1) };
             bool named = false;
-            try { named = DetectorMileposts.Name(spot3, track, spots, replacing: true); }
+            try { named = DetectorMileposts.Name(spot3, track, spots, lookNow: true); }
             catch (Exception ex) { LiveMapMod.Log?.Warning($"Live map: couldn't work out a detector's milepost: {ex.Message}"); }
             // When no milepost name can be worked out, or working it out fails, the name comes
             // from nearby towns and places instead.
