@@ -35,7 +35,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
-        internal float sqrMagnitude => x * x + y * y + z * z;
+        public float sqrMagnitude => x * x + y * y + z * z;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);

@@ -62,7 +62,7 @@ namespace Briritor.LiveMap
         }
 
         // The same app as the map's push.php, with talk.php in its place; null without push.php.
-        internal static string TalkUrl(string pushUrl)
+        private static string TalkUrl(string pushUrl)
         {
             if (string.IsNullOrEmpty(pushUrl)) return null;
             int at = pushUrl.LastIndexOf("/push.php", StringComparison.OrdinalIgnoreCase);
