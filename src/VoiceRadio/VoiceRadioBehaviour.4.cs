@@ -633,7 +633,12 @@ namespace VoiceRadio
         private void InitUpdates()
         {
             _runningTest = _settings.testInstalled;
-            _updater = new Updater(UpdateBases, TestUpdateBases, _modDir, "0.6.25",
+            // RAILCOM_UPDATE_SITE points the updater at another folder, as RAILCOM_HUB_SITE does
+            // the hub; without it the fixed folders stay.
+            string site = Environment.GetEnvironmentVariable("RAILCOM_UPDATE_SITE");
+            string[] bases = string.IsNullOrEmpty(site) ? UpdateBases : new[] { site.TrimEnd('/') + "/" };
+            string[] tests = string.IsNullOrEmpty(site) ? TestUpdateBases : new[] { site.TrimEnd('/') + "/test/" };
+            _updater = new Updater(bases, tests, _modDir, "0.6.25",
                 _settings.testInstalled, UpdateKey.Public) { Log = Log.Info };
             // The first update check waits 8 seconds after start.
             _updateCheckAt = Time.unscaledTime + 8f;
