@@ -41,7 +41,9 @@ namespace VoiceRadio
 
             MovingNotice();
 
-            _tab = GUILayout.Toolbar(_tab, TabNames, theme.Tab);
+            int tab = GUILayout.Toolbar(_tab, TabNames, theme.Tab);
+            // The new tab is drawn from the next pass, so this one keeps the layout it measured.
+            if (tab != _tab) Defer(() => _tab = tab);
 
             // Thin divider under the tabs
             Rect line = GUILayoutUtility.GetRect(1f, 1f, GUILayout.ExpandWidth(true));

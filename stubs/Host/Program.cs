@@ -21,7 +21,7 @@ namespace Host
     internal static class Program
     {
         private const string Usage =
-            "usage: Host <world file> <player name> [--dir <mod folder>] [--mic <wav>]";
+            "usage: Host <world file> <player name> [--dir <mod folder>] [--mic <wav>] [--speaker <wav>]";
 
         private static readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
         private static readonly List<(double at, Action act)> Later = new List<(double, Action)>();
@@ -40,7 +40,8 @@ namespace Host
                 switch (args[i])
                 {
                     case "--dir": dir = args[i + 1]; break;
-                    case "--mic": mic = args[i + 1]; break;
+                    case "--mic": mic = Sound.MicrophoneFile = args[i + 1]; break;
+                    case "--speaker": Sound.SpeakerFile = args[i + 1]; break;
                     default: Console.Error.WriteLine(Usage); return 2;
                 }
             }
@@ -61,6 +62,7 @@ namespace Host
             if (localId == 0) { Console.Error.WriteLine("No player named " + player + " in " + worldFile); return 2; }
             SteamHost.Configure(localId, player, ports, mic);
 
+            LoadOtherMods(dir);
             _mod = new VoiceRadioMod();
             _mod.OnModLoad(new ModContext(dir));
             World.Load(worldFile, player);
@@ -119,6 +121,9 @@ namespace Host
                     case "press": Hold(w[1], 0, now); break;
                     case "hold": Hold(w[1], w.Length > 2 ? Num(w[2]) : 1, now); break;
                     case "click": Click(rest, now); break;
+                    case "hover": Hover((float)Num(w[1]), (float)Num(w[2])); break;
+                    case "scroll": Scroll((float)Num(w[1]), (float)Num(w[2]), (float)Num(w[3]), now); break;
+                    case "drag": Drag((float)Num(w[1]), (float)Num(w[2]), (float)Num(w[3]), (float)Num(w[4]), now); break;
                     case "type": GuiInput.Type(rest); break;
                     case "clip": GUIUtility.systemCopyBuffer = rest; break;
                     case "wait": _waitUntil = now + Num(w[1]); break;
@@ -130,7 +135,7 @@ namespace Host
                         if (_worldLoaded) { _mod.OnWorldUnload(); _worldLoaded = false; }
                         break;
                     case "quit": Quit(); break;
-                    default: Console.WriteLine("host: commands are press, hold, click, type, clip, wait, gui, move, unload, quit"); break;
+                    default: Console.WriteLine("host: commands are press, hold, click, hover, scroll, drag, type, clip, wait, gui, move, unload, quit"); break;
                 }
             }
             catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
@@ -175,6 +180,60 @@ namespace Host
             GuiInput.MouseDown(x, y);
             Later.Add((now + 0.05, () => { Pointer.Button(0, false); GuiInput.MouseUp(x, y); }));
             _waitUntil = now + 0.1;
+        }
+
+        // The game loads every mod's assemblies before it starts any: here, the .dll files in the
+        // other folders beside the mod's folder.
+        private static void LoadOtherMods(string dir)
+        {
+            foreach (string folder in Directory.GetDirectories(Path.GetDirectoryName(dir)))
+            {
+                if (Path.GetFullPath(folder) == dir) continue;
+                foreach (string dll in Directory.GetFiles(folder, "*.dll"))
+                {
+                    try
+                    {
+                        System.Reflection.Assembly.LoadFrom(dll);
+                        Console.WriteLine("host: loaded " + dll);
+                    }
+                    catch (Exception e) when (e is BadImageFormatException || e is FileLoadException)
+                    {
+                        Console.WriteLine("host: can't load " + dll + ": " + e.Message);
+                    }
+                }
+            }
+        }
+
+        // The pointer moves to a point with no button down.
+        private static void Hover(float x, float y)
+        {
+            Pointer.Move(x, y);
+            GuiInput.MouseMove(x, y);
+        }
+
+        // The wheel turns at a point: positive dy scrolls down, about 3 to a notch.
+        private static void Scroll(float x, float y, float dy, double now)
+        {
+            Hover(x, y);
+            Pointer.Scroll(dy);
+            GuiInput.Scroll(x, y, dy);
+            _waitUntil = now + 0.1;
+        }
+
+        // The left button goes down at one point, the pointer moves to the other over ten frames,
+        // and the button comes up there.
+        private static void Drag(float x1, float y1, float x2, float y2, double now)
+        {
+            Hover(x1, y1);
+            Pointer.Button(0, true);
+            GuiInput.MouseDown(x1, y1);
+            for (int i = 1; i <= 10; i++)
+            {
+                float x = x1 + (x2 - x1) * i / 10f, y = y1 + (y2 - y1) * i / 10f;
+                Later.Add((now + 0.04 * i, () => Hover(x, y)));
+            }
+            Later.Add((now + 0.45, () => { Pointer.Button(0, false); GuiInput.MouseUp(x2, y2); }));
+            _waitUntil = now + 0.5;
         }
 
         private static void PrintGui()

@@ -1,7 +1,8 @@
 // Stand-in for Unity's audio: AudioClip keeps its samples (or its PCM reader), AudioSource keeps
-// its settings and plays clips on a playhead moved on the real clock, and every live source is in
-// StandIn.Sound.Sources so a mixer can read them. Microphone records from the WAV file the host
-// names (StandIn.Sound.MicrophoneFile), in real time, into a looping clip.
+// its settings and plays clips on playheads that StandIn.Mixer moves on the real clock as it mixes
+// them into the speaker file, and every live source is in StandIn.Sound.Sources for it. Microphone
+// records from the WAV file the host names (StandIn.Sound.MicrophoneFile), in real time, into a
+// looping clip.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -82,17 +83,15 @@ namespace UnityEngine
         // A clip started with PlayOneShot, and how far it has played.
         internal sealed class Shot
         {
-            internal AudioClip Clip;
+            internal StandIn.Playhead Head;
             internal float Volume;
-            internal double Position;
         }
 
         internal readonly List<Shot> Shots = new List<Shot>();
         // Every PlayOneShot call, in order, for the host to report.
         internal readonly List<(AudioClip clip, float volume)> ShotLog = new List<(AudioClip, float)>();
-        // The playhead of the main clip, in sample frames.
-        internal double Position;
-        private bool _playing;
+        // The main clip's playhead while it plays (StandIn.Mixer moves it); null when stopped.
+        internal StandIn.Playhead Head;
 
         private AudioSource() { StandIn.Sound.Add(this); }
 
@@ -111,20 +110,18 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
 
-        public bool isPlaying => (_playing && clip != null) || Shots.Count > 0;
+        public bool isPlaying => (Head is not null && clip != null && Head.Clip == clip) || Shots.Count > 0;
 
         public void Play()
         {
             if (clip == null) return;
-            Position = 0;
+            Head = new StandIn.Playhead(clip);
             clip.SetPosition?.Invoke(0);
-            _playing = true;
         }
 
         public void Stop()
         {
-            _playing = false;
-            Position = 0;
+            Head = null;
             Shots.Clear();
         }
 
@@ -132,30 +129,7 @@ namespace UnityEngine
         {
             if (clip == null) return;
             ShotLog.Add((clip, volumeScale));
-            Shots.Add(new Shot { Clip = clip, Volume = volumeScale });
-        }
-
-        // Moves the playheads on by the given seconds (until a mixer reads the sources, which
-        // then moves them itself as it reads), ending clips that have played out.
-        internal void Advance(double seconds)
-        {
-            if (!isActiveAndEnabled) return;
-            if (_playing && clip != null)
-            {
-                Position += seconds * clip.frequency;
-                if (Position >= clip.samples && !clip.Stream)
-                {
-                    if (loop) Position %= clip.samples;
-                    else { _playing = false; Position = 0; }
-                }
-            }
-            for (int i = Shots.Count - 1; i >= 0; i--)
-            {
-                var s = Shots[i];
-                if (s.Clip == null) { Shots.RemoveAt(i); continue; }
-                s.Position += seconds * s.Clip.frequency;
-                if (s.Position >= s.Clip.samples) Shots.RemoveAt(i);
-            }
+            Shots.Add(new Shot { Head = new StandIn.Playhead(clip), Volume = volumeScale });
         }
 
         internal override void TearDown(bool wasActive)

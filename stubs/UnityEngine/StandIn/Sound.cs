@@ -1,5 +1,5 @@
-// Stand-in for the sound device under Unity's audio: the microphone file the host names, the
-// live AudioSources (for the mixer), and a small WAV reader shared with the Steam stand-in.
+// Stand-in for the sound device under Unity's audio: the microphone and speaker files the host
+// names, the live AudioSources (for the mixer), and a small WAV reader shared with the Steam stand-in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +14,9 @@ namespace StandIn
         // The WAV file the microphone hears; null is silence.
         internal static string MicrophoneFile;
 
+        // The WAV file the speakers play into (StandIn.Mixer); null is none.
+        internal static string SpeakerFile;
+
         private static readonly List<AudioSource> s_sources = new List<AudioSource>();
 
         internal static void Add(AudioSource s) { lock (s_sources) s_sources.Add(s); }
@@ -22,11 +25,8 @@ namespace StandIn
         // Every AudioSource not destroyed, in the order they were made.
         internal static AudioSource[] Sources { get { lock (s_sources) return s_sources.ToArray(); } }
 
-        // The frame loop moves every playing source on by the frame's time.
-        internal static void Advance(double seconds)
-        {
-            foreach (var s in Sources) if (!s.destroyed) s.Advance(seconds);
-        }
+        // The frame loop's time has passed: the mixer plays it out.
+        internal static void Advance(double seconds) => Mixer.Run(seconds);
     }
 
     internal static class Wav
