@@ -102,12 +102,14 @@ namespace Briritor.LiveMap
                 return;
             }
             List<DetectorPoint> points = Detectors.Current;
-            Rename(now, points);
             if (Detectors.Version != _version)
             {
-                _version = Detectors.Version;
                 _watch.Reset();          // the detectors changed: start watching afresh
             }
+            // Named after the check, and its version taken as seen: a rename changes no detector,
+            // so a train over one stays in the watch.
+            Rename(now, points);
+            _version = Detectors.Version;
             // Without detectors the cars aren't read at all.
             if (points.Count == 0) return;
             ReadCars();

@@ -1008,7 +1008,7 @@ namespace VoiceRadio.Hub
                 return "The game couldn't show it.";
             Log.Info("RailroaderHub: order " + number + " to " + aimed + " from " + who + ": " + words);
             if (map.OrdersAloud)
-                _readAloud.Add(new KeyValuePair<float, string>(Time.unscaledTime + RecheckSeconds,
+                _readAloud.Add((Time.unscaledTime + RecheckSeconds, map,
                     "Order " + number + (train == null ? ", to all trains. " : ", for " + aimed + ". ") + words + (words.EndsWith(".") ? " " : ". ") +
                     "From " + who + "."));
             return null;
@@ -1048,7 +1048,7 @@ namespace VoiceRadio.Hub
 
         // Orders the host's radio is to say aloud, tried once a second until the radio can
         // transmit; one not said within half a minute is dropped.
-        private readonly List<KeyValuePair<float, string>> _readAloud = new List<KeyValuePair<float, string>>();
+        private readonly List<(float Until, Map Map, string Words)> _readAloud = new List<(float, Map, string)>();
         private float _nextReadAloud;
 
         private void TendReadAloud(float now)
@@ -1058,21 +1058,12 @@ namespace VoiceRadio.Hub
             _nextReadAloud = now + 1f;
             var next = _readAloud[0];
             // An expired head is dropped without a try, one per second.
-            if (now > next.Key) { _readAloud.RemoveAt(0); return; }
-            var map = RadioOrOrdersMap();
-            // With no such map, ChannelOf falls back to the detector's channel.
-            var channel = ChannelOf(map);
+            if (now > next.Until) { _readAloud.RemoveAt(0); return; }
+            // Said on the channel of the map the order came from.
+            var channel = ChannelOf(next.Map);
             if (!RadioTap.CanSpeakText || !RadioTap.CanTransmitOn(channel)) return;
             // If the transmit fails, the order stays at the head for the next second.
-            if (RadioTap.TransmitTextOn(channel, "Dispatcher", next.Value, null)) _readAloud.RemoveAt(0);
-        }
-
-        // The first sharing map with orders on, whose channel the order is said on.
-        private Map RadioOrOrdersMap()
-        {
-            foreach (var map in List)
-                if (map.Orders && map.Now == Standing.Sharing && !map.Removed) return map;
-            return null;
+            if (RadioTap.TransmitTextOn(channel, "Dispatcher", next.Words, null)) _readAloud.RemoveAt(0);
         }
 
         // Coding a column's two levers from the map: one interlocking, as the CTC machine sets it.
