@@ -63,6 +63,8 @@ namespace Host
             SteamHost.Configure(localId, player, ports, mic);
 
             LoadOtherMods(dir);
+            // Windows' PowerShell, for the mod's text-to-speech, is stood in for by a script.
+            WindowsSpeech.PowerShell = Path.Combine(AppContext.BaseDirectory, "powershell");
             _mod = new VoiceRadioMod();
             _mod.OnModLoad(new ModContext(dir));
             World.Load(worldFile, player);

@@ -43,7 +43,7 @@ namespace HubSite
         private readonly Dictionary<string, string> _tokens = new Dictionary<string, string>();
         private readonly Dictionary<string, Account> _accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
 
-        internal void Map(WebApplication app)
+        internal void Routes(WebApplication app)
         {
             app.MapPost("/api/railcom/link", () =>
             {

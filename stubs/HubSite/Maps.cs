@@ -94,7 +94,7 @@ namespace HubSite
         private readonly Dictionary<string, Map> _byKey = new Dictionary<string, Map>(StringComparer.Ordinal);
         private readonly Dictionary<string, Map> _byId = new Dictionary<string, Map>(StringComparer.Ordinal);
 
-        internal void Map(WebApplication app)
+        internal void Routes(WebApplication app)
         {
             app.MapPost("/api/maps/push", Push);
             app.MapPost("/api/maps/control", Control);

@@ -41,8 +41,8 @@ namespace HubSite
             var maps = new Maps();
             app.MapGet("/", () => Page("Hub site (stand-in)",
                 "<p><a href=\"/link\">Link a game</a> · <a href=\"/me\">Accounts and career stats</a> · <a href=\"/maps\">Live maps</a></p>"));
-            accounts.Map(app);
-            maps.Map(app);
+            accounts.Routes(app);
+            maps.Routes(app);
             return app;
         }
 
