@@ -36,22 +36,15 @@ namespace VoiceRadio
         }
 
         /// <summary>
-        /// Drops control characters and the angle brackets of rich text, keeps the first
-        /// <see cref="MaxNameLength"/> characters and trims, so the name fits the LCD and the plan packet.
+        /// A channel name made clean as Protocol makes names (<see cref="Protocol.CleanName"/>) and cut to
+        /// <see cref="MaxNameLength"/> characters, so it fits the LCD and the plan packet.
         /// </summary>
         public static string CleanName(string name)
         {
-            if (string.IsNullOrEmpty(name)) return "";
-            var sb = new System.Text.StringBuilder(name.Length);
-            foreach (char c in name)
-            {
-                if (char.IsControl(c) || c == '<' || c == '>') continue;
-                sb.Append(c);
-                if (sb.Length >= MaxNameLength) break;
-            }
+            string clean = Protocol.CleanName(name);
+            if (clean.Length <= MaxNameLength) return clean;
             // A character cut in two at the cap goes with its other half.
-            if (sb.Length > 0 && char.IsHighSurrogate(sb[sb.Length - 1])) sb.Length--;
-            return sb.ToString().Trim();
+            return clean.Substring(0, char.IsHighSurrogate(clean[MaxNameLength - 1]) ? MaxNameLength - 1 : MaxNameLength).Trim();
         }
     }
 }
