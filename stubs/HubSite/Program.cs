@@ -6,12 +6,15 @@
 //
 //     dotnet run --project stubs/HubSite -- --urls http://127.0.0.1:5080
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -59,9 +62,12 @@ namespace HubSite
             return WebUtility.HtmlEncode(text == null ? "" : text.ToString());
         }
 
+        // Quotes and accents as they are, so an answer reads plainly under curl.
+        private static readonly JsonSerializerOptions Plain = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         internal static IResult Json(JsonNode body, int status = 200)
         {
-            return Results.Text(body.ToJsonString(), "application/json", Encoding.UTF8, status);
+            return Results.Text(body.ToJsonString(Plain), "application/json", Encoding.UTF8, status);
         }
 
         internal static IResult Refuse(int status, string reason)
@@ -102,12 +108,11 @@ namespace HubSite
             return value != null && value.TryGetValue(out string text) ? text : null;
         }
 
+        // Read from the JSON text, so a number parsed from a request and one this site put in read alike.
         internal static long? Number(JsonNode node, string name)
         {
-            var value = node?[name] as JsonValue;
-            if (value == null) return null;
-            if (value.TryGetValue(out long whole)) return whole;
-            return value.TryGetValue(out double real) && real == Math.Floor(real) ? (long)real : null;
+            double real = Real(node, name);
+            return real == Math.Floor(real) && Math.Abs(real) < 1e15 ? (long)real : null;
         }
 
         internal static bool? Flag(JsonNode node, string name)
@@ -119,7 +124,8 @@ namespace HubSite
         internal static double Real(JsonNode node, string name)
         {
             var value = node?[name] as JsonValue;
-            return value != null && value.TryGetValue(out double real) ? real : double.NaN;
+            return value != null && value.GetValueKind() == JsonValueKind.Number &&
+                double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double real) ? real : double.NaN;
         }
     }
 }
