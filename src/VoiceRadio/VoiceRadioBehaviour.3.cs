@@ -214,14 +214,15 @@ namespace VoiceRadio
             int modeIndex = GUILayout.Toolbar(_settings.proximityToggle ? 1 : 0, NearbyModes, theme.Segment,
                 GUILayout.Width(theme.S(300f)));
             EndRow();
-            if ((modeIndex == 1) != _settings.proximityToggle)
+            // The mode changes after this pass, so the pass keeps the layout it measured.
+            if ((modeIndex == 1) != _settings.proximityToggle) Defer(() =>
             {
                 _settings.proximityToggle = modeIndex == 1;
                 // Going back to hold mode clears the latch, so the nearby mic can't stay on with
                 // no key held.
                 if (!_settings.proximityToggle) _proxLatched = false;
                 MarkDirty();
-            }
+            });
             if (_settings.proximityToggle)
             {
                 GUILayout.BeginHorizontal();

@@ -171,8 +171,17 @@ namespace Host
             else
             {
                 var drawn = GuiLoop.Drawn.ToList();
-                var hit = drawn.LastOrDefault(d => string.Equals(d.Text, what, StringComparison.OrdinalIgnoreCase))
-                    ?? drawn.LastOrDefault(d => d.Text != null && d.Text.StartsWith(what, StringComparison.OrdinalIgnoreCase));
+                // The same text first, then in another case, then the start of a text; a control
+                // before a label that reads the same.
+                Func<Drawn, bool>[] reads =
+                {
+                    d => d.Text == what,
+                    d => string.Equals(d.Text, what, StringComparison.OrdinalIgnoreCase),
+                    d => d.Text != null && d.Text.StartsWith(what, StringComparison.OrdinalIgnoreCase),
+                };
+                Drawn hit = null;
+                foreach (var read in reads)
+                    if ((hit = drawn.LastOrDefault(d => read(d) && d.Kind != "Label") ?? drawn.LastOrDefault(read)) != null) break;
                 if (hit == null) { Console.WriteLine("host: nothing drawn reads \"" + what + "\""); return; }
                 x = hit.Rect.center.x;
                 y = hit.Rect.center.y;

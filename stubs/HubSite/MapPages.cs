@@ -31,7 +31,7 @@ namespace HubSite
         {
             if (map.PushedAt == null) return "never sent";
             int ago = (int)(DateTime.UtcNow - map.PushedAt.Value).TotalSeconds;
-            return (map.Offline ? "offline" : ago > 60 ? "not heard from" : "LIVE") + ", last push " + ago + " s ago";
+            return (map.State == null ? "no state yet" : map.Offline ? "offline" : ago > 60 ? "not heard from" : "LIVE") + ", last push " + ago + " s ago";
         }
 
         private IResult MapPage(string id, HttpContext context)

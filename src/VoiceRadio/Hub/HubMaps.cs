@@ -313,9 +313,9 @@ namespace VoiceRadio.Hub
                 {
                     if (!map.SentState) continue;
                     var body = HubMapWire.Body(_save, "0.6.25", null, leaving, null, null, true);
-                    // A map that is mid-request keeps the offline for Tend to send once that
-                    // request ends.
-                    if (map.Busy) map.Offline = body; else Post(map, body);
+                    // Tend sends it, once any request open ends, with nothing credited by its
+                    // answer.
+                    map.Offline = body;
                 }
             }
             _inWorld = false;
@@ -611,8 +611,9 @@ namespace VoiceRadio.Hub
             // A refused key is checked again every 300 s.
             if (!map.Busy && map.Now == Standing.Refused && now >= map.HoldUntil && !map.Removed)
             { map.HoldUntil = now + RefusedRetrySeconds; Check(map); return; }
-            // A key that was never learned: keep looking, or nothing shows it is doing anything.
-            if (!map.Busy && map.Save == null && now >= map.HoldUntil && !map.Removed) { Check(map); return; }
+            // A key that was never learned: keep looking every 30 s, or nothing shows it is doing
+            // anything. A save loaded (Update) asks at once.
+            if (!map.Busy && map.Save == null && now >= map.HoldUntil && now >= map.NextCheck && !map.Removed) { map.NextCheck = now + RecheckSeconds; Check(map); return; }
             // A map made for another save is rechecked every 30 s while this save is loaded, so a
             // change made on the page is picked up.
             if (!map.Busy && !map.Removed && map.Save != null && map.Now != Standing.Refused &&
@@ -971,16 +972,15 @@ namespace VoiceRadio.Hub
                     map.Done.Add(new HubMapWire.Done { Id = id.Value, Ok = problem == null, Reason = problem });
                     continue;
                 }
-                var index = o.Value<int?>("sw");
+                var index = o["sw"] != null && o["sw"].Type == JTokenType.Integer ? o.Value<int>("sw") : (int?)null;
                 var to = o.Value<string>("to");
-                var signalLever = o.Value<int?>("code");
+                var signalLever = o["code"] != null && o["code"].Type == JTokenType.Integer ? o.Value<int>("code") : (int?)null;
                 var sig = -1; var sw = -1; var coded = signalLever != null && HubMapWire.ReadCode(o.Value<string>("sig"), o.Value<string>("set"), out sig, out sw);
                 // A switch command needs an id and either a coded column, or a switch index with
-                // "to" set to "normal" or "reversed". Anything else is ignored without a Done
-                // entry.
-                if (id == null || !(coded || index != null && (to == "normal" || to == "reversed"))) continue;
-                if (id.Value <= map.LastCommand) continue;
+                // "to" set to "normal" or "reversed". Anything else is answered as failed.
+                if (id == null || id.Value <= map.LastCommand) continue;
                 map.LastCommand = id.Value; acted++;
+                if (!(coded || index != null && (to == "normal" || to == "reversed"))) { map.Done.Add(new HubMapWire.Done { Id = id.Value, Ok = false, Reason = "The game couldn't read that command." }); continue; }
                 var by = Protocol.CleanName(o.Value<string>("by"));
                 if (string.IsNullOrEmpty(by)) by = "A dispatcher";
                 string problem2 = null; string at = null;

@@ -208,9 +208,13 @@ namespace VoiceRadio.Hub
         {
             Send("POST", "/api/railcom/link/check", "{\"secret\":\"" + _secret + "\",\"version\":\"0.6.25\"}", null, request =>
             {
+                // After Cancel, the answer to a check still in flight is ignored.
+                if (Now != State.Showing) return;
                 JObject body = Reply(request);
                 string status = body != null && request.responseCode == 200 ? body.Value<string>("status") : null;
-                if (status == "connected")
+                // A token without the expected prefix is taken as no answer, as LoadToken would
+                // drop it.
+                if (status == "connected" && (body.Value<string>("token") ?? "").StartsWith("rh_"))
                 {
                     _token = body.Value<string>("token");
                     Name = body.Value<string>("name");
