@@ -78,8 +78,6 @@ namespace Game.State
 
         // The player's Steam id.
         public ulong Value { get; }
-
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
     public interface IPlayer
@@ -154,7 +152,7 @@ namespace UI
 {
     public class GameInput : MonoBehaviour
     {
-        public enum EscapeHandler { HighPriority, NormalPriority, LowPriority }
+        public enum EscapeHandler { LowPriority }
 
         private static readonly SortedDictionary<EscapeHandler, Func<bool>> Handlers = new SortedDictionary<EscapeHandler, Func<bool>>();
 
@@ -220,7 +218,7 @@ namespace Map.Runtime.MaskComponents
 {
     public class RiverPath : MonoBehaviour
     {
-        public enum RiverPathStyle { River, Stream }
+        public enum RiverPathStyle { River }
 
         public struct Point
         {

@@ -79,7 +79,7 @@ namespace Model
 
     public class Car : MonoBehaviour
     {
-        public enum LogicalEnd { A, B }
+        public enum LogicalEnd { A }
 
         public string id;
         public float carLength;

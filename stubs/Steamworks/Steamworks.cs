@@ -13,8 +13,6 @@ namespace Steamworks
         public ulong m_SteamID;
 
         public CSteamID(ulong id) { m_SteamID = id; }
-
-        public override string ToString() => m_SteamID.ToString();
     }
 
     public enum EVoiceResult
@@ -69,9 +67,9 @@ namespace Steamworks
         }
     }
 
-    public static class SteamAPI
+    internal static class SteamAPI
     {
-        public static void RunCallbacks() => SteamHost.RunCallbacks();
+        internal static void RunCallbacks() => SteamHost.RunCallbacks();
     }
 
     public static class SteamUser

@@ -14,7 +14,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
+        internal delegate void PCMSetPositionCallback(int position);
 
         private float[] _data;
         internal PCMReaderCallback Reader;
@@ -24,8 +24,8 @@ namespace UnityEngine
         private AudioClip() { }
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        internal int channels { get; private set; }
+        internal int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             Create(name, lengthSamples, channels, frequency, stream, null, null);
@@ -33,7 +33,7 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) =>
             Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+        internal static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
@@ -105,7 +105,6 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public bool bypassReverbZones { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;

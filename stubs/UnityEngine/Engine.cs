@@ -61,7 +61,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    internal enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -71,7 +71,7 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+        internal static void LogException(Exception exception) => Write(LogType.Exception, exception);
 
         private static void Write(LogType type, object message)
         {

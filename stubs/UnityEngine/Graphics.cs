@@ -48,7 +48,7 @@ namespace UnityEngine
             name = shader.name;
         }
 
-        public Shader shader { get; set; }
+        internal Shader shader { get; set; }
         public Texture mainTexture { get; set; }
 
         // The stand-in's shaders declare whatever is asked of them.

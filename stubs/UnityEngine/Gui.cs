@@ -190,7 +190,7 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
 
-        public static void Label(Rect position, GUIContent content, GUIStyle style)
+        internal static void Label(Rect position, GUIContent content, GUIStyle style)
         {
             GuiLoop.Record("Label", Shown(content, style), position);
         }

@@ -30,7 +30,7 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
         public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(image), style, options);
 
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
+        internal static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
         {
             GUI.Label(GuiLayoutEngine.Place(content, style, options), content, style);
         }

@@ -54,8 +54,7 @@ namespace UnityEngine
         private readonly HashSet<(char, int, FontStyle)> _requested = new HashSet<(char, int, FontStyle)>();
         private Material _material;
 
-        public Font() { }
-        public Font(string name) { this.name = name; }
+        internal Font(string name) { this.name = name; }
 
         // Raised when a dynamic font's atlas is remade. The stand-in's atlas never fills up, so it
         // never is.

@@ -150,7 +150,7 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputAction> list = new List<InputAction>();
 
-        public InputActionMap(string name = null) { this.name = name; }
+        internal InputActionMap(string name = null) { this.name = name; }
 
         public string name { get; }
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(list.ToArray());
@@ -182,7 +182,7 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding
     {
-        public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
+        internal InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
         {
             this.path = path;
             this.name = name;
@@ -192,8 +192,8 @@ namespace UnityEngine.InputSystem
         }
 
         public string name { get; set; }
-        public string path { get; set; }
-        public string overridePath { get; set; }
+        internal string path { get; set; }
+        internal string overridePath { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => !string.IsNullOrEmpty(overridePath) ? overridePath : path;
@@ -261,7 +261,7 @@ namespace UnityEngine.InputSystem.Utilities
     {
         private readonly TValue[] _array;
 
-        public ReadOnlyArray(TValue[] array) { _array = array ?? Array.Empty<TValue>(); }
+        internal ReadOnlyArray(TValue[] array) { _array = array ?? Array.Empty<TValue>(); }
 
         public int Count => _array?.Length ?? 0;
         public TValue this[int index] => _array[index];
@@ -273,7 +273,8 @@ namespace UnityEngine.InputSystem.Utilities
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    // The code names the namespace and calls nothing in it.
+    internal class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
     {
     }
 }

@@ -11,16 +11,8 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -37,7 +29,7 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        internal static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -55,7 +47,7 @@ namespace UnityEngine
 
     public struct Vector4 : IEquatable<Vector4>
     {
-        public float x, y, z, w;
+        internal float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
         public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
@@ -66,8 +58,8 @@ namespace UnityEngine
 
     public struct Quaternion : IEquatable<Quaternion>
     {
-        public float x, y, z, w;
-        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        internal float x, y, z, w;
+        internal Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
         // For the game's stand-in, which turns its objects by heading.
@@ -99,8 +91,8 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        // Column-major like Unity: mRC is row R, column C.
-        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+        // Column-major like Unity: mRC is row R, column C. The bottom row is 0, 0, 0, m33.
+        internal float m00, m10, m20, m01, m11, m21, m02, m12, m22, m03, m13, m23, m33;
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
@@ -124,7 +116,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
 
         public static void RGBToHSV(Color rgb, out float H, out float S, out float V)
         {
@@ -154,9 +145,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -165,7 +153,7 @@ namespace UnityEngine
 
     public struct Color32
     {
-        public byte r, g, b, a;
+        internal byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static implicit operator Color32(Color c) => new Color32(To(c.r), To(c.g), To(c.b), To(c.a));
@@ -187,7 +175,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int v) => Math.Abs(v);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float p) => (float)Math.Exp(p);

@@ -13,9 +13,6 @@ namespace UnityEngine
 {
     public class AsyncOperation
     {
-        internal Func<bool> Done;
-
-        public bool isDone => Done is not null && Done();
     }
 }
 
@@ -84,7 +81,7 @@ namespace UnityEngine.Networking
             if (_disposed) throw new ObjectDisposedException(nameof(UnityWebRequest));
             if (_sent) throw new InvalidOperationException("UnityWebRequest has already been sent");
             _sent = true;
-            var op = new UnityWebRequestAsyncOperation { Done = () => _done };
+            var op = new UnityWebRequestAsyncOperation();
             HttpRequestMessage message;
             try { message = Build(); }
             catch (Exception e) { Finish(0, Result.ConnectionError, e is UriFormatException ? "Malformed URL" : e.Message); return op; }
@@ -177,14 +174,14 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
         internal UploadHandler() { }
 
         internal byte[] data;
         public string contentType { get; set; }
 
-        public void Dispose() { }
+        internal void Dispose() { }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -192,7 +189,7 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { this.data = data; contentType = "application/octet-stream"; }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal DownloadHandler() { }
 
@@ -203,7 +200,7 @@ namespace UnityEngine.Networking
 
         internal void Receive(byte[] bytes) => _data = bytes;
 
-        public void Dispose() { }
+        internal void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler

@@ -28,7 +28,7 @@ namespace UnityEngine
         // Every object made, held weakly, for Resources.FindObjectsOfTypeAll.
         private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
 
-        public Object()
+        internal Object()
         {
             lock (s_all)
             {
@@ -106,8 +106,6 @@ namespace UnityEngine
         // Called when Destroy takes effect; GameObjects and components do their own teardown.
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static implicit operator bool(Object exists) => !IsNull(exists);
-
         public static bool operator ==(Object x, Object y)
         {
             bool xn = IsNull(x), yn = IsNull(y);
@@ -143,7 +141,7 @@ namespace UnityEngine
         public Transform transform => _transform;
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => _activeSelf && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
+        internal bool activeInHierarchy => _activeSelf && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {
@@ -214,7 +212,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInParent<T>(bool includeInactive)
+        internal T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = _transform; t is not null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy)
@@ -225,16 +223,16 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
+        internal T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        internal T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(found, includeInactive);
             return found.ToArray();
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        internal T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         private void Collect<T>(List<T> found, bool includeInactive)
         {
@@ -264,7 +262,7 @@ namespace UnityEngine
     {
         [ThreadStatic] internal static GameObject s_owner;
 
-        protected Component() { gameObject = s_owner; }
+        internal Component() { gameObject = s_owner; }
 
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
@@ -276,8 +274,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        internal T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        internal T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
         internal override void DestroyNow()
@@ -357,11 +355,11 @@ namespace UnityEngine
         private Quaternion _localRotation = Quaternion.identity;
         private Vector3 _localScale = new Vector3(1f, 1f, 1f);
 
-        protected Transform() { }
+        internal Transform() { }
 
         internal Transform parent => _parent;
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
+        internal void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

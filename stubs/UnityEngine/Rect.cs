@@ -26,29 +26,27 @@ namespace UnityEngine
         // Inclusive of the min edges, exclusive of the max ones.
         public bool Contains(Vector2 point) => point.x >= _x && point.x < xMax && point.y >= _y && point.y < yMax;
 
-        public static bool operator ==(Rect a, Rect b) => a._x == b._x && a._y == b._y && a._w == b._w && a._h == b._h;
-        public static bool operator !=(Rect a, Rect b) => !(a == b);
-        public bool Equals(Rect other) => this == other;
-        public override bool Equals(object other) => other is Rect r && this == r;
+        public bool Equals(Rect other) => _x == other._x && _y == other._y && _w == other._w && _h == other._h;
+        public override bool Equals(object other) => other is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(_x, _y, _w, _h);
         public override string ToString() => $"(x:{_x:F2}, y:{_y:F2}, width:{_w:F2}, height:{_h:F2})";
     }
 
     public class RectOffset
     {
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
+        internal int left { get; set; }
+        internal int right { get; set; }
+        internal int top { get; set; }
+        internal int bottom { get; set; }
 
-        public RectOffset() { }
+        internal RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom)
         {
             this.left = left; this.right = right; this.top = top; this.bottom = bottom;
         }
 
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
+        internal int horizontal => left + right;
+        internal int vertical => top + bottom;
 
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
 

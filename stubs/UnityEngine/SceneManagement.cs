@@ -2,7 +2,7 @@
 // the stand-in has one scene, which is never unloaded.
 namespace UnityEngine.SceneManagement
 {
-    public class SceneManager
+    internal class SceneManager
     {
     }
 }

@@ -20,7 +20,7 @@ namespace TMPro
         public virtual string text { get; set; } = "";
     }
 
-    public class TextMeshProUGUI : TMP_Text
+    internal class TextMeshProUGUI : TMP_Text
     {
     }
 

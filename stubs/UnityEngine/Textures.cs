@@ -148,10 +148,10 @@ namespace UnityEngine
             autoGenerateMips = true;
         }
 
-        public int width { get; set; }
-        public int height { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public int depthBufferBits { get; set; }
+        internal int width { get; set; }
+        internal int height { get; set; }
+        internal RenderTextureFormat colorFormat { get; set; }
+        internal int depthBufferBits { get; set; }
         public bool sRGB { get; set; }
         public int msaaSamples { get; set; }
         public bool useMipMap { get; set; }

@@ -25,7 +25,7 @@ namespace UnityEngine.EventSystems
     {
     }
 
-    public abstract class BaseInputModule : UIBehaviour
+    internal abstract class BaseInputModule : UIBehaviour
     {
     }
 
