@@ -69,7 +69,8 @@ namespace HubSite
             internal readonly Dictionary<long, long> Speeds = new Dictionary<long, long>();
             internal readonly List<Command> Commands = new List<Command>();
             internal long NextCommand = 1;
-            internal int NextOrder = 1;
+            // Order numbers run across every map, as the game keeps its orders by number.
+            internal static int NextOrder = 1;
             internal readonly SortedDictionary<int, Order> Orders = new SortedDictionary<int, Order>();
             // Piece numbers start from the clock, as the game's own radio pieces do.
             internal long LastPiece = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -344,12 +345,12 @@ namespace HubSite
             {
                 if (!_byId.TryGetValue(id, out Map map)) return Site.Refuse(404, "No such map.");
                 long command = map.NextCommand;
-                int order = map.NextOrder;
+                int order = Map.NextOrder;
                 try { problem = act(map, form); }
                 catch (Exception e) { problem = e.Message; }
                 if (problem == null) map.Wake();
                 if (map.NextCommand > command) answer["id"] = command;
-                if (map.NextOrder > order) answer["order"] = order;
+                if (Map.NextOrder > order) answer["order"] = order;
             }
             if (form["back"] == "1")
                 return problem == null ? Results.Redirect("/c/" + id) : Site.Page("Not queued", "<p>" + Site.H(problem) + "</p><p><a href=\"/c/" + Site.H(id) + "\">Back to the map</a></p>");
@@ -408,7 +409,7 @@ namespace HubSite
         {
             string text = form["text"].ToString().Trim(), to = form["to"].ToString().Trim();
             if (text.Length == 0) return "An order needs words.";
-            int number = map.NextOrder++;
+            int number = Map.NextOrder++;
             var body = new JsonObject { ["order"] = number, ["text"] = text, ["by"] = By(form) };
             if (int.TryParse(form["train"], out int train)) body["train"] = train;
             if (to.Length > 0) body["to"] = to;
