@@ -28,7 +28,8 @@ namespace Host
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static double _waitUntil;
         private static bool _inputEnded, _quit, _worldLoaded;
-        private static VoiceRadioMod _mod;
+        // The mod first, then the other mods' entry points in the order they were found.
+        private static readonly List<IModEntryPoint> Mods = new List<IModEntryPoint>();
 
         private static int Main(string[] args)
         {
@@ -62,13 +63,15 @@ namespace Host
             if (localId == 0) { Console.Error.WriteLine("No player named " + player + " in " + worldFile); return 2; }
             SteamHost.Configure(localId, player, ports, mic);
 
-            LoadOtherMods(dir);
+            var others = LoadOtherMods(dir);
             // Windows' PowerShell, for the mod's text-to-speech, is stood in for by a script.
             WindowsSpeech.PowerShell = Path.Combine(AppContext.BaseDirectory, "powershell");
-            _mod = new VoiceRadioMod();
-            _mod.OnModLoad(new ModContext(dir));
+            var mod = new VoiceRadioMod();
+            mod.OnModLoad(new ModContext(dir, "mod"));
+            Mods.Add(mod);
+            StartOtherMods(others);
             World.Load(worldFile, player);
-            _mod.OnWorldLoad();
+            WorldLifecycle(w => w.OnWorldLoad());
             _worldLoaded = true;
             Console.WriteLine("host: " + player + " in " + worldFile + ", mod folder " + dir);
 
@@ -134,7 +137,7 @@ namespace Host
                         if (!World.Move(w[1], (float)Num(w[2]))) Console.WriteLine("host: no train " + w[1]);
                         break;
                     case "unload":
-                        if (_worldLoaded) { _mod.OnWorldUnload(); _worldLoaded = false; }
+                        if (_worldLoaded) { WorldLifecycle(w => w.OnWorldUnload()); _worldLoaded = false; }
                         break;
                     case "quit": Quit(); break;
                     default: Console.WriteLine("host: commands are press, hold, click, hover, scroll, drag, type, clip, wait, gui, move, unload, quit"); break;
@@ -195,8 +198,9 @@ namespace Host
 
         // The game loads every mod's assemblies before it starts any: here, the .dll files in the
         // other folders beside the mod's folder.
-        private static void LoadOtherMods(string dir)
+        private static List<(string folder, System.Reflection.Assembly assembly)> LoadOtherMods(string dir)
         {
+            var loaded = new List<(string, System.Reflection.Assembly)>();
             foreach (string folder in Directory.GetDirectories(Path.GetDirectoryName(dir)))
             {
                 if (Path.GetFullPath(folder) == dir) continue;
@@ -204,7 +208,7 @@ namespace Host
                 {
                     try
                     {
-                        System.Reflection.Assembly.LoadFrom(dll);
+                        loaded.Add((folder, System.Reflection.Assembly.LoadFrom(dll)));
                         Console.WriteLine("host: loaded " + dll);
                     }
                     catch (Exception e) when (e is BadImageFormatException || e is FileLoadException)
@@ -213,6 +217,30 @@ namespace Host
                     }
                 }
             }
+            return loaded;
+        }
+
+        // Then it starts each: every entry point the assemblies hold is made and handed the
+        // context of its own folder, as the mod is.
+        private static void StartOtherMods(List<(string folder, System.Reflection.Assembly assembly)> others)
+        {
+            foreach (var (folder, assembly) in others)
+            {
+                foreach (Type type in assembly.GetTypes())
+                {
+                    if (type.IsAbstract || !typeof(IModEntryPoint).IsAssignableFrom(type)) continue;
+                    var mod = (IModEntryPoint)Activator.CreateInstance(type);
+                    mod.OnModLoad(new ModContext(folder, Path.GetFileName(folder)));
+                    Mods.Add(mod);
+                    Console.WriteLine("host: started " + type.FullName + " from " + folder);
+                }
+            }
+        }
+
+        private static void WorldLifecycle(Action<IWorldLifecycle> call)
+        {
+            foreach (IModEntryPoint mod in Mods)
+                if (mod is IWorldLifecycle world) call(world);
         }
 
         // The pointer moves to a point with no button down.
@@ -259,20 +287,22 @@ namespace Host
         private static void Quit()
         {
             if (_quit) return;
-            if (_worldLoaded) { _mod.OnWorldUnload(); _worldLoaded = false; }
-            _mod.OnModUnload();
+            if (_worldLoaded) { WorldLifecycle(w => w.OnWorldUnload()); _worldLoaded = false; }
+            foreach (IModEntryPoint mod in Mods) mod.OnModUnload();
             _quit = true;
         }
 
         private sealed class ModContext : IModContext, IModLogger
         {
-            public ModContext(string dir) { ModDirectory = dir; }
+            // Each mod's log lines start with its name.
+            private readonly string _name;
+            public ModContext(string dir, string name) { ModDirectory = dir; _name = name; }
             public string ModDirectory { get; }
             public IModLogger Log => this;
-            public void Info(string message) => Console.WriteLine("mod: " + message);
-            public void Warning(string message) => Console.WriteLine("mod: WARN " + message);
-            public void Error(string message) => Console.WriteLine("mod: ERROR " + message);
-            public void Error(Exception e, string message) => Console.WriteLine("mod: ERROR " + message + ": " + e);
+            public void Info(string message) => Console.WriteLine(_name + ": " + message);
+            public void Warning(string message) => Console.WriteLine(_name + ": WARN " + message);
+            public void Error(string message) => Console.WriteLine(_name + ": ERROR " + message);
+            public void Error(Exception e, string message) => Console.WriteLine(_name + ": ERROR " + message + ": " + e);
         }
     }
 }

@@ -157,8 +157,11 @@ namespace StandIn
                 state.PlayersManager.players.Add(player);
                 if (!string.Equals(player.Name, Local.Name, StringComparison.OrdinalIgnoreCase)) continue;
                 state.PlayersManager.LocalPlayer = player;
-                // The game's camera, and so its ears, at the local player's head.
-                Child(avatar, "Main Camera").AddComponent<AudioListener>().transform.localPosition = new Vector3(0f, 1.6f, 0f);
+                // The game's camera, and so its ears, at the local player's head, looking north (+z).
+                GameObject head = Child(avatar, "Main Camera");
+                head.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+                head.AddComponent<Camera>();
+                head.AddComponent<AudioListener>();
             }
             foreach (JObject s in file["playerSigns"] ?? new JArray())
             {
