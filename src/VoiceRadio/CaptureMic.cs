@@ -27,6 +27,8 @@ internal sealed class SteamVoiceCapture
 		Recording = true;
 		Draining = false;
 		_recordingSince = now;
+		// Each recording starts with no voice seen, so an earlier one's data can't hide the warning.
+		LastDataTime = 0f;
 		Problem = null;
 	}
 

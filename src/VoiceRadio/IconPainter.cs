@@ -127,7 +127,7 @@ namespace VoiceRadio {
 			float mid = side * 0.5f;
 			for ( int row = 0; row < side; row++ ) {
 				for ( int col = 0; col < side; col++ ) {
-					float distance = RoundedBox( col + 0.5f, row + 0.5f, mid, mid, mid, mid, radius );
+					float distance = RoundedBox( col + 0.5f, row + 0.5f, mid, mid, radius, radius, radius );
 					float outside = Clamp01( 0.5f - distance );
 					// Fill cover is the shape pulled in by borderWidth, and the border is the band
 					// between that and the outer edge. With no border the band is zero.

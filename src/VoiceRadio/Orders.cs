@@ -158,6 +158,8 @@ namespace VoiceRadio {
 				}
 
 				if( pending ) {
+					// A space with no room for the letter after it ends the text.
+					if( sink.Length + 1 >= max ) break;
 					sink.Append(' ');
 					pending = false;
 				}

@@ -396,7 +396,8 @@ namespace VoiceRadio
             // The preview goes through the same levelling, tunnel and static as a real voice. It
             // advances this instance's filters, envelope and noise state like one.
             ProcessVoice(voice, 0, n);
-            Array.Copy(voice, 0, dst, at, n);
+            // The stand-in voice follows the effects level, as the click and tail do.
+            for (int i = 0; i < n; i++) dst[at + i] = Sfx(voice[i]);
             at += n;
             at += RenderTail(dst, at, rogerBeep);
             return at - offset;

@@ -149,11 +149,11 @@ namespace VoiceRadio
             Primary = MakeButton(baseSkin.button, Bold, 13, new Color(0.10f, 0.08f, 0.04f),
                 Rounded(7f, 0f, Accent, Color.clear),
                 Rounded(7f, 0f, new Color(1f, 0.78f, 0.42f), Color.clear),
-                Rounded(7f, 0f, new Color(0.88f, 0.6f, 0.22f), Color.clear));
+                Rounded(7f, 0f, new Color(0.88f, 0.6f, 0.22f), Color.clear), true);
             Keycap = MakeButton(baseSkin.button, Bold, 14, Text,
                 Rounded(6f, 1.5f, new Color(0.13f, 0.145f, 0.17f), new Color(0.36f, 0.39f, 0.44f)),
                 Rounded(6f, 1.5f, new Color(0.17f, 0.19f, 0.22f), new Color(0.50f, 0.53f, 0.58f)),
-                Rounded(6f, 1.5f, new Color(0.11f, 0.12f, 0.14f), Accent));
+                Rounded(6f, 1.5f, new Color(0.11f, 0.12f, 0.14f), Accent), true);
             Keycap.name = "vrkeycap";
             // Listening: amber ring and lettering, so the key capturing input stands out
             KeycapListening = new GUIStyle(Keycap);
@@ -179,7 +179,7 @@ namespace VoiceRadio
             Segment = MakeButton(baseSkin.button, Regular, 13, TextDim,
                 Rounded(7f, 1f, new Color(0.12f, 0.13f, 0.155f), Line),
                 Rounded(7f, 1f, new Color(0.16f, 0.175f, 0.205f), new Color(0.28f, 0.30f, 0.34f)),
-                Rounded(7f, 1f, new Color(0.10f, 0.11f, 0.13f), Line));
+                Rounded(7f, 1f, new Color(0.10f, 0.11f, 0.13f), Line), true);
             Segment.hover.textColor = Text;
             Segment.onNormal.background = Segment.onHover.background = Segment.onActive.background =
                 Rounded(7f, 0f, Accent, Color.clear);
@@ -191,7 +191,7 @@ namespace VoiceRadio
             Segment.name = "vrsegment";
 
             // Tabs: labels with no box of their own, the active one underlined in amber
-            Tab = MakeButton(baseSkin.button, Bold, 13, TextDim, null, null, null);
+            Tab = MakeButton(baseSkin.button, Bold, 13, TextDim, null, null, null, true);
             Tab.name = "vrtab";
             Tab.hover.background = Solid(Color.clear);
             Tab.hover.textColor = Text;
@@ -492,12 +492,13 @@ namespace VoiceRadio
         // pointer landing between two states' textures never shifts the button; only
         // the tone changes. Border comes from the normal state, else the hover one.
         GUIStyle MakeButton(GUIStyle baseStyle, Font font, int size, Color text,
-            Texture2D normal, Texture2D hover, Texture2D active)
+            Texture2D normal, Texture2D hover, Texture2D active, bool bold = false)
         {
             GUIStyle s = new GUIStyle(baseStyle);
             s.font = font;
             s.fontSize = Px(size);
-            s.fontStyle = font == Bold && Bold == Regular ? FontStyle.Bold : FontStyle.Normal;
+            // As in TextStyle: bold is synthesized only when asked for and no bold font was found.
+            s.fontStyle = bold && Bold == Regular ? FontStyle.Bold : FontStyle.Normal;
             s.richText = true;
             s.alignment = TextAnchor.MiddleCenter;
             s.normal.background = normal;

@@ -366,7 +366,9 @@ namespace VoiceRadio
                 catch (WebException e) when (e.Response is HttpWebResponse
                     && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound)
                 {
-                    // There's no test version right now.
+                    // There's no test version right now. The reply is closed, so it keeps no
+                    // connection.
+                    e.Response.Dispose();
                 }
                 catch (Exception e)
                 {

@@ -76,8 +76,9 @@ namespace VoiceRadio
             // If the bridge throws, typing stays false and the hotkeys keep working.
             try { typing = GameBridge.IsTextInputFocused(); } catch { /* bridge gone */ }
 
-            // The menu-open hotkey must never fire while something else owns the keyboard
-            if (!typing && PttBinding.WasPressedThisFrame(_settings.menuKey))
+            // The menu-open hotkey must never fire while something else owns the keyboard, our
+            // own text fields included
+            if (!typing && !_fieldFocused && PttBinding.WasPressedThisFrame(_settings.menuKey))
             {
                 _menuOpen = !_menuOpen;
                 if (_menuOpen) RefreshConflicts();             // find the game's other bindings on your keys, for the nudges

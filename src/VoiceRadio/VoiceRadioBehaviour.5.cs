@@ -880,7 +880,7 @@ namespace VoiceRadio
                 {
                     peer.HasHead = listener != null;
                     if (peer.HasHead)
-                        peer.Head = listener.position + listener.forward * 2.5f - Vector3.up * KeepAliveInterval;
+                        peer.Head = listener.position + listener.forward * 2.5f - Vector3.up * 0.25f;
                 }
                 else
                 {

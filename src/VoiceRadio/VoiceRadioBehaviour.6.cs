@@ -787,6 +787,10 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			{
 				RadioTap.Key(peer.Name + WebTag, down: false);
 			}
+			if (peer.QuietOpen)
+			{
+				RadioTap.KeyOn(peer.QuietChannel, peer.Name + WebTag, false);
+			}
 			peer.DestroyAudio();
 		}
 		_webVoices.Clear();

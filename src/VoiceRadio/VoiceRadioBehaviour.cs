@@ -303,6 +303,7 @@ namespace VoiceRadio
             {
                 // Release open keys too, so none lingers on the tap once forgotten.
                 if (v.RadioOpen) RadioTap.Key(v.Name + ModTag, false);
+                if (v.QuietOpen) RadioTap.KeyOn(v.QuietChannel, v.Name + ModTag, false);
                 v.DestroyAudio();
             }
             _modVoices.Clear();

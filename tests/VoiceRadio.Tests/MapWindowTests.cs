@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using Briritor.LiveMap;
@@ -76,6 +77,41 @@ namespace VoiceRadio.Tests
                     Assert.True(at < moving.Vertices, "car " + car.Id + " isn't painted");
                 }
             Assert.DoesNotContain(_log.Lines, l => l.StartsWith("ERROR"));
+        }
+
+        private static void Press(Key key)
+        {
+            Keys.Down(key);
+            Frames.Step();
+            Keys.Up(key);
+            Frames.Step();
+        }
+
+        private static void Click(Rect rect)
+        {
+            StandIn.Pointer.Move(rect.center.x, rect.center.y);
+            StandIn.Pointer.Button(0, true);
+            GuiInput.MouseDown(rect.center.x, rect.center.y);
+            Frames.Step();
+            StandIn.Pointer.Button(0, false);
+            GuiInput.MouseUp(rect.center.x, rect.center.y);
+            Frames.Step();
+        }
+
+        [Fact]
+        public void ClosedWithTheCrossWhileSearchingTheKeyStillOpensIt()
+        {
+            LoadWorld(Path.Combine(_mods, "VoiceRadio"));
+            Frames.Step();
+            Press(Key.F8);
+            Click(GuiLoop.Drawn.Last(d => d.Kind == "TextField").Rect);
+            GuiInput.Type("Alder");
+            Frames.Step();
+            Click(GuiLoop.Drawn.Last(d => d.Text == "×").Rect);
+            Assert.DoesNotContain(GuiLoop.Drawn, d => d.Kind == "Window");
+
+            Press(Key.F8);
+            Assert.Contains(GuiLoop.Drawn, d => d.Kind == "Window");
         }
 
         [Fact]

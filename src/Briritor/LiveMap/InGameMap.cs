@@ -29,6 +29,7 @@ namespace Briritor.LiveMap
         private MapRenderer _renderer;
         private MapSkin _skin;
         private GUISkin _guiSkin;
+        private Texture2D _thumbFill;
         private MapBaked _back;
         private MapBaked _still;
         private MapBaked _moving;
@@ -255,6 +256,7 @@ namespace Briritor.LiveMap
             _skin?.Destroy();
             _fonts?.Dispose();
             if (_guiSkin != null) Object.Destroy(_guiSkin);
+            if (_thumbFill != null) Object.Destroy(_thumbFill);
         }
 
         private void Toggle()
@@ -275,8 +277,10 @@ namespace Briritor.LiveMap
             _confirmNewKey = false;
             _hover = null;
             _dragging = _resizing = false;
-            // Search focus is dropped on the next OnGUI of the closed map.
+            // Search focus is dropped on the next OnGUI of the closed map. The flag is cleared
+            // now, since the closed map's OnGUI no longer reads it and the key must open it again.
             _blurSearch = true;
+            _searchFocused = false;
             Unpause();
             Escape(false);
             _blocker.Hide();
@@ -736,17 +740,19 @@ namespace Briritor.LiveMap
         // A copy of the current skin with slim scrollbars and this window's text box colors.
         private void BuildGuiSkin()
         {
-            // Each rebuild destroys the previous skin copy, so copies don't pile up.
+            // Each rebuild destroys the previous skin copy and its thumb texture, so copies don't
+            // pile up.
             if (_guiSkin != null) Object.Destroy(_guiSkin);
+            if (_thumbFill != null) Object.Destroy(_thumbFill);
             // Changes go into a copy, so the skin everything else uses is left as it was.
             _guiSkin = Object.Instantiate(GUI.skin);
             _guiSkin.hideFlags = HideFlags.HideAndDontSave;
 
             var thumb = new GUIStyle(GUI.skin.verticalScrollbarThumb);
-            var thumbFill = new Texture2D(2, 2) { hideFlags = HideFlags.HideAndDontSave };
-            thumbFill.SetPixels(Enumerable.Repeat(new Color(1f, 1f, 1f, 0.22f), 4).ToArray());
-            thumbFill.Apply();
-            thumb.normal.background = thumb.hover.background = thumb.active.background = thumbFill;
+            _thumbFill = new Texture2D(2, 2) { hideFlags = HideFlags.HideAndDontSave };
+            _thumbFill.SetPixels(Enumerable.Repeat(new Color(1f, 1f, 1f, 0.22f), 4).ToArray());
+            _thumbFill.Apply();
+            thumb.normal.background = thumb.hover.background = thumb.active.background = _thumbFill;
             thumb.border = new RectOffset(0, 0, 0, 0);
             thumb.fixedWidth = _skin.S(5f);
             thumb.margin = thumb.padding = new RectOffset(0, 0, 0, 0);

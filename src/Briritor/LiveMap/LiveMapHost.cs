@@ -368,10 +368,10 @@ namespace Briritor.LiveMap
                 foreach (string name in new[] { "map.json", "news.json", "today.json", "settings.json" })
                 {
                     string from = Path.Combine(other, name);
-                    if (File.Exists(from))
+                    // A file of that name already here (from an interrupted import, or written by
+                    // the map) is kept, and the rest still come over.
+                    if (File.Exists(from) && !File.Exists(Path.Combine(ours, name)))
                     {
-                        // With overwrite false, Copy throws if a file of that name is already
-                        // here. The rest is then skipped and the warning below is logged.
                         File.Copy(from, Path.Combine(ours, name), false);
                     }
                 }

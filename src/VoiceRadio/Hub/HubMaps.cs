@@ -1189,6 +1189,8 @@ namespace VoiceRadio.Hub
             // request outlives the component.
             foreach (var map in List.Concat(_leaving)) StopPoll(map);
             foreach (var map in List.Concat(_leaving)) if (map.Request != null) { try { map.Request.Abort(); map.Request.Dispose(); } catch (Exception) { } map.Request = null; }
+            // The radio started for a map that hears it is stopped with the component.
+            if (_radioRunning) { _radioRunning = false; Briritor.LiveMap.Radio.Stop("hub"); }
             // Shared is cleared only if it still points at this component.
             if (Shared == this) Shared = null;
         }
