@@ -324,22 +324,22 @@ namespace VoiceRadio.Hub
                 // tracker's per-world state.
                 if (controller == null || Graph.Shared == null) { _tracker.Look(seconds, false, false, null, null, null, double.NaN); return; }
                 BaseLocomotive loco = controller.SelectedLocomotive;
-                string loco_id = null;
+                string locoId = null;
                 double? x = null, z = null;
                 // A locomotive in bardo gets no id, so the player counts as off duty.
                 if (loco != null && !loco.IsInBardo)
                 {
-                    loco_id = loco.id;
+                    locoId = loco.id;
                     Vector3? middle = Middle(loco);
                     if (middle != null) { x = middle.Value.x; z = middle.Value.z; }
                 }
-                double gametime = double.NaN;
+                double gameSeconds = double.NaN;
                 // Without game time, the night-shift step is skipped for this look.
-                try { gametime = Game.TimeWeather.Now.TotalSeconds; }
+                try { gameSeconds = Game.TimeWeather.Now.TotalSeconds; }
                 catch (Exception) { }
                 // On duty needs input within the last five minutes and a selected locomotive.
                 bool here = now - _lastInput < AwaySeconds;
-                _tracker.Look(seconds, true, here && loco_id != null, loco_id, x, z, gametime);
+                _tracker.Look(seconds, true, here && locoId != null, locoId, x, z, gameSeconds);
                 // Dirty on every look, because counting seconds grow even when nothing else does.
                 _bookDirty = true;
                 if (now >= _nextCars) { _nextCars = now + 2f; LookAtCars(controller, loco, now); }
@@ -375,9 +375,9 @@ namespace VoiceRadio.Hub
         private void SeeCar(OpsController ops, Car car, bool inTrain, float now)
         {
             if (string.IsNullOrEmpty(car.id)) return;
-            string location_name; bool arrived; Vector3 position; OpsCarPosition or_null;
-            if (!ops.TryGetDestinationInfo(car, out location_name, out arrived, out position, out or_null)) return;
-            _tracker.SeeCar(car.id, location_name, arrived, inTrain, now);
+            string destinationName; bool arrived; Vector3 position; OpsCarPosition destination;
+            if (!ops.TryGetDestinationInfo(car, out destinationName, out arrived, out position, out destination)) return;
+            _tracker.SeeCar(car.id, destinationName, arrived, inTrain, now);
         }
 
         private static Vector3? Middle(Car car)
