@@ -211,7 +211,7 @@ namespace VoiceRadio.Hub
 
             // Dropping the fix makes the first position after returning to duty a fresh start,
             // instead of crediting the distance covered meanwhile.
-            if (!onDuty || string.IsNullOrEmpty(loco)) { _have = false; return; }
+            if (!onDuty || string.IsNullOrEmpty(loco)) { _haveFix = false; return; }
 
             Add(new CareerTally { DutySeconds = seconds });
 
@@ -219,7 +219,7 @@ namespace VoiceRadio.Hub
             {
                 // Distance is only measured between two fixes of the same locomotive. Switching
                 // locomotives restarts from the new one's position.
-                if (_have && (loco == _loco))
+                if (_haveFix && (loco == _loco))
                 {
                     double dx = (double)x - _x, dz = (double)z - _z;
                     double flew = Math.Sqrt(dx * dx + dz * dz);
@@ -237,9 +237,9 @@ namespace VoiceRadio.Hub
                         if (total >= TrainMeters && _trainsCounted.Add(loco)) Add(new CareerTally { Trains = 1 });
                     }
                 }
-                _loco = loco; _x = (double)x; _z = (double)z; _have = true;
+                _loco = loco; _x = (double)x; _z = (double)z; _haveFix = true;
             }
-            else _have = false;
+            else _haveFix = false;
 
             if (double.IsNaN(gameSeconds) || double.IsInfinity(gameSeconds)) return;
             // Wraps into 0..86400 even for a negative time: -3600 gives 82800, which is night.
@@ -248,13 +248,13 @@ namespace VoiceRadio.Hub
             {
                 // Evening of one night to morning of the next is one shift.
                 long night = (long)Math.Floor((gameSeconds - NightStarts) / 86400.0);
-                double heard;
-                _nightSeconds.TryGetValue(night, out heard);
-                heard += seconds;
-                _nightSeconds[night] = heard;
+                double nightTotal;
+                _nightSeconds.TryGetValue(night, out nightTotal);
+                nightTotal += seconds;
+                _nightSeconds[night] = nightTotal;
                 // A night counts once, after 1800 s on duty inside it; those seconds need not be
                 // continuous.
-                if (heard >= NightShiftSeconds && _nightsCounted.Add(night)) Add(new CareerTally { NightShifts = 1 });
+                if (nightTotal >= NightShiftSeconds && _nightsCounted.Add(night)) Add(new CareerTally { NightShifts = 1 });
             }
         }
 
@@ -301,7 +301,7 @@ namespace VoiceRadio.Hub
         /// </summary>
         public void LeftWorld()
         {
-            _have = false; _loco = null;
+            _haveFix = false; _loco = null;
             _locoMeters.Clear(); _trainsCounted.Clear();
             _nightSeconds.Clear(); _nightsCounted.Clear();
             _cars.Clear();
@@ -317,7 +317,7 @@ namespace VoiceRadio.Hub
 
         private string _loco;
         private double _x, _z;
-        private bool _have;
+        private bool _haveFix;
 
         private readonly System.Collections.Generic.Dictionary<string, double> _locoMeters = new System.Collections.Generic.Dictionary<string, double>();
         private readonly System.Collections.Generic.HashSet<string> _trainsCounted = new System.Collections.Generic.HashSet<string>();
