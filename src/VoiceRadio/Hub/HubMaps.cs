@@ -547,8 +547,8 @@ namespace VoiceRadio.Hub
 
         private void Start(Map map, byte[] raw, byte[] packed)
         {
-            var sending = packed != null && packed.Length > 0;
-            var bytes = sending ? packed : raw;
+            var usePacked = packed != null && packed.Length > 0;
+            var bytes = usePacked ? packed : raw;
             try
             {
                 // Redirects aren't followed (redirectLimit 0), so the Authorization header with
@@ -564,7 +564,7 @@ namespace VoiceRadio.Hub
                 };
                 request.SetRequestHeader("Content-Type", "application/json");
                 request.SetRequestHeader("Authorization", "Bearer " + map.Key);
-                if (sending)
+                if (usePacked)
                 {
                     // If the gzip header is refused, gzip is off for every later post, and this
                     // body is sent again raw.
@@ -758,9 +758,9 @@ namespace VoiceRadio.Hub
             // What was done is sent with this poll; PutBack returns it if the poll fails.
             map.DoneSending = new List<HubMapWire.Done>(map.Done);
             map.Done.Clear();
-            var golden = false;
-            // golden stays false if HasMachine throws.
-            try { golden = Briritor.LiveMap.CtcMachine.HasMachine(_haveTrackVersion ? _trackVersion : Briritor.LiveMap.Snapshot.TrackVersion()); }
+            var hasMachine = false;
+            // hasMachine stays false if HasMachine throws.
+            try { hasMachine = Briritor.LiveMap.CtcMachine.HasMachine(_haveTrackVersion ? _trackVersion : Briritor.LiveMap.Snapshot.TrackVersion()); }
             catch (Exception) { }
             var talking = TalkOpen(map);
             // Outside a talk, the heard position starts over at -1.
@@ -768,7 +768,7 @@ namespace VoiceRadio.Hub
             // Acks are handled like Done: moved out for this poll, and put back if it fails.
             map.AcksSending = new List<KeyValuePair<int, string>>(map.Acks);
             map.Acks.Clear();
-            var body = HubMapWire.ControlBody(_save, "0.6.25", map.Control, map.LastCommand, map.DoneSending, golden,
+            var body = HubMapWire.ControlBody(_save, "0.6.25", map.Control, map.LastCommand, map.DoneSending, hasMachine,
                 talking, map.Heard, map.Orders, map.AcksSending);
             try
             {
@@ -936,7 +936,7 @@ namespace VoiceRadio.Hub
                 if (n > 0)
                     WebVoice.Add(p.Talk, _talks[p.Talk].Name ?? "", ch, _talkPcm, n);
             }
-            foreach (var talkPath in _talkEnded) WebVoice.End(talkPath);
+            foreach (var ended in _talkEnded) WebVoice.End(ended);
             return map.Heard != before || _talkPlay.Count > 0 || _talkEnded.Count > 0;
         }
 
@@ -974,8 +974,8 @@ namespace VoiceRadio.Hub
                 }
                 var index = o["sw"] != null && o["sw"].Type == JTokenType.Integer ? o.Value<int>("sw") : (int?)null;
                 var to = o.Value<string>("to");
-                var signalLever = o["code"] != null && o["code"].Type == JTokenType.Integer ? o.Value<int>("code") : (int?)null;
-                var sig = -1; var sw = -1; var coded = signalLever != null && HubMapWire.ReadCode(o.Value<string>("sig"), o.Value<string>("set"), out sig, out sw);
+                var column = o["code"] != null && o["code"].Type == JTokenType.Integer ? o.Value<int>("code") : (int?)null;
+                var sig = -1; var sw = -1; var coded = column != null && HubMapWire.ReadCode(o.Value<string>("sig"), o.Value<string>("set"), out sig, out sw);
                 // A switch command needs an id and either a coded column, or a switch index with
                 // "to" set to "normal" or "reversed". Anything else is answered as failed.
                 if (id == null || id.Value <= map.LastCommand) continue;
@@ -983,10 +983,10 @@ namespace VoiceRadio.Hub
                 if (!(coded || index != null && (to == "normal" || to == "reversed"))) { map.Done.Add(new HubMapWire.Done { Id = id.Value, Ok = false, Reason = "The game couldn't read that command." }); continue; }
                 var by = Protocol.CleanName(o.Value<string>("by"));
                 if (string.IsNullOrEmpty(by)) by = "A dispatcher";
-                string problem2 = null; string at = null;
-                try { problem2 = coded ? Code(map, signalLever.Value, sig, sw, o.Value<int?>("tv"), by, out at) : SetSwitch(map, index.Value, to == "reversed", o.Value<int?>("tv"), by, out at); }
-                catch (Exception e) { problem2 = coded ? "The game couldn't code it." : "The game couldn't set it."; Log.Error(coded ? "RailroaderHub: couldn't code the CTC machine from the map" : "RailroaderHub: couldn't set a switch from the map", e); }
-                map.Done.Add(new HubMapWire.Done { Id = id.Value, Ok = problem2 == null, Reason = problem2, At = at });
+                string switchProblem = null; string at = null;
+                try { switchProblem = coded ? Code(map, column.Value, sig, sw, o.Value<int?>("tv"), by, out at) : SetSwitch(map, index.Value, to == "reversed", o.Value<int?>("tv"), by, out at); }
+                catch (Exception e) { switchProblem = coded ? "The game couldn't code it." : "The game couldn't set it."; Log.Error(coded ? "RailroaderHub: couldn't code the CTC machine from the map" : "RailroaderHub: couldn't set a switch from the map", e); }
+                map.Done.Add(new HubMapWire.Done { Id = id.Value, Ok = switchProblem == null, Reason = switchProblem, At = at });
             }
         }
 
