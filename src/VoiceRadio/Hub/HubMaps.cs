@@ -219,13 +219,13 @@ namespace VoiceRadio.Hub
         {
             // A channel outside 1-9, such as an old entry's 0, falls back to the detector's
             // channel clamped into 1-9: 0 becomes 1, and 12 becomes 9.
-            return map != null && map.Channel >= 1 && map.Channel <= 9 ? map.Channel : Math.Max(1, Math.Min(9, RadioTap.DetectorChannel));
+            return map != null && map.Channel >= 1 && map.Channel <= ChannelPlan.Channels ? map.Channel : Math.Max(1, Math.Min(ChannelPlan.Channels, RadioTap.DetectorChannel));
         }
         internal void SetChannel(Map map, int channel)
         {
             // Picking the channel already in effect does nothing, so a map on 0 stays on 0 when
             // the detector's channel is picked.
-            if (map == null || map.Removed || channel < 1 || channel > 9 || channel == ChannelOf(map)) return;
+            if (map == null || map.Removed || channel < 1 || channel > ChannelPlan.Channels || channel == ChannelOf(map)) return;
             map.Channel = channel;
             SaveFile();
             Log.Info("RailroaderHub: " + (map.Name ?? "a live map") + " now hears radio channel " + channel);
@@ -1004,7 +1004,7 @@ namespace VoiceRadio.Hub
             var aimed = Protocol.CleanName(to);
             // With no name given, an order without a train is addressed to "All trains".
             if (aimed.Length == 0) aimed = train == null ? "All trains" : "A train";
-            if (Orders.Take(number, 1, aimed, words, who, "", LocomotivesOf(train), Time.unscaledTime, true, map) == null)
+            if (Orders.Take(number, Orders.Active, aimed, words, who, "", LocomotivesOf(train), Time.unscaledTime, true, map) == null)
                 return "The game couldn't show it.";
             Log.Info("RailroaderHub: order " + number + " to " + aimed + " from " + who + ": " + words);
             if (map.OrdersAloud)
@@ -1037,8 +1037,8 @@ namespace VoiceRadio.Hub
                 foreach (var car in controller.Cars) if (car != null && car.id == id) { found = car; break; }
                 // Coupled locomotives come first, then the named car itself if it is one and not
                 // already listed; four at most.
-                foreach (var car in Briritor.LiveMap.Snapshot.Coupled(found)) if (car is BaseLocomotive && result.Count < 4) result.Add(car.id);
-                if (found is BaseLocomotive && !result.Contains(found.id) && result.Count < 4) result.Add(found.id);
+                foreach (var car in Briritor.LiveMap.Snapshot.Coupled(found)) if (car is BaseLocomotive && result.Count < Orders.MostLocos) result.Add(car.id);
+                if (found is BaseLocomotive && !result.Contains(found.id) && result.Count < Orders.MostLocos) result.Add(found.id);
             }
             catch (Exception) { }
             // If the lookup throws, whatever was found so far is used, and the order still goes
@@ -1148,7 +1148,7 @@ namespace VoiceRadio.Hub
                         Page = o.Value<string>("page"),
                         Control = o.Value<bool?>("control") == true,
                         Radio = o.Value<bool?>("radio") == true,
-                        Channel = Math.Max(0, Math.Min(9, o.Value<int?>("channel") ?? 0)),   // old entries: 0 = the detector's channel
+                        Channel = Math.Max(0, Math.Min(ChannelPlan.Channels, o.Value<int?>("channel") ?? 0)),   // old entries: 0 = the detector's channel
                         Talk = o.Value<bool?>("talk") == true,
                         Orders = o.Value<bool?>("orders") == true,
                         OrdersAloud = o.Value<bool?>("ordersAloud") == true,
