@@ -267,7 +267,7 @@ namespace VoiceRadio.Hub
             CareerBatch batch = _tracker.Book.Next(() => Guid.NewGuid().ToString("N"));
             if (batch == null) { _nextSend = now + SendEverySeconds; return; }
             _bookDirty = true; // the batch just closed has to reach the disk
-            Send("POST", "/api/railcom/stats", batch.ToJson("0.6.25"), _token, request =>
+            Send("POST", "/api/railcom/stats", batch.ToJson(VoiceRadioMod.Version), _token, request =>
             {
                 float then = Time.unscaledTime;
                 // 400 won't turn right by sending again.

@@ -128,7 +128,7 @@ namespace VoiceRadio.Hub
             StopPoll(map);   // cancelled, so the answer can't come back and find it gone
             // An offline goes only to a map that had a state accepted.
             if (map.SentState && _state != null)
-                map.Offline = HubMapWire.Body(_save, "0.6.25", null,
+                map.Offline = HubMapWire.Body(_save, VoiceRadioMod.Version, null,
                     Briritor.LiveMap.Snapshot.MarkOffline(_state), null, null, true);
             List.Remove(map);
             _leaving.Add(map);   // Update tends it until the offline is sent
@@ -312,7 +312,7 @@ namespace VoiceRadio.Hub
                 foreach (var map in List)
                 {
                     if (!map.SentState) continue;
-                    var body = HubMapWire.Body(_save, "0.6.25", null, leaving, null, null, true);
+                    var body = HubMapWire.Body(_save, VoiceRadioMod.Version, null, leaving, null, null, true);
                     // Tend sends it, once any request open ends, with nothing credited by its
                     // answer.
                     map.Offline = body;
@@ -461,7 +461,7 @@ namespace VoiceRadio.Hub
                     map.CarriesDetails = details != null;
                     map.CarriesTrack = track != null ? _trackVersion : (int?)null;
                     map.IsCheck = false;
-                    Post(map, HubMapWire.Body(_save, "0.6.25", moves, state, details, track, false,
+                    Post(map, HubMapWire.Body(_save, VoiceRadioMod.Version, moves, state, details, track, false,
                         map.Control, map.Radio, say, TalkOpen(map), map.Orders));
                 }
             }
@@ -517,7 +517,7 @@ namespace VoiceRadio.Hub
             map.IsCheck = true;
             map.CarriesState = false; map.CarriesDetails = false; map.CarriesTrack = null;
             // With no save loaded, an empty save name is sent.
-            Post(map, HubMapWire.Body(LoadedSave ?? "", "0.6.25", null, null, null, null, false));
+            Post(map, HubMapWire.Body(LoadedSave ?? "", VoiceRadioMod.Version, null, null, null, null, false));
         }
 
         private void Post(Map map, string body)
@@ -768,7 +768,7 @@ namespace VoiceRadio.Hub
             // Acks are handled like Done: moved out for this poll, and put back if it fails.
             map.AcksSending = new List<KeyValuePair<int, string>>(map.Acks);
             map.Acks.Clear();
-            var body = HubMapWire.ControlBody(_save, "0.6.25", map.Control, map.LastCommand, map.DoneSending, hasMachine,
+            var body = HubMapWire.ControlBody(_save, VoiceRadioMod.Version, map.Control, map.LastCommand, map.DoneSending, hasMachine,
                 talking, map.Heard, map.Orders, map.AcksSending);
             try
             {
