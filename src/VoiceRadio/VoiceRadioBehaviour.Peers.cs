@@ -529,7 +529,7 @@ namespace VoiceRadio
 
             switch (m.Type)
             {
-                case 1:
+                case Protocol.TypeHello:
                 {
                     bool fresh = !p.HasMod;
                     p.HasMod = true;
@@ -554,19 +554,19 @@ namespace VoiceRadio
                     }
                     break;
                 }
-                case 11:
+                case Protocol.TypeOrder:
                     p.HasMod = true;
                     ReceiveOrder(p, m, now);
                     break;
-                case 12:
+                case Protocol.TypeOrderAck:
                     p.HasMod = true;
                     ReceiveOrderAck(p, m, now);
                     break;
-                case 9:
+                case Protocol.TypePlan:
                     p.HasMod = true;
                     ReceivePlan(p, m);
                     break;
-                case 10:
+                case Protocol.TypeNotice:
                     p.HasMod = true;
                     // Notices are taken only from the peer whose plan is being followed, and never
                     // while hosting.
@@ -578,10 +578,10 @@ namespace VoiceRadio
                             Notices.Switch(m.Name, m.Place, m.Near, m.Reversed, false);
                     }
                     break;
-                case 2:
+                case Protocol.TypeVoice:
                 {
                     p.HasMod = true;
-                    if (m.Mode == 1)
+                    if (m.Mode == Protocol.ModeRadio)
                     {
                         // Keying state is recorded before the mute check, so a muted peer's
                         // channel activity is still tracked.
@@ -597,19 +597,19 @@ namespace VoiceRadio
                     // Peak hold; UpdatePeers decays it every frame.
                     if (level > p.Level) p.Level = level;
 
-                    if (m.Mode == 1)
+                    if (m.Mode == Protocol.ModeRadio)
                         ReceiveRadio(p, m, samples, now);
                     else
                         ReceiveProximity(p, samples, now);
                     break;
                 }
-                case 4:
-                    if (m.Mode == 1)
+                case Protocol.TypeKeepAlive:
+                    if (m.Mode == Protocol.ModeRadio)
                     {
                         p.KeyChannel = m.Channel;
                         p.LastKeyPacket = now;
                     }
-                    if (m.Mode == 1 && !IsMuted(p))
+                    if (m.Mode == Protocol.ModeRadio && !IsMuted(p))
                     {
                         if (RadioAccepts(p, m))
                             OpenRadio(p, m.TxId, now);
@@ -622,8 +622,8 @@ namespace VoiceRadio
                 // An end packet for a transmission that isn't open as radio still latches its
                 // TxId, so late voice packets from that transmission can't reopen it through
                 // RadioAccepts.
-                case 3:
-                    if (m.Mode == 1)
+                case Protocol.TypeEnd:
+                    if (m.Mode == Protocol.ModeRadio)
                     {
                         p.KeyChannel = 0;
                         if (p.QuietOpen && p.QuietTx == m.TxId) CloseQuiet(p, true);
@@ -635,10 +635,10 @@ namespace VoiceRadio
                         }
                     }
                     break;
-                case 5:
-                case 6:
-                case 7:
-                case 8:
+                case Protocol.TypeModVoice:
+                case Protocol.TypeModEnd:
+                case Protocol.TypeWebVoice:
+                case Protocol.TypeWebEnd:
                     p.HasMod = true;
                     ReceiveModPacket(p, m, data, now);
                     break;
@@ -647,10 +647,10 @@ namespace VoiceRadio
 
         private int Decode(byte codec, byte[] data, int offset, int length)
         {
-            if (codec == 1)
+            if (codec == Protocol.CodecAdpcm16)
                 return Adpcm.Decode(data, offset, length, _pcm, _pcm.Length);
 
-            if (codec != 0 || !_steamReady) return 0;
+            if (codec != Protocol.CodecSteam || !_steamReady) return 0;
 
             // DecompressVoice reads from the start of a buffer, so the payload is copied out of
             // the packet first.

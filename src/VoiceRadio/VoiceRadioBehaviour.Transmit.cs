@@ -217,7 +217,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			{
 				for (int n = 0; n < _frames.Count; n++)
 				{
-					SendVoice(drain, 0, _frames[n], now);
+					SendVoice(drain, Protocol.CodecSteam, _frames[n], now);
 				}
 			}
 			// The End is sent only after the capture reports the drain finished, either because
@@ -238,7 +238,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			{
 				for (int m = 0; m < _frames.Count; m++)
 				{
-					SendVoice(_txMode, 1, _frames[m], now);
+					SendVoice(_txMode, Protocol.CodecAdpcm16, _frames[m], now);
 				}
 			}
 		}
@@ -387,7 +387,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			_gameMic.EndTransmission(_frames, now);
 			for (int n = 0; n < _frames.Count; n++)
 			{
-				SendVoice(mode, 1, _frames[n], now);
+				SendVoice(mode, Protocol.CodecAdpcm16, _frames[n], now);
 			}
 			_frames.Clear();
 			SendEnd(mode, now);
