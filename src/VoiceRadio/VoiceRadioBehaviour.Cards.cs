@@ -638,7 +638,7 @@ namespace VoiceRadio
             string site = Environment.GetEnvironmentVariable("RAILCOM_UPDATE_SITE");
             string[] bases = string.IsNullOrEmpty(site) ? UpdateBases : new[] { site.TrimEnd('/') + "/" };
             string[] tests = string.IsNullOrEmpty(site) ? TestUpdateBases : new[] { site.TrimEnd('/') + "/test/" };
-            _updater = new Updater(bases, tests, _modDir, "0.6.25",
+            _updater = new Updater(bases, tests, _modDir, VoiceRadioMod.Version,
                 _settings.testInstalled, UpdateKey.Public) { Log = Log.Info };
             // The first update check waits 8 seconds after start.
             _updateCheckAt = Time.unscaledTime + 8f;

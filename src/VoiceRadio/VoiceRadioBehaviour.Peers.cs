@@ -427,7 +427,7 @@ namespace VoiceRadio
         {
             if (_transport == null) return;
             int length = Protocol.WriteHello(_packet, (byte)_settings.radioChannel, wantReply,
-                _localName, "0.6.25");
+                _localName, VoiceRadioMod.Version);
             _transport.Send(p.Id, _packet, length, true);
             p.LastHelloSent = now;
             // Only peers not yet known to have the mod count toward the back-off; peers with the

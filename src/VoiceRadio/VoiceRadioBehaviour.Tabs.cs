@@ -84,7 +84,7 @@ namespace VoiceRadio
             GUILayout.BeginHorizontal();
             // After an update is installed, the footer names the new version and asks for a
             // restart, because the running copy stays on 0.6.25.
-            GUILayout.Label("RailComPro " + VersionName("0.6.25", _runningTest) +
+            GUILayout.Label("RailComPro " + VersionName(VoiceRadioMod.Version, _runningTest) +
                             (_updState == Updater.Status.Installed
                                 ? "   ·   " + Escape(VersionName(_updLatest, _updLatestTest)) + " installed, restart to use it"
                                 : "   ·   by Briritor Studio"),

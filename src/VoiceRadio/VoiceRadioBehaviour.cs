@@ -348,7 +348,7 @@ namespace VoiceRadio
             {
                 // Only open orders (State 1) are sent to a newcomer. Acknowledged or cancelled
                 // ones are left out.
-                if (order.State != 1) continue;
+                if (order.State != Orders.Active) continue;
                 int n = Protocol.WriteOrder(_packet, order.Number, order.State, order.To, order.Text, order.By, order.AckBy, order.Locos);
                 _transport.Send(p.Id, _packet, n, receipt: true);
             }
@@ -380,7 +380,7 @@ namespace VoiceRadio
         // the host.
         private void AcknowledgeOrder(Orders.Order order)
         {
-            if (order == null || order.State != 1) return;
+            if (order == null || order.State != Orders.Active) return;
             float now = Time.unscaledTime;
             string by = string.IsNullOrEmpty(_localName) ? "A player" : Protocol.CleanName(_localName);
 
@@ -486,10 +486,10 @@ namespace VoiceRadio
 
             // A closed order fades; an open one does not. The countdown is the host's to run, so a
             // client only ever shows the state the host has already worked out.
-            float fade = o.State == 1 ? 1f : Mathf.Clamp01((8f - (now - o.ChangedAt)) / RadioTimeout);
+            float fade = o.State == Orders.Active ? 1f : Mathf.Clamp01(Orders.LingerSeconds - (now - o.ChangedAt));
 
             // State 1 is open, 2 is acknowledged, and any other state is shown as cancelled.
-            Color ink = o.State == 2 ? UiTheme.Nearby : o.State == 3 ? UiTheme.TextDim : forMe ? UiTheme.Accent : OrderInk;
+            Color ink = o.State == Orders.Acknowledged ? UiTheme.Nearby : o.State == Orders.Cancelled ? UiTheme.TextDim : forMe ? UiTheme.Accent : OrderInk;
             if (Event.current.type == EventType.Repaint)
             {
                 GUI.color = new Color(1f, 1f, 1f, fade);
@@ -508,7 +508,7 @@ namespace VoiceRadio
             GUI.Label(new Rect(ix, y + pad - t.S(2f), inner - t.S(30f), head), header, t.HudText);
             // Only open orders can be put away. The change is deferred so the card list does not
             // change mid-pass.
-            if (o.State == 1 && GUI.Button(new Rect(x + w - pad - t.S(24f), y + pad - t.S(4f), t.S(26f), t.S(26f)), new GUIContent("×", "Put this order away on your screen"), t.Close))
+            if (o.State == Orders.Active && GUI.Button(new Rect(x + w - pad - t.S(24f), y + pad - t.S(4f), t.S(26f), t.S(26f)), new GUIContent("×", "Put this order away on your screen"), t.Close))
             {
                 // A local copy is captured so the deferred action acts on this card's order.
                 Orders.Order away = o;
@@ -521,7 +521,7 @@ namespace VoiceRadio
             float acc = by + bodyH + gap;
             GUI.Label(new Rect(ix, acc, inner - t.S(118f), row), "from <b>" + Escape(o.By) + "</b>", t.SmallMid);
             Rect bt = new Rect(x + w - pad - t.S(112f), acc, t.S(112f), row);
-            if (o.State == 1)
+            if (o.State == Orders.Active)
             {
                 if (o.AckSent) GUI.Label(bt, "Sending…", t.SmallMid);
                 else if (GUI.Button(bt, "Got it", t.Primary))
@@ -532,7 +532,7 @@ namespace VoiceRadio
             }
             else
             {
-                string the = o.State == 2
+                string the = o.State == Orders.Acknowledged
                     ? "<color=#" + ColorUtility.ToHtmlStringRGB(UiTheme.Nearby) + ">Got it</color>" + (string.IsNullOrEmpty(o.AckBy) ? "" : ": " + Escape(o.AckBy))
                     : "<color=#" + ColorUtility.ToHtmlStringRGB(UiTheme.Danger) + ">Cancelled</color>";
                 GUI.Label(new Rect(x + w - pad - t.S(170f), acc, t.S(170f), row), the, t.HudSub);
