@@ -289,8 +289,8 @@ namespace VoiceRadio
             double miles = s.Meters / 1609.344;
             // The value held here is whole minutes: 5400 s gives 90, shown as "1 h 30 min".
             // Anything under 60 is shown as minutes alone.
-            int hours = (int)(s.DutySeconds / 60.0);
-            string duty = hours < 60 ? hours + " min on duty" : (hours / 60) + " h " + (hours % 60) + " min on duty";
+            int minutes = (int)(s.DutySeconds / 60.0);
+            string duty = minutes < 60 ? minutes + " min on duty" : (minutes / 60) + " h " + (minutes % 60) + " min on duty";
             // Invariant culture keeps the decimal point a '.' whatever the player's locale is.
             return miles.ToString("0.0", CultureInfo.InvariantCulture) + " mi, " + duty + ", " +
                    s.Trains + (s.Trains == 1 ? " train, " : " trains, ") +

@@ -32,7 +32,7 @@ namespace VoiceRadio
         private const string NameControl = "VoiceRadioName";
 
         /// <summary>Where a player goes when an update can't be fetched.</summary>
-        private const string BotWebsite = "https://railroaderhub.com";
+        private const string HubWebsite = "https://railroaderhub.com";
 
         // ---- set up once ----------------------------------------------------
 

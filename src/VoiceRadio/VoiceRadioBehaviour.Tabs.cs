@@ -605,7 +605,7 @@ namespace VoiceRadio
             if (_updState == Updater.Status.Failed &&
                 GUILayout.Button("Open website", theme.Button, GUILayout.Width(theme.S(140f)), GUILayout.Height(theme.S(30f))))
             {
-                Application.OpenURL(BotWebsite);
+                Application.OpenURL(HubWebsite);
             }
             GUILayout.EndHorizontal();
             EndCard();

@@ -444,9 +444,9 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		int reached = 0;
 		if (_steamReady && _transport != null)
 		{
-			foreach (Peer peer2 in _peers.Values)
+			foreach (Peer peer in _peers.Values)
 			{
-				if (!peer2.IsLoopback && peer2.InRoster && peer2.HasMod && _transport.Send(peer2.Id, _packet, length, reliable))
+				if (!peer.IsLoopback && peer.InRoster && peer.HasMod && _transport.Send(peer.Id, _packet, length, reliable))
 				{
 					reached++;
 				}

@@ -438,8 +438,8 @@ namespace VoiceRadio
 
             // The corner follows the on-screen list so a tracker does not cover the cards.
             float x = _settings.overlayCorner == 0 ? Screen.width - w - t.S(18f) : t.S(18f);
-            float top0 = t.S(112f);
-            float y = top0;
+            float top = t.S(112f);
+            float y = top;
 
             const int showAtMost = 3;
             int drawn = 0;
@@ -452,13 +452,13 @@ namespace VoiceRadio
             int hidden = _ordersShown.Count - drawn;
             if (hidden > 0)
             {
-                Rect ph = new Rect(x, y, w, t.S(28f));
+                Rect more = new Rect(x, y, w, t.S(28f));
                 // Boxes are drawn only on Repaint, while labels run in every pass. This keeps the
                 // layout the same across events.
                 if (Event.current.type == EventType.Repaint)
                 {
                     GUI.color = Color.white;
-                    GUI.Box(ph, GUIContent.none, t.HudCard);
+                    GUI.Box(more, GUIContent.none, t.HudCard);
                 }
                 GUI.Label(new Rect(x + t.S(14f), y, w - t.S(28f), t.S(28f)),
                     hidden == 1 ? "1 more order standing" : hidden + " more orders standing", t.SmallMid);
@@ -467,7 +467,7 @@ namespace VoiceRadio
             GUI.color = Color.white;
             // Covers every card and the overflow line, from the first card's top to below the last
             // item, for the click blocker.
-            _ordersRect = new Rect(x, top0, w, y - top0);
+            _ordersRect = new Rect(x, top, w, y - top);
         }
 
         private float OrderCard(Orders.Order o, float x, float y, float w, float now)
@@ -515,12 +515,12 @@ namespace VoiceRadio
                 Defer(() => away.Hidden = true);
             }
 
-            float by = y + pad + head + t.S(4f) - t.S(2f);
-            GUI.Label(new Rect(ix, by, inner, bodyH), body, t.Body);
+            float bodyY = y + pad + head + t.S(4f) - t.S(2f);
+            GUI.Label(new Rect(ix, bodyY, inner, bodyH), body, t.Body);
 
-            float acc = by + bodyH + gap;
-            GUI.Label(new Rect(ix, acc, inner - t.S(118f), row), "from <b>" + Escape(o.By) + "</b>", t.SmallMid);
-            Rect bt = new Rect(x + w - pad - t.S(112f), acc, t.S(112f), row);
+            float rowY = bodyY + bodyH + gap;
+            GUI.Label(new Rect(ix, rowY, inner - t.S(118f), row), "from <b>" + Escape(o.By) + "</b>", t.SmallMid);
+            Rect bt = new Rect(x + w - pad - t.S(112f), rowY, t.S(112f), row);
             if (o.State == Orders.Active)
             {
                 if (o.AckSent) GUI.Label(bt, "Sending…", t.SmallMid);
@@ -532,10 +532,10 @@ namespace VoiceRadio
             }
             else
             {
-                string the = o.State == Orders.Acknowledged
+                string outcome = o.State == Orders.Acknowledged
                     ? "<color=#" + ColorUtility.ToHtmlStringRGB(UiTheme.Nearby) + ">Got it</color>" + (string.IsNullOrEmpty(o.AckBy) ? "" : ": " + Escape(o.AckBy))
                     : "<color=#" + ColorUtility.ToHtmlStringRGB(UiTheme.Danger) + ">Cancelled</color>";
-                GUI.Label(new Rect(x + w - pad - t.S(170f), acc, t.S(170f), row), the, t.HudSub);
+                GUI.Label(new Rect(x + w - pad - t.S(170f), rowY, t.S(170f), row), outcome, t.HudSub);
             }
 
             GUI.color = Color.white;
