@@ -81,7 +81,7 @@ namespace VoiceRadio
         /// <summary>Tunes the radio; how says what did it, for the log.</summary>
         private void SetChannel(int channel, string how)
         {
-            if (channel < 1 || channel > 9 || channel == _settings.radioChannel) return;
+            if (channel < 1 || channel > ChannelPlan.Channels || channel == _settings.radioChannel) return;
             _settings.radioChannel = channel;
             MarkDirty();
             PlayChannelBeep();
@@ -101,7 +101,7 @@ namespace VoiceRadio
             GUILayout.Label(own
                 ? "What each channel is called on the radio. When you host, everyone in your game sees these."
                 : "The host names the channels in this game.", t.Small);
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < ChannelPlan.Channels; i++)
             {
                 BeginRow("Channel " + (i + 1));
                 string saved = ChannelName(i + 1);

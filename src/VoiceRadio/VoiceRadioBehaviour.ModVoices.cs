@@ -34,7 +34,7 @@ namespace VoiceRadio
         /// mod voices there at all.</summary>
         private int ModChannel(int channel)
         {
-            if (!_world || !HostsGame() || !_settings.modVoices || channel < 0 || channel > 9) return 0;
+            if (!_world || !HostsGame() || !_settings.modVoices || channel < 0 || channel > ChannelPlan.Channels) return 0;
             return channel == 0 ? _settings.radioChannel : channel;
         }
 
@@ -78,13 +78,13 @@ namespace VoiceRadio
             line.Tick(now);
             while (line.TakeFrame(_modChunk, now))
             {
-                int bytes = Adpcm.Encode(_modChunk, 0, 320, ref line.Adpcm, _modFrame, 0);
+                int bytes = Adpcm.Encode(_modChunk, 0, ModLine.Frame, ref line.Adpcm, _modFrame, 0);
                 byte flags = (byte)(line.First ? 1u : 0u);
                 line.First = false;
                 int length = Protocol.WriteModVoice(_packet, (byte)line.Channel, flags, line.Seq++, line.TxId, line.Speaker, _modFrame, bytes);
                 if (length > 0) SendToPlayers(length, reliable: false);
                 // The host hears its own mod voices under id 0.
-                HearModVoice(0uL, line.Speaker, line.TxId, line.Channel, _modChunk, 320, now);
+                HearModVoice(0uL, line.Speaker, line.TxId, line.Channel, _modChunk, ModLine.Frame, now);
             }
             if (line.Done(now)) EndModLine(line, now);
         }

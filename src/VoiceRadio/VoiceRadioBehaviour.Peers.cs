@@ -510,7 +510,7 @@ namespace VoiceRadio
                 int n = _transport.Receive(_onPacket);
                 // A pass that returns 64 or more may have left messages queued, so draining
                 // continues, up to 16 passes per frame.
-                if (n < 64) break;
+                if (n < SteamTransport.MostPerCall) break;
             }
         }
 

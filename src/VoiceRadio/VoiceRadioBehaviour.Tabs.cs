@@ -167,7 +167,7 @@ namespace VoiceRadio
                 int channel = Notices.RadioOnHubChannel;
                 // Names are looked up only for channels 1 to 9. An empty name on a positive
                 // channel becomes "CH n". Channel 0 or below, or no name, shows as plain "RADIO".
-                string named = channel >= 1 && channel <= 9 ? ChannelPlan.Name(ChannelNames, channel) : "";
+                string named = channel >= 1 && channel <= ChannelPlan.Channels ? ChannelPlan.Name(ChannelNames, channel) : "";
                 if (string.IsNullOrEmpty(named) && channel >= 1) named = "CH " + channel;
                 Chip((string.IsNullOrEmpty(named) ? "RADIO" : named.ToUpperInvariant()) + " HEARD ON RAILROADERHUB",
                     UiTheme.Danger);

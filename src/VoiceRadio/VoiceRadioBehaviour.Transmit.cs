@@ -50,17 +50,17 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 
 	private float _myTunnelDepth = -1f;
 
-	private readonly float[] _webChunk = new float[320];
+	private readonly float[] _webChunk = new float[ModLine.Frame];
 
-	private readonly byte[] _webFrame = new byte[Adpcm.EncodedSize(320)];
+	private readonly byte[] _webFrame = new byte[Adpcm.EncodedSize(ModLine.Frame)];
 
 	private readonly Dictionary<ulong, Peer> _webVoices = new Dictionary<ulong, Peer>();
 
 	private readonly List<float> _nextSamples = new List<float>();
 
-	private readonly float[] _modChunk = new float[320];
+	private readonly float[] _modChunk = new float[ModLine.Frame];
 
-	private readonly byte[] _modFrame = new byte[Adpcm.EncodedSize(320)];
+	private readonly byte[] _modFrame = new byte[Adpcm.EncodedSize(ModLine.Frame)];
 
 	private readonly Dictionary<ulong, Peer> _modVoices = new Dictionary<ulong, Peer>();
 
@@ -78,7 +78,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 
 	private float _planSendAt = -1f;
 
-	private readonly Rect[] _nameRects = new Rect[9];
+	private readonly Rect[] _nameRects = new Rect[ChannelPlan.Channels];
 
 	private readonly List<RadioRect> _radioParts = new List<RadioRect>();
 
@@ -212,7 +212,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			}
 			// Steam keeps delivering buffered voice after recording stops. Those frames still go
 			// out under the mode that recorded them.
-			int drain = ((_txMode != -1) ? _txMode : _drainMode);
+			int drain = _txMode != -1 ? _txMode : _drainMode;
 			if (drain != -1)
 			{
 				for (int n = 0; n < _frames.Count; n++)
@@ -244,7 +244,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		}
 		// During radio, a keep-alive goes out whenever nothing radio-related was sent for 0.25 s,
 		// such as during silence. SendVoice radio frames reset this timer too.
-		if (_txMode == 1 && now - _lastRadioSignal >= 0.25f)
+		if (_txMode == 1 && now - _lastRadioSignal >= KeepAliveInterval)
 		{
 			SendKeepAlive(now);
 		}
@@ -259,7 +259,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			return;
 		}
 		// Exponential decay at 8 per second. After 0.1 s the level is multiplied by about 0.45.
-		_myLevel *= Mathf.Exp((0f - Time.unscaledDeltaTime) * 8f);
+		_myLevel *= Mathf.Exp(-Time.unscaledDeltaTime * 8f);
 		// Steam frames are compressed, so they are only decoded for the meter when the menu or
 		// overlay is showing.
 		if (_frames.Count == 0 || !_steamReady || (!_menuOpen && !_settings.showOverlay))
@@ -283,7 +283,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 				}
 				if (samples > 0)
 				{
-					_myLevel = Mathf.Max(_myLevel, (float)Math.Sqrt(sum / (double)samples));
+					_myLevel = Mathf.Max(_myLevel, (float)Math.Sqrt(sum / samples));
 				}
 			}
 		}
@@ -301,9 +301,9 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		double sum = 0.0;
 		for (int n = 0; n < count; n++)
 		{
-			sum += (double)(data[n] * data[n]);
+			sum += data[n] * data[n];
 		}
-		return (float)Math.Sqrt(sum / (double)count);
+		return (float)Math.Sqrt(sum / count);
 	}
 
 	/// <summary>
@@ -419,8 +419,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 
 	private void SendKeepAlive(float now)
 	{
-		byte rateCode = 1;
-		int length = Protocol.WriteKeepAlive(_packet, rateCode, (byte)_txChannel, _seq++, _txId);
+		int length = Protocol.WriteKeepAlive(_packet, Protocol.ModeRadio, (byte)_txChannel, _seq++, _txId);
 		Broadcast(length, reliable: false, now);
 		_lastRadioSignal = now;
 	}
@@ -569,7 +568,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 
 	private void PlayLocal(AudioClip clip)
 	{
-		if (!(clip == null) && !(_localFx == null))
+		if (clip != null && _localFx != null)
 		{
 			float v = Mathf.Clamp01(_settings.masterVolume * _settings.radioVolume * _settings.radioSfxVolume * 0.55f);
 			if (v > 0f)
@@ -610,7 +609,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		{
 			return;
 		}
-		if (channel < 1 || channel > 9)
+		if (channel < 1 || channel > ChannelPlan.Channels)
 		{
 			return;
 		}
@@ -650,7 +649,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 		}
 		// The queue is capped at 480000 samples, which is 30 s at 16 kHz. Anything beyond is
 		// dropped.
-		for (int n = 0; n < count && _nextSamples.Count < 480000; n++)
+		for (int n = 0; n < count && _nextSamples.Count < ModLine.MaxSamples; n++)
 		{
 			_nextSamples.Add(samples[n]);
 		}
@@ -728,7 +727,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 
 	private void SendWebFrame(ModLine line, float now)
 	{
-		int bytes = Adpcm.Encode(_webChunk, 0, 320, ref line.Adpcm, _webFrame, 0);
+		int bytes = Adpcm.Encode(_webChunk, 0, ModLine.Frame, ref line.Adpcm, _webFrame, 0);
 		byte flags = (byte)(line.First ? 1u : 0u);
 		line.First = false;
 		int length = Protocol.WriteWebVoice(_packet, (byte)line.Channel, flags, line.Seq++, line.TxId, line.Speaker, _webFrame, bytes);
@@ -737,7 +736,7 @@ public sealed partial class VoiceRadioBehaviour : MonoBehaviour
 			SendToPlayers(length, reliable: false);
 		}
 		// The host hears website voice locally as its own, under id 0.
-		HearVoice(web: true, 0uL, line.Speaker, line.TxId, line.Channel, _webChunk, 320, now);
+		HearVoice(web: true, 0uL, line.Speaker, line.TxId, line.Channel, _webChunk, ModLine.Frame, now);
 	}
 
 	private void EndWebLine(ModLine line, float now)
