@@ -640,7 +640,7 @@ namespace VoiceRadio
                 float age = now - n.Since;
                 // Fades in over 0.18 s and out over the last 0.6 s of 7 s. Example: at 6.7 s alpha
                 // is 0.5; past 7 s it is 0.
-                float alpha = Mathf.Clamp01(Mathf.Min(age / 0.18f, (7f - age) / 0.6f));
+                float alpha = Mathf.Clamp01(Mathf.Min(age / 0.18f, (Notices.ShowSeconds - age) / 0.6f));
                 string text;
                 if (n.Text != null) text = n.Text;
                 else if (n.IsCode)

@@ -899,7 +899,7 @@ namespace VoiceRadio
                 {
                     if (peer.IsLoopback) peer.TunnelDepth = _myTunnelDepth;
                     else peer.TunnelDepth = peer.HasHead
-                        ? Tunnels.WorldDepth(peer.Head - Vector3.up * 1.6f) : -1f;
+                        ? Tunnels.WorldDepth(peer.Head - Vector3.up * GameBridge.HeadHeight) : -1f;
                 }
 
                 if (peer.Proximity != null)

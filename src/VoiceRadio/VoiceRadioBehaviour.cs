@@ -621,7 +621,7 @@ namespace VoiceRadio
             // scale 1.5, x = 100 sits at 150 px.
             RadioPanelLayout.Place(ref x, ref y, keypad, Screen.width / s, Screen.height / s);
             _radioRect = new Rect(Mathf.Round(x * s), Mathf.Round(y * s),
-                150f * s, RadioPanelLayout.Height(keypad) * s);
+                RadioPanelLayout.Width * s, RadioPanelLayout.Height(keypad) * s);
 
             // The window is drawn over the menu's footprint, so the menu has first claim on the
             // pointer and a press lands on whichever one it is actually over.
