@@ -286,7 +286,7 @@ namespace VoiceRadio
         private static string HubNumbers(VoiceRadio.Hub.CareerTally s)
         {
             // 1609.344 metres to the mile, so 16093.44 m reads "10.0 mi".
-            double miles = s.Meters / 1609.344;
+            double miles = s.Meters / VoiceRadio.Hub.CareerBatch.MetersPerMile;
             // The value held here is whole minutes: 5400 s gives 90, shown as "1 h 30 min".
             // Anything under 60 is shown as minutes alone.
             int minutes = (int)(s.DutySeconds / 60.0);
