@@ -135,7 +135,7 @@ internal sealed class MapSkin
         Plain = new GUIStyle();
 
         // the window: dark night panel with the night palette's own border
-        Window = Boxed(Rounded(16, 16f, 1f, (Color32)new Color32(0x1C, 0x12, 0x43, 0xFF), C(MapColor.LineStrong), false), 0);
+        Window = Boxed(Rounded(16, 16f, 1f, new Color32(0x1C, 0x12, 0x43, 0xFF), C(MapColor.LineStrong), false), 0);
 
         Header = new GUIStyle();
         Title     = Text(f800, 21f, Moon, fonts.StyleFor(800));
@@ -149,16 +149,16 @@ internal sealed class MapSkin
         // Bottom padding lifts the glyph by 2 px inside its centred box.
         Close.padding = new RectOffset(0, 0, 0, Px(2f)); // × optically centred
 
-        Toggle    = Button(f700, 14f, Moon, Rounded(18, 18f, 1f, (Color32)new Color32(17, 10, 40, 200), C(MapColor.LineStrong), false), Rounded(18, 18f, 1f, (Color32)new Color32(240, 40, 127, 31), (Color32)new Color32(240, 40, 127, 166)), fonts.StyleFor(700));
-        ToggleOn  = Button(f700, 14f, Amber, Rounded(18, 18f, 1f, (Color32)new Color32(255, 195, 92, 36), (Color32)new Color32(255, 195, 92, 178)), null, fonts.StyleFor(700));
-        Primary   = Button(f700, 14f, Color.white, Rounded(18, 18f, 0f, (Color32)new Color32(240, 40, 127, 255), Color.clear), Rounded(18, 18f, 0f, (Color32)new Color32(211, 23, 108, 255), Color.clear), fonts.StyleFor(700));
+        Toggle    = Button(f700, 14f, Moon, Rounded(18, 18f, 1f, new Color32(17, 10, 40, 200), C(MapColor.LineStrong), false), Rounded(18, 18f, 1f, new Color32(240, 40, 127, 31), new Color32(240, 40, 127, 166)), fonts.StyleFor(700));
+        ToggleOn  = Button(f700, 14f, Amber, Rounded(18, 18f, 1f, new Color32(255, 195, 92, 36), new Color32(255, 195, 92, 178)), null, fonts.StyleFor(700));
+        Primary   = Button(f700, 14f, Color.white, Rounded(18, 18f, 0f, new Color32(240, 40, 127, 255), Color.clear), Rounded(18, 18f, 0f, new Color32(211, 23, 108, 255), Color.clear), fonts.StyleFor(700));
 
         SectionTitle = Text(f700, 16f, Haze, fonts.StyleFor(700));
 
         Row       = Boxed(Rounded(18, 18f, 1f, new Color(1, 1, 1, 0.025f), C(MapColor.LineSoft), false), 0);
         RowHover  = Boxed(Rounded(18, 18f, 1f, new Color(1, 1, 1, 0.045f), C(MapColor.LineStrong), false), 0);
-        RowOn     = Boxed(Rounded(18, 18f, 1f, (Color32)new Color32(240, 40, 127, 20), (Color32)new Color32(240, 40, 127, 166), false), 0);
-        Consist   = Boxed(Rounded(18, 18f, 1f, (Color32)new Color32(13, 8, 34, 140), (Color32)new Color32(240, 40, 127, 166), false), 0);
+        RowOn     = Boxed(Rounded(18, 18f, 1f, new Color32(240, 40, 127, 20), new Color32(240, 40, 127, 166), false), 0);
+        Consist   = Boxed(Rounded(18, 18f, 1f, new Color32(13, 8, 34, 140), new Color32(240, 40, 127, 166), false), 0);
         ConsistHover = Boxed(Rounded(10, 10f, 0f, new Color(1, 1, 1, 0.05f), Color.clear), 0);
         TrainName   = Text(f800, 18f, Moon, fonts.StyleFor(800));
         TrainName.wordWrap = true;
@@ -237,7 +237,7 @@ internal sealed class MapSkin
         ResultName.clipping = TextClipping.Clip;
         ResultDetail = Text(f500, 13f, Haze);
         ResultDetail.clipping = TextClipping.Clip;
-        ResultOn     = Boxed(Rounded(12, 12f, 0f, (Color32)new Color32(240, 40, 127, 31), Color.clear), 0);
+        ResultOn     = Boxed(Rounded(12, 12f, 0f, new Color32(240, 40, 127, 31), Color.clear), 0);
 
         Empty       = Text(f500, 15f, Dim);
 
