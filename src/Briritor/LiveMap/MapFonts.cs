@@ -151,19 +151,19 @@ namespace Briritor.LiveMap
                 // The computer's own fonts.
                 try
                 {
-                    var left = Font.CreateDynamicFontFromOSFont(
+                    var regular = Font.CreateDynamicFontFromOSFont(
                         new[] { "Segoe UI", "Arial", "Liberation Sans", "DejaVu Sans" }, 16);
                     var bold = Font.CreateDynamicFontFromOSFont(
                         new[] { "Segoe UI Bold", "Arial Bold", "Segoe UI", "Arial" }, 16);
-                    foreach (var f in new[] { left, bold })
+                    foreach (var f in new[] { regular, bold })
                     {
                         if (f == null) continue;
                         f.hideFlags = HideFlags.HideAndDontSave;
                         _owned.Add(f);
                     }
-                    _fonts[0] = _fonts[1] = left;
+                    _fonts[0] = _fonts[1] = regular;
                     // With no bold face, the regular one is emboldened by style instead.
-                    _fonts[2] = _fonts[3] = bold ?? left;
+                    _fonts[2] = _fonts[3] = bold ?? regular;
                     _styles[2] = _styles[3] = bold != null ? FontStyle.Normal : FontStyle.Bold;
                 }
                 catch (Exception) { }
