@@ -464,8 +464,8 @@ internal sealed class MapRenderer
             // The grey is written as 128/255. Reading it back above 160 means the target
             // sRGB-encoded the value as linear (128 comes back near 188), so colours must be made
             // linear first to land as given; this is only acted on in a linear colour space.
-            float grayz = written.r * 255f;
-            LinearColors = activeLinear && grayz > 160f;
+            float gray = written.r * 255f;
+            LinearColors = activeLinear && gray > 160f;
 
             // the stencil: where the two white quads overlap, the alpha must be what one of them
             // alone left
@@ -475,7 +475,7 @@ internal sealed class MapRenderer
 
             LiveMapMod.Log?.Info(
                 $"In-game map drawing: {(activeLinear ? "linear" : "gamma")} color space, " +
-                $"test gray {grayz:0} -> {(LinearColors ? "making colors linear" : "colors as written")}, " +
+                $"test gray {gray:0} -> {(LinearColors ? "making colors linear" : "colors as written")}, " +
                 $"{(FlipY ? "flipped" : "upright")}, " +
                 $"see-through strokes {(_haveStencil ? "clean" : $"overlap ({once.a:0.00}/{twice.a:0.00})")}");
         }
