@@ -54,7 +54,7 @@ namespace Briritor.LiveMap
         /// <summary>
         /// Red is below 30 and amber below 60, so 29.9 is red and exactly 60 is green.
         /// </summary>
-        public static int ConditionLevel(double percent) { return percent < 30 ? 2 : percent < 60 ? 1 : 0; }
+        public static int ConditionLevel(double percent) { return percent < Worn ? 2 : percent < Fair ? 1 : 0; }
 
         /// <summary>
         /// Any level other than 1 or 2 comes out green.
@@ -68,7 +68,7 @@ namespace Briritor.LiveMap
         public static string DistanceWords(double meters)
         {
             // There are 1609.344 meters to a mile, so miles start at 0.2 miles, about 322 m.
-            var miles = meters / 1609.344;
+            var miles = meters / MapPainter.Mile;
             // Under 10 miles one decimal is kept: 5000 m gives "3.1 miles away" and 20000 m gives
             // "12 miles away".
             if (miles >= 0.2)
@@ -77,7 +77,7 @@ namespace Briritor.LiveMap
             // Shorter distances are feet rounded to the nearest 50, never under 50. 100 m is 328
             // ft, shown as "350 ft away". Math.Round sends halves to the even value, so 25 ft
             // rounds to 0 before the floor of 50 applies.
-            return N((int)Math.Max(50, Math.Round(meters / 0.3048 / 50) * 50)) + " ft away";
+            return N((int)Math.Max(50, Math.Round(meters / MapPainter.Foot / 50) * 50)) + " ft away";
         }
 
         // The tooltip for whatever is under the pointer.
@@ -193,7 +193,7 @@ namespace Briritor.LiveMap
                     tip.Title = p.Name;
                     // Only kind 2 reads as an interchange. Kinds 0 and 1 both read as an industry
                     // here.
-                    tip.Model = (p.Kind == 2 ? "Interchange" : "Industry") + (string.IsNullOrEmpty(p.Town) ? "" : " in " + p.Town);
+                    tip.Model = (p.Kind == (int)PlaceKind.Interchange ? "Interchange" : "Industry") + (string.IsNullOrEmpty(p.Town) ? "" : " in " + p.Town);
                     var here = new List<int>();
                     var inbound = new List<int>();
                     m.IndustryCars(p, here, inbound);
@@ -212,8 +212,7 @@ namespace Briritor.LiveMap
                     var n = m.Players.FirstOrDefault(q => q.Name == target.Name);
                     if (n == null) return null;
                     tip.Title = n.Name;
-                    int dummy;
-                    tip.Line(m.PlayerPlace(n, out dummy));
+                    tip.Line(m.PlayerPlace(n, out _));
                     return tip;
                 }
                 case MapKind.Sign: {
@@ -272,7 +271,7 @@ namespace Briritor.LiveMap
                     wear[c.Train] = w;
                 }
                 // Only the locomotives say how the rest of the train is doing, so the weakest one wins.
-                if ((c.Kind == 1 || c.Kind == 2) && d != null)
+                if ((c.Kind == MapModel.Locomotive || c.Kind == MapModel.Tender) && d != null)
                 {
                     List<KeyValuePair<string, double>> list;
                     if (!gauges.TryGetValue(c.Train, out list)) gauges[c.Train] = list = new List<KeyValuePair<string, double>>();
@@ -326,18 +325,18 @@ namespace Briritor.LiveMap
                         string.Format("{0} worn cars, down to {1}%", w.Item3.Count, w.Item3[0].Item2);
                 }
 
-                List<KeyValuePair<string, double>> list2;
+                List<KeyValuePair<string, double>> lowest;
                 // Only trains with a locomotive that has details get readouts here.
-                if (gauges.TryGetValue(t.I, out list2))
-                    foreach (var g in list2)
+                if (gauges.TryGetValue(t.I, out lowest))
+                    foreach (var g in lowest)
                         row.Gauges.Add(new TipLine { Kind = TipLineKind.Gauge, Text = g.Key, Percent = (float)g.Value,
                             Tone = LevelColor(GaugeLevel(g.Value)), Empty = GaugeLevel(g.Value) == 2 });
-                (double, int, List<(string, int)>) w2;
-                if (wear.TryGetValue(t.I, out w2) && w2.Item2 > 0)
+                (double, int, List<(string, int)>) totals;
+                if (wear.TryGetValue(t.I, out totals) && totals.Item2 > 0)
                 {
                     // This averages every car with a known condition, not just worn ones, so a
                     // train with no worn car still gets it. 50, 71 and 90 give 70, which is green.
-                    var health = (int)Math.Round(w2.Item1 / w2.Item2);
+                    var health = (int)Math.Round(totals.Item1 / totals.Item2);
                     var level = ConditionLevel(health);
                     row.Gauges.Add(new TipLine { Kind = TipLineKind.Gauge, Text = "Condition", Percent = health,
                         Tone = LevelColor(level), Empty = level == 2 });
@@ -376,7 +375,7 @@ namespace Briritor.LiveMap
                 var title = !string.IsNullOrEmpty(d != null ? d.Name : null) ? d.Name : kind;
                 if (!string.IsNullOrEmpty(d != null ? d.Model : null)) title += " · " + d.Model;
                 // Kinds 1 and 2 carry no load text.
-                var load = c != null && (c.Kind == 1 || c.Kind == 2) ? "" : (d != null ? d.Load : null) ?? "";
+                var load = c != null && (c.Kind == MapModel.Locomotive || c.Kind == MapModel.Tender) ? "" : (d != null ? d.Load : null) ?? "";
                 string dest;
                 bool spotted;
                 var waybill = MapModel.WaybillOf(d, out dest, out spotted) ?
@@ -408,8 +407,7 @@ namespace Briritor.LiveMap
             if (players)
                 foreach (var n in m.Players)
                 {
-                    int kind;
-                    items.Add(new SearchItem { Kind = "player", Name = n.Name, Detail = "Player, " + m.PlayerPlace(n, out kind).ToLowerInvariant(), X = n.X, Z = n.Z });
+                    items.Add(new SearchItem { Kind = "player", Name = n.Name, Detail = "Player, " + m.PlayerPlace(n, out _).ToLowerInvariant(), X = n.X, Z = n.Z });
                 }
             for (var i = 0; i < m.Stations.Count; i++)
                 items.Add(new SearchItem { Kind = "station", Name = m.Stations[i].Name, Detail = m.Stations[i].Total > 0 ? "Station, " + Plural(m.Stations[i].Total, "passenger", "passengers") + " waiting" : "Station", Index = i, X = m.Stations[i].X, Z = m.Stations[i].Z });
@@ -421,9 +419,9 @@ namespace Briritor.LiveMap
                 {
                     var p = m.Track.Places[i];
                     // With no stations known, passenger places are listed here instead.
-                    if (p.Kind == 1 && m.Stations.Count > 0) continue; // A named station is already listed.
-                    var kind = p.Kind == 1 ? "Station" : p.Kind == 2 ? "Interchange" : "Industry";
-                    items.Add(new SearchItem { Kind = p.Kind == 1 ? "station" : "industry", Name = p.Name, Detail =
+                    if (p.Kind == (int)PlaceKind.Station && m.Stations.Count > 0) continue; // A named station is already listed.
+                    var kind = p.Kind == (int)PlaceKind.Station ? "Station" : p.Kind == (int)PlaceKind.Interchange ? "Interchange" : "Industry";
+                    items.Add(new SearchItem { Kind = p.Kind == (int)PlaceKind.Station ? "station" : "industry", Name = p.Name, Detail =
                         string.IsNullOrEmpty(p.Town) ? kind : kind + ", " + p.Town, Index = -1 - i, X = p.X, Z = p.Z });
                 }
             }
