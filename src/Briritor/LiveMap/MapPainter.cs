@@ -37,14 +37,12 @@ namespace Briritor.LiveMap
         /// Read without a null check by every drawing and picking method.
         /// </summary>
         public MapModel Model;
-        public MapLayers Layers = new()
-        {
-        };
+        public MapLayers Layers = new();
 
         // What a string of text would measure, for labels the painter lays out
         // itself. The renderer supplies the metrics of its own font; this is the
         // fallback.
-        public System.Func<string, float, int, bool, float> Measure = (text, size, weight, display) => text.Length * size * (weight >= 700 ? 0.6f : 0.55f);
+        public Func<string, float, int, bool, float> Measure = (text, size, weight, display) => text.Length * size * (weight >= 700 ? 0.6f : 0.55f);
 
         // Whether a timed effect is running, so the map keeps repainting.
         public bool Animating { get; private set; }
@@ -67,7 +65,7 @@ namespace Briritor.LiveMap
         /// Label boxes the layer's names claimed, in layer pixels; Frame shifts them to screen
         /// before use.
         /// </summary>
-        public readonly System.Collections.Generic.List<MapRect> StillTaken = new();
+        public readonly List<MapRect> StillTaken = new();
 
         // Everything redrawn every frame.
         public readonly MapMesh Moving = new();
@@ -101,7 +99,7 @@ namespace Briritor.LiveMap
         /// Round distances in metres with their labels; DrawScale keeps the last one that fits, so
         /// they must stay in ascending order.
         /// </summary>
-        private static readonly System.ValueTuple<double, string>[] ScaleSteps =
+        private static readonly (double, string)[] ScaleSteps =
         {
             (15.24, "50 ft"), (30.48, "100 ft"), (76.2, "250 ft"), (152.4, "500 ft"),
             (304.8, "1,000 ft"), (402.336, "¼ mile"), (804.672, "½ mile"), (1609.344, "1 mile"),
@@ -116,13 +114,13 @@ namespace Briritor.LiveMap
         }
 
         // Main, ordinary and narrow track widths in pixels at this scale.
-        public static System.ValueTuple<float, float, float> TrackWidths(double s)
+        public static (float, float, float) TrackWidths(double s)
         {
             // a grows by 0.3 per doubling of scale above 0.05 and stops at 1.4, near scale 1.27.
             // At 0.2, a is 0.6, giving main 3.2, ordinary 1.86 and narrow 1.5 pixels. At or below
             // 0.05 the widths stay 2.6, 1.5 and 1.2.
             var a = (float) Clamp(Math.Log(s / 0.05, 2) * 0.3, 0, 1.4);
-            return new System.ValueTuple<float, float, float>(2.6f + a, 1.5f + a * 0.6f, 1.2f + a * 0.5f);
+            return (2.6f + a, 1.5f + a * 0.6f, 1.2f + a * 0.5f);
         }
 
         public static uint SpeedColor(int limit)
@@ -350,8 +348,8 @@ namespace Briritor.LiveMap
             {
                 // One group per colour and width, narrowest first, then in the
                 // order the groups were met.
-                var groups = new Dictionary<System.ValueTuple<uint, float>, List<MapSeg>>();
-                var order = new List<System.ValueTuple<uint, float>>();
+                var groups = new Dictionary<(uint, float), List<MapSeg>>();
+                var order = new List<(uint, float)>();
                 // Flag 2 segments are left out here and get their own dashed stroke below, in
                 // every mode.
                 foreach (var group in new[] { narrow, other, amber, main })
@@ -359,7 +357,7 @@ namespace Briritor.LiveMap
                     foreach (var q in group)
                     {
                         var width = q.Kind == 1 ? w.Item1 : (q.Flags & 4) != 0 ? w.Item3 : w.Item2;
-                        var key = new System.ValueTuple<uint, float>(
+                        var key = (
                             Layers.track == "grade" ? GradeColor(q.Grade) : SpeedColor(Model.SpeedOf(q)), width);
                         if (!groups.TryGetValue(key, out var list))
                         {
@@ -417,7 +415,7 @@ namespace Briritor.LiveMap
             {
                 // This is a fresh list rather than a cleared one, because DrawTrainNames hands its
                 // own copy back through this field.
-                _frameLabels = new System.Collections.Generic.List<MapRect>();
+                _frameLabels = new List<MapRect>();
                 // The layer's labels claimed their ground; the movers see the
                 // same boxes shifted by where the layer lands in this frame.
                 if (LayerValid)
@@ -477,28 +475,28 @@ namespace Briritor.LiveMap
             }
         }
 
-        private System.ValueTuple<uint, float> TrackStyle(
-            MapSeg q, System.ValueTuple<float, float, float> w)
+        private (uint, float) TrackStyle(
+            MapSeg q, (float, float, float) w)
         {
             // This must match the grouping in DrawTrack: in speed or grade mode only state-0
             // segments without flag 2 are recoloured.
             if (Layers.track != "type" && q != null && q.State == 0 && (q.Flags & 2) == 0)
             {
-                return new System.ValueTuple<uint, float>(
+                return (
                     Layers.track == "grade" ? GradeColor(q.Grade) : SpeedColor(Model.SpeedOf(q)),
                     q.Kind == 1 ? w.Item1 : (q.Flags & 4) != 0 ? w.Item3 : w.Item2);
             }
             if (q != null && q.State == 0 && (q.Flags & 2) == 0)
             {
-                if (q.Kind == 1) return new System.ValueTuple<uint, float>(MapColor.Track, w.Item1);
-                if (q.Kind == 2) return new System.ValueTuple<uint, float>(MapColor.Amber, w.Item2);
-                if ((q.Flags & 4) != 0) return new System.ValueTuple<uint, float>(MapColor.Haze, w.Item3);
+                if (q.Kind == 1) return (MapColor.Track, w.Item1);
+                if (q.Kind == 2) return (MapColor.Amber, w.Item2);
+                if ((q.Flags & 4) != 0) return (MapColor.Haze, w.Item3);
             }
             // Flag 2 track is Haze at main width in every mode, as in its dashed stroke in
             // DrawTrack. A null segment, or a dotted or dashed one, falls through to ordinary
             // TrackSide.
-            if (q != null && (q.Flags & 2) != 0) return new System.ValueTuple<uint, float>(MapColor.Haze, w.Item1);
-            return new System.ValueTuple<uint, float>(MapColor.TrackSide, w.Item2);
+            if (q != null && (q.Flags & 2) != 0) return (MapColor.Haze, w.Item1);
+            return (MapColor.TrackSide, w.Item2);
         }
 
         private static MapLabel Text(
@@ -515,7 +513,7 @@ namespace Briritor.LiveMap
 
         // A label fits if it overlaps nothing already placed; one that fits
         // also stakes its ground so the others do not pile in under it.
-        private static bool Fits(System.Collections.Generic.List<MapRect> taken, float x, float y, float w, float h)
+        private static bool Fits(List<MapRect> taken, float x, float y, float w, float h)
         {
             // First come, first served: the order in which callers place labels is their priority.
             foreach (var b in taken)
@@ -1017,9 +1015,9 @@ namespace Briritor.LiveMap
         /// Every ScreenCars call reuses this list, and HitCar calls it too, so a list handed out is
         /// good only until the next call.
         /// </summary>
-        private readonly System.Collections.Generic.List<ScreenCar> _visible = new();
+        private readonly List<ScreenCar> _visible = new();
 
-        private System.Collections.Generic.List<ScreenCar> ScreenCars(MapView v)
+        private List<ScreenCar> ScreenCars(MapView v)
         {
             _visible.Clear();
             foreach (var c in Model.Cars.Values)
@@ -1036,7 +1034,7 @@ namespace Briritor.LiveMap
         }
 
         // A car drawn as the line between its two ends.
-        private void Strokes(System.Collections.Generic.List<ScreenCar> list, float width, uint color)
+        private void Strokes(List<ScreenCar> list, float width, uint color)
         {
             foreach (var v in list)
             {
@@ -1155,7 +1153,7 @@ namespace Briritor.LiveMap
             DrawTrainNames(v, hover, pinned, follow);
         }
 
-        private void DrawCarNumbers(MapView v, System.Collections.Generic.List<ScreenCar> visible)
+        private void DrawCarNumbers(MapView v, List<ScreenCar> visible)
         {
             foreach (var e in visible)
             {
@@ -1194,7 +1192,7 @@ namespace Briritor.LiveMap
         {
             if (Model.Trains.Count == 0 || !Layers.names) return;
             // This is a copy; the claims made here replace _frameLabels only at the end.
-            var taken = new System.Collections.Generic.List<MapRect>(_frameLabels);
+            var taken = new List<MapRect>(_frameLabels);
             var riders = RidersByTrain();
             // OrderByDescending is stable, so trains of equal rank keep the model's order.
             foreach (var t in Model.Trains.OrderByDescending(t => Rank(t, hover, pinned, follow)))
@@ -1409,21 +1407,21 @@ namespace Briritor.LiveMap
         private void DrawKeys(MapView v)
         {
             var keys =
-                new System.Collections.Generic.List<System.ValueTuple<string, System.Collections.Generic.List<System.ValueTuple<string, uint>>, string>>();
+                new List<(string, List<(string, uint)>, string)>();
             if (Layers.track == "speed")
-                keys.Add(("Speed limit", new System.Collections.Generic.List<System.ValueTuple<string, uint>>
+                keys.Add(("Speed limit", new List<(string, uint)>
                 {
                     new("10", MapColor.Red), new("20", MapColor.Amber), new("30", MapColor.Cyan),
                     new("40", MapColor.Green), new("45+", MapColor.Moon),
                 }, "mph"));
             if (Layers.track == "grade")
-                keys.Add(("Grade", new System.Collections.Generic.List<System.ValueTuple<string, uint>>
+                keys.Add(("Grade", new List<(string, uint)>
                 {
                     new("level", MapColor.Moon), new("0.5%", MapColor.Green), new("1%", MapColor.Cyan),
                     new("1.5%", MapColor.Amber), new("2%", MapColor.Orange), new("3%+", MapColor.Red),
                 }, null));
             if (Layers.cars == "condition")
-                keys.Add(("Condition", new System.Collections.Generic.List<System.ValueTuple<string, uint>>
+                keys.Add(("Condition", new List<(string, uint)>
                 {
                     new("under 30%", MapColor.Red), new("30 to 60%", MapColor.Amber),
                     new("60% and up", MapColor.Green),
