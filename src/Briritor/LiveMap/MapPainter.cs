@@ -611,17 +611,17 @@ namespace Briritor.LiveMap
             foreach (var place in Model.Track.Places)
             {
                 // Kind 1 follows the stations layer and every other kind the industries layer.
-                if (place.Kind == 1 ? !Layers.stations : !Layers.industries) continue;
+                if (place.Kind == (int) PlaceKind.Station ? !Layers.stations : !Layers.industries) continue;
                 var x = v.SX(place.X);
                 var y = v.SY(place.Z);
                 // The label runs to the right of the marker, so a place up to 150 pixels left of
                 // the view can still reach into it, while 20 pixels are enough on the right.
                 if (x < -150 || y < -20 || x > v.W + 20 || y > v.H + 20) continue;
-                var col = place.Kind == 0 ? MapColor.Amber : place.Kind == 1 ? MapColor.Cyan : MapColor.Pink;
+                var col = place.Kind == (int) PlaceKind.Industry ? MapColor.Amber : place.Kind == (int) PlaceKind.Station ? MapColor.Cyan : MapColor.Pink;
                 // Kind 1 is a disc, kind 2 a diamond and anything else a rounded square. Colours
                 // split differently: only kind 0 is amber, and kinds other than 0 and 1 are pink.
-                if (place.Kind == 1) Still.Disc(x, y, 3.4f, col);
-                else if (place.Kind == 2) Still.Quad(x, y - 4.2f, x + 4.2f, y, x, y + 4.2f, x - 4.2f, y, col);
+                if (place.Kind == (int) PlaceKind.Station) Still.Disc(x, y, 3.4f, col);
+                else if (place.Kind == (int) PlaceKind.Interchange) Still.Quad(x, y - 4.2f, x + 4.2f, y, x, y + 4.2f, x - 4.2f, y, col);
                 else Still.RoundRect(x - 3.2f, y - 3.2f, 6.4f, 6.4f, 1.6f, col);
                 var w = Measure(place.Name, 12.5f, 600, false);
                 // The marker is always drawn; only the name needs room.
@@ -984,8 +984,8 @@ namespace Briritor.LiveMap
             if (p == null) return MapColor.Dim;
             // 60 and up is green, 30 to 59 amber, below that red, as in the condition legend; no
             // reading gives Dim.
-            return p.Value >= 60 ? MapColor.Green
-                : p.Value >= 30 ? MapColor.Amber : MapColor.Red;
+            return p.Value >= MapInfo.Fair ? MapColor.Green
+                : p.Value >= MapInfo.Worn ? MapColor.Amber : MapColor.Red;
         }
 
         public static uint CarColor(MapCar car)
