@@ -688,7 +688,7 @@ namespace Briritor.LiveMap
             var vis = VisibleSwitches(v);
             if (vis.Count == 0) return;
             var states = Model.Switches();
-            var wT = TrackWidths(v.Scale);
+            var widths = TrackWidths(v.Scale);
 
             if (states != null)
             {
@@ -707,7 +707,7 @@ namespace Briritor.LiveMap
                     Leg(v, leg);
                     // The casing is 2.5 pixels wider than the style of the leg's own segment, so
                     // it covers that track fully.
-                    Moving.Stroke(_pts, TrackStyle(reverse ? sw.NormalTrack : sw.ReverseTrack, wT).Item2 + 2.5f,
+                    Moving.Stroke(_pts, TrackStyle(reverse ? sw.NormalTrack : sw.ReverseTrack, widths).Item2 + 2.5f,
                         MapColor.Rgba(0x14, 0x0c, 0x2e, 0.8f), false, null);
                 }
                 // All casings go down first, then all set legs, so no switch's casing covers a
@@ -719,7 +719,7 @@ namespace Briritor.LiveMap
                     var reverse = states[i] == '1';
                     var leg = reverse ? sw.Reverse : sw.Normal;
                     if (leg.Length < 4) continue;
-                    var style = TrackStyle(reverse ? sw.ReverseTrack : sw.NormalTrack, wT);
+                    var style = TrackStyle(reverse ? sw.ReverseTrack : sw.NormalTrack, widths);
                     Leg(v, leg);
                     Moving.Stroke(_pts, style.Item2, style.Item1, true, null);
                 }
@@ -818,15 +818,15 @@ namespace Briritor.LiveMap
                 var y = v.SY(g.Z);
                 // A restriction of 25 mph shows 25. One with no speed shows its text cut to three
                 // characters, so "1234" becomes 123, and a null text shows nothing.
-                var t0 = SignLabel(g);
+                var label = SignLabel(g);
                 // Three characters get the smaller type.
-                var size = t0.Length > 2 ? 8.5f : 10f;
-                var w = Math.Max(16, Measure(t0, size, 800, false) + 8);
+                var size = label.Length > 2 ? 8.5f : 10f;
+                var w = Math.Max(16, Measure(label, size, 800, false) + 8);
                 var fill = g.Kind == "r" ? MapColor.Amber
                     : g.Kind == "g" ? MapColor.Green : MapColor.Haze;
                 Moving.RoundBox(x - w / 2, y - 8, w, 16, 3.5f, fill,
                     i == idx ? 2.5f : 1.5f, i == idx ? MapColor.Moon : MapColor.Ink);
-                _later.Add(Text(t0, x, y + 0.5f, size, MapColor.Ink, 800, true));
+                _later.Add(Text(label, x, y + 0.5f, size, MapColor.Ink, 800, true));
             }
             Flush(Moving);
         }
@@ -1036,10 +1036,10 @@ namespace Briritor.LiveMap
         // A car drawn as the line between its two ends.
         private void Strokes(List<ScreenCar> list, float width, uint color)
         {
-            foreach (var v in list)
+            foreach (var c in list)
             {
                 _pts.Clear();
-                _pts.Add(v.Fx); _pts.Add(v.Fy); _pts.Add(v.Rx); _pts.Add(v.Ry);
+                _pts.Add(c.Fx); _pts.Add(c.Fy); _pts.Add(c.Rx); _pts.Add(c.Ry);
                 Moving.Stroke(_pts, width, color, true, null);
             }
         }
@@ -1049,44 +1049,43 @@ namespace Briritor.LiveMap
             var pps = (float) v.Scale;
             var visible = ScreenCars(v);
             // A car is taken as 14 m long, so bodies start at 9/14 ≈ 0.64 pixels per metre.
-            var isTrain = 14f * pps >= CarModePx;
-            // Cars with a train id go in one list and those with 0 in the other; the names are
-            // used as they stand.
-            var powered = visible.Where(c => c.Car.Train != 0).ToList();
-            var coupled = visible.Where(c => c.Car.Train == 0).ToList();
-            var byC = Layers.cars == "condition";
+            var bodies = 14f * pps >= CarModePx;
+            // Cars with a train id go in one list and those with 0 in the other.
+            var inTrain = visible.Where(c => c.Car.Train != 0).ToList();
+            var loose = visible.Where(c => c.Car.Train == 0).ToList();
+            var byCondition = Layers.cars == "condition";
             // Cars in no train are dim lines while the cars are too small for
             // bodies.
-            if (!isTrain && coupled.Count > 0)
+            if (!bodies && loose.Count > 0)
             {
                 Moving.Batch(false);
-                Strokes(coupled, 3f, MapColor.Dim);
+                Strokes(loose, 3f, MapColor.Dim);
             }
-            if (powered.Count > 0)
+            if (inTrain.Count > 0)
             {
-                if (!isTrain)
+                if (!bodies)
                 {
                     Moving.Batch(true);
-                    Strokes(powered, Math.Max(16, 3.1f * pps + 12), MapColor.Rgba(0xf0, 0x28, 0x7f, 0.28f));
+                    Strokes(inTrain, Math.Max(16, 3.1f * pps + 12), MapColor.Rgba(0xf0, 0x28, 0x7f, 0.28f));
                 }
                 // A pink glow and line along every car in a train.
-                var w = isTrain ? Math.Max(5, 3.1f * pps) + 5 : Math.Max(6, 3.1f * pps);
+                var w = bodies ? Math.Max(5, 3.1f * pps) + 5 : Math.Max(6, 3.1f * pps);
                 Moving.Batch(true);
-                Strokes(powered, w + (isTrain ? 10 : 14),
-                    MapColor.Rgba(0xf0, 0x28, 0x7f, isTrain ? 0.1f : 0.16f));
+                Strokes(inTrain, w + (bodies ? 10 : 14),
+                    MapColor.Rgba(0xf0, 0x28, 0x7f, bodies ? 0.1f : 0.16f));
                 Moving.Batch(true);
-                Strokes(powered, w,
-                    MapColor.Alpha(MapColor.Pink, isTrain ? 0.42f : 1f));
+                Strokes(inTrain, w,
+                    MapColor.Alpha(MapColor.Pink, bodies ? 0.42f : 1f));
             }
             // In line mode the condition strokes go over the pink lines of every visible car,
             // loose ones included. In body mode the bodies carry the colour instead.
-            if (byC && !isTrain && visible.Count > 0)
+            if (byCondition && !bodies && visible.Count > 0)
             {
                 Moving.Batch(false);
                 foreach (var g in visible.GroupBy(c => ConditionColor(c.Car.Id)))
                     Strokes(g.ToList(), Math.Max(3, 2.2f * pps), g.Key);
             }
-            if (isTrain)
+            if (bodies)
             {
                 // Each car as a rounded body at least as long as the game says
                 // it is, with a shadow under it.
@@ -1110,7 +1109,7 @@ namespace Briritor.LiveMap
                     var ny = dy / len;
                     var cx = (e.Fx + e.Rx) / 2;
                     var cy = (e.Fy + e.Ry) / 2;
-                    var col = byC ? ConditionColor(e.Car.Id) : CarColor(e.Car);
+                    var col = byCondition ? ConditionColor(e.Car.Id) : CarColor(e.Car);
                     // The shadow is one pixel bigger each way and the body one pixel smaller,
                     // which leaves a 1-pixel dark rim.
                     Moving.RoundRectAt(cx, cy, nx, ny, aimed + 1, h + 1, side + 0.5f, MapColor.Shadow);
@@ -1119,15 +1118,15 @@ namespace Briritor.LiveMap
                 }
             }
             Moving.Batch(false);
-            foreach (var c in powered)
+            foreach (var c in inTrain)
             {
                 // Only locomotives in a train get a lamp, at their front end.
                 if (c.Car.Kind != (int) CarKind.Locomotive) continue;
                 // A lamp at the front of each locomotive.
-                var r = isTrain ? Math.Max(2.5f, 1.2f * pps) : Math.Max(4.8f, 1.8f * pps);
-                Moving.Disc(c.Fx, c.Fy, r * 2.4f, MapColor.Rgba(0xff, 0xc3, 0x5c, isTrain ? 0.16f : 0.16f));
+                var r = bodies ? Math.Max(2.5f, 1.2f * pps) : Math.Max(4.8f, 1.8f * pps);
+                Moving.Disc(c.Fx, c.Fy, r * 2.4f, MapColor.Rgba(0xff, 0xc3, 0x5c, bodies ? 0.16f : 0.16f));
                 Moving.Disc(c.Fx, c.Fy, r * 1.5f, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.22f));
-                Moving.Disc(c.Fx, c.Fy, r, isTrain ? MapColor.Rgba(0xff, 0xf4, 0xd6, 1f) : MapColor.Amber);
+                Moving.Disc(c.Fx, c.Fy, r, bodies ? MapColor.Rgba(0xff, 0xf4, 0xd6, 1f) : MapColor.Amber);
             }
             // A car with a problem gets a pulsing ring sized to its length, red
             // and faster for level 2, amber otherwise.
@@ -1148,7 +1147,7 @@ namespace Briritor.LiveMap
             }
             // Car numbers need 14 m to span 70 pixels, that is scale 5 and up, and the names
             // layer.
-            if (isTrain && 14 * pps >= CarLabelPx && Layers.names) DrawCarNumbers(v, visible);
+            if (bodies && 14 * pps >= CarLabelPx && Layers.names) DrawCarNumbers(v, visible);
             // Train names are placed after all the cars, so they draw over them.
             DrawTrainNames(v, hover, pinned, follow);
         }
@@ -1317,15 +1316,15 @@ namespace Briritor.LiveMap
                 Moving.Batch(true);
                 Moving.RoundRect(x, y, w, 42, 21, MapColor.Rgba(0x0c, 0x07, 0x1e, 0.8f));
                 Outline(x, y, w, 42, 21, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.34f));
-                var dx = x + 14 + 5;
-                var dy = y + 21;
+                var dotX = x + 14 + 5;
+                var dotY = y + 21;
                 Moving.Batch(true);
-                Moving.Disc(dx, dy, 15, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.12f));
+                Moving.Disc(dotX, dotY, 15, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.12f));
                 Moving.Batch(true);
-                Moving.Disc(dx, dy, 9, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.16f));
+                Moving.Disc(dotX, dotY, 9, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.16f));
                 Moving.Batch(false);
-                Moving.Disc(dx, dy, 5, MapColor.Amber);
-                Moving.Label(Text(text, x + 14 + 10 + 11, dy, 15, MapColor.Moon, 600, false));
+                Moving.Disc(dotX, dotY, 5, MapColor.Amber);
+                Moving.Label(Text(text, x + 14 + 10 + 11, dotY, 15, MapColor.Moon, 600, false));
             }
             DrawKeys(v);
             DrawScale(v);
