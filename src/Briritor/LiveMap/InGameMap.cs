@@ -512,16 +512,16 @@ namespace Briritor.LiveMap
             var target = _renderer.TargetFor(Mathf.RoundToInt(_mapLocal.width), Mathf.RoundToInt(_mapLocal.height));
             _renderer.Begin(target);
             _renderer.Draw(_back, Matrix4x4.identity);
-            _painter.LayerPlacement(_view, out float lx, out float ly, out float ls);
+            _painter.LayerPlacement(_view, out float offX, out float offY, out float ratio);
             // LayerPlacement works in unscaled map units; multiplying by k turns the offset into
             // render-target pixels.
-            float sxs = lx * k, sys = ly * k;
+            float shiftX = offX * k, shiftY = offY * k;
             // At unit scale the layer lands on whole pixels.
-            if (Math.Abs(ls - 1) < 0.0001f) { sxs = Mathf.Round(sxs); sys = Mathf.Round(sys); ls = 1f; }
+            if (Math.Abs(ratio - 1) < 0.0001f) { shiftX = Mathf.Round(shiftX); shiftY = Mathf.Round(shiftY); ratio = 1f; }
             // The still mesh was painted for the layer's own view, so it is placed by the layer's
             // offset and scale. The background and moving meshes are already in current view
             // coordinates and go down at identity.
-            _renderer.Draw(_still, Matrix4x4.TRS(new Vector3(sxs, sys, 0f), Quaternion.identity, new Vector3(ls, ls, 1f)));
+            _renderer.Draw(_still, Matrix4x4.TRS(new Vector3(shiftX, shiftY, 0f), Quaternion.identity, new Vector3(ratio, ratio, 1f)));
             _renderer.Draw(_moving, Matrix4x4.identity);
             _renderer.End();
         }
