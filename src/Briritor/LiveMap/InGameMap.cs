@@ -1581,19 +1581,19 @@ namespace Briritor.LiveMap
             double snap = Math.Max(20f, _skin.S(16f)) / Math.Max(_view.Scale, 1e-6);
             // The click must land within the snap distance of track, 20 screen units at least, to
             // be placed.
-            if (!DetectorPlacing.NearestTrack(track, wx, wz, snap, out var spot2)) { _detectorNote = "Click on the track itself."; return; }
+            if (!DetectorPlacing.NearestTrack(track, wx, wz, snap, out var trackSpot)) { _detectorNote = "Click on the track itself."; return; }
             // A railroad holds at most 100 detectors.
             if (spots.Count >= 100) { _detectorNote = "That's 100 detectors, the most a railroad can have."; return; }
             // The heading is stored to one decimal.
-            var spot3 = new DetectorPoint { X = spot2.X, Z = spot2.Z, Heading = Math.Round(spot2.Heading, 1) };
+            var added = new DetectorPoint { X = trackSpot.X, Z = trackSpot.Z, Heading = Math.Round(trackSpot.Heading, 1) };
             bool named = false;
-            try { named = DetectorMileposts.Name(spot3, track, spots, lookNow: true); }
+            try { named = DetectorMileposts.Name(added, track, spots, lookNow: true); }
             catch (Exception ex) { LiveMapMod.Log?.Warning($"Live map: couldn't work out a detector's milepost: {ex.Message}"); }
             // When no milepost name can be worked out, or working it out fails, the name comes
             // from nearby towns and places instead.
-            if (!named) spot3.Name = DetectorPlacing.NameFor(spot2.X, spot2.Z, track.Towns, track.Places, spots);
-            _detectorNote = Detectors.Add(spot3) == null ? null : "Couldn't save that in detectors.json.";
-            if (_detectorNote == null) LiveMapMod.Log?.Info($"Live map: put a talking detector at {spot3.Name}");
+            if (!named) added.Name = DetectorPlacing.NameFor(trackSpot.X, trackSpot.Z, track.Towns, track.Places, spots);
+            _detectorNote = Detectors.Add(added) == null ? null : "Couldn't save that in detectors.json.";
+            if (_detectorNote == null) LiveMapMod.Log?.Info($"Live map: put a talking detector at {added.Name}");
         }
 
         // The drawer under the website header button: sharing status, this save's key, and the website's switches.
