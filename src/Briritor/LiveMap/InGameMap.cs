@@ -852,15 +852,15 @@ namespace Briritor.LiveMap
             if (string.IsNullOrEmpty(title)) title = "Live map";
 
             float right = w - _skin.S(14f);
-            // Header buttons are laid out right to left from the close button. trainsRect is
+            // Header buttons are laid out right to left from the close button. leftmost is
             // carried along as the leftmost one so far, and the title is clipped before it.
             var closeRect = new Rect(right - _skin.S(34f), (header - _skin.S(34f)) / 2f, _skin.S(34f), _skin.S(34f));
             if (GUI.Button(closeRect, "×", _skin.Close)) Toggle();
 
             _content.text = $"Trains  {model.Trains.Count}";
             float trainsWidth = _skin.Toggle.CalcSize(_content).x + _skin.S(30f);
-            var trainsRect = new Rect(closeRect.x - _skin.S(10f) - trainsWidth, (header - _skin.S(36f)) / 2f, trainsWidth, _skin.S(36f));
-            if (GUI.Button(trainsRect, _content, _prefs.panel ? _skin.ToggleOn : _skin.Toggle))
+            var leftmost = new Rect(closeRect.x - _skin.S(10f) - trainsWidth, (header - _skin.S(36f)) / 2f, trainsWidth, _skin.S(36f));
+            if (GUI.Button(leftmost, _content, _prefs.panel ? _skin.ToggleOn : _skin.Toggle))
             {
                 _prefs.panel = !_prefs.panel;
                 _saveAt = Time.unscaledTime + 1f;
@@ -870,7 +870,7 @@ namespace Briritor.LiveMap
             {
                 _content.text = "Website";
                 float siteWidth = _skin.Toggle.CalcSize(_content).x + _skin.S(30f);
-                var siteRect = new Rect(trainsRect.x - _skin.S(8f) - siteWidth, trainsRect.y, siteWidth, trainsRect.height);
+                var siteRect = new Rect(leftmost.x - _skin.S(8f) - siteWidth, leftmost.y, siteWidth, leftmost.height);
                 if (GUI.Button(siteRect, _content, _websiteOpen ? _skin.ToggleOn : _skin.Toggle))
                 {
                     _websiteOpen = !_websiteOpen;
@@ -879,13 +879,13 @@ namespace Briritor.LiveMap
                     // Opening one drawer closes the others, so at most one overlays the map.
                     if (_websiteOpen) { _layersOpen = false; _detectorsOpen = false; _placing = false; }
                 }
-                trainsRect = siteRect;
+                leftmost = siteRect;
             }
             else _websiteOpen = false;
 
             _content.text = "Detectors";
             float detectorsWidth = _skin.Toggle.CalcSize(_content).x + _skin.S(30f);
-            var detectorsRect = new Rect(trainsRect.x - _skin.S(8f) - detectorsWidth, trainsRect.y, detectorsWidth, trainsRect.height);
+            var detectorsRect = new Rect(leftmost.x - _skin.S(8f) - detectorsWidth, leftmost.y, detectorsWidth, leftmost.height);
             if (GUI.Button(detectorsRect, _content, _detectorsOpen || _placing ? _skin.ToggleOn : _skin.Toggle))
             {
                 _detectorsOpen = !_detectorsOpen;
@@ -894,12 +894,12 @@ namespace Briritor.LiveMap
                 if (!_detectorsOpen) _placing = false;
                 if (_detectorsOpen) { _layersOpen = false; _websiteOpen = false; }
             }
-            trainsRect = detectorsRect;
+            leftmost = detectorsRect;
 
             _content.text = title;
             var titleSize = _skin.Title.CalcSize(_content);
             // Clipped to the gap before the header buttons.
-            float titleWidth = Math.Min(titleSize.x, trainsRect.x - pad - _skin.S(20f));
+            float titleWidth = Math.Min(titleSize.x, leftmost.x - pad - _skin.S(20f));
             GUI.Label(new Rect(pad, (header - titleSize.y) / 2f, titleWidth, titleSize.y), title, _skin.Title);
 
             // Day and clock are joined with a comma, then weather with a dot, dropping empties.
@@ -912,7 +912,7 @@ namespace Briritor.LiveMap
                 var size = _skin.Clock.CalcSize(_content);
                 // Beside the title; left off when it doesn't fit before the buttons.
                 float left = pad + titleWidth + _skin.S(16f);
-                float room = trainsRect.x - _skin.S(16f) - left;
+                float room = leftmost.x - _skin.S(16f) - left;
                 if (room > _skin.S(60f)) GUI.Label(new Rect(left, (header - size.y) / 2f + _skin.S(1f), Math.Min(size.x, room), size.y), time, _skin.Clock);
             }
 
@@ -1174,8 +1174,8 @@ namespace Briritor.LiveMap
             float height = _results.Count == 0 ? _skin.S(44f) : _results.Count * row;
             // The popup is at most 360 scaled units tall, and never reaches past 16 units above
             // the map's bottom.
-            float popupH = Math.Min(_skin.S(360f), _mapLocal.yMax - (box.yMax) - _skin.S(16f));
-            float popupHeight = Math.Min(height + pad * 2, popupH);
+            float maxHeight = Math.Min(_skin.S(360f), _mapLocal.yMax - (box.yMax) - _skin.S(16f));
+            float popupHeight = Math.Min(height + pad * 2, maxHeight);
             var popup = new Rect(box.x, box.yMax + _skin.S(6f), box.width, popupHeight);
             _blocking.Add(popup);
             if (e.type == EventType.Repaint) _skin.Popup.Draw(popup, false, false, false, false);
@@ -1663,7 +1663,7 @@ namespace Briritor.LiveMap
             // main action.
             bool otherInUse = courierForStatus != null && courierForStatus.Status == ShareStatus.OtherSave;
 
-            string noKeyFirst = "Make a new key for this save? Its old one stops working, and you'll paste the new one on the dashboard. Your other saves keep theirs.";
+            string newKeyText = "Make a new key for this save? Its old one stops working, and you'll paste the new one on the dashboard. Your other saves keep theirs.";
             string controlBody = "Let the website set switches";
             float controlSwitch = _skin.S(32f);
             string controlDetail = settings.webControl ? "On: people your Discord server gives a rank that can throw switches can set them from the live map while you host. The game tells you when they do." : "Off: only players in the game set switches.";
@@ -1676,7 +1676,7 @@ namespace Briritor.LiveMap
             if (reason != null) height += _skin.S(4f) + ContentHeight(_skin.Quiet, reason, inner);
             // The key is measured as it will be shown, masked or not.
             if (key.Length > 0) height += gap + _skin.S(18f) + ContentHeight(_skin.LayerOn, _showKey ? key : Masked(key), inner) + _skin.S(8f) + buttonH;
-            height += gap + (_confirmNewKey ? ContentHeight(_skin.Quiet, noKeyFirst, inner) + _skin.S(8f) : 0f) + buttonH;
+            height += gap + (_confirmNewKey ? ContentHeight(_skin.Quiet, newKeyText, inner) + _skin.S(8f) : 0f) + buttonH;
             if (key.Length > 0) height += gap + controlSwitch + _skin.S(2f) + ContentHeight(_skin.Quiet, controlDetail, inner);
             if (key.Length > 0) height += _skin.S(8f) + controlSwitch + _skin.S(2f) + ContentHeight(_skin.Quiet, talkDetail, inner);
             if (_keyProblem != null) height += _skin.S(8f) + ContentHeight(_skin.Warn, _keyProblem, inner);
@@ -1711,7 +1711,7 @@ namespace Briritor.LiveMap
             y += gap;
             if (_confirmNewKey)
             {
-                y += DrawContent(_skin.Quiet, noKeyFirst, x, y, inner, e) + _skin.S(8f);
+                y += DrawContent(_skin.Quiet, newKeyText, x, y, inner, e) + _skin.S(8f);
                 float bx = x;
                 if (DrawButton("Make it", _skin.Primary, ref bx, y, buttonH)) MakeKey();
                 if (DrawButton("Cancel", _skin.Toggle, ref bx, y, buttonH)) _confirmNewKey = false;
@@ -2034,11 +2034,11 @@ namespace Briritor.LiveMap
 
             // The scroll view's full height must be known before BeginScrollView, so it is summed
             // from the same parts the drawing uses.
-            float top = 0;
-            top += _skin.S(22);
+            float height = 0;
+            height += _skin.S(22);
             float playerH = _skin.S(65);
-            if (players.Count > 0) top += _skin.S(30) + players.Count * (playerH + _skin.S(8)) + _skin.S(14);
-            top += _skin.S(32);
+            if (players.Count > 0) height += _skin.S(30) + players.Count * (playerH + _skin.S(8)) + _skin.S(14);
+            height += _skin.S(32);
 
             var heights = new List<float>();
             foreach (var row in rows)
@@ -2047,11 +2047,11 @@ namespace Briritor.LiveMap
                 if (row.Id == _follow && model.TrainById.TryGetValue(row.Id, out var followed))
                     h += ConsistHeight(MapInfo.Consist(model, followed), width);
                 heights.Add(h);
-                top += h + _skin.S(10);
+                height += h + _skin.S(10);
             }
-            if (rows.Count == 0) top += _skin.S(70);
+            if (rows.Count == 0) height += _skin.S(70);
 
-            var view = new Rect(0, 0, inner.width - _skin.S(8), top);
+            var view = new Rect(0, 0, inner.width - _skin.S(8), height);
             _panelScroll = GUI.BeginScrollView(inner, _panelScroll, view, false, false, GUI.skin.horizontalScrollbar, GUI.skin.verticalScrollbar);
             var local = e.mousePosition;
             bool insideScroll = inner.Contains(mouse);
