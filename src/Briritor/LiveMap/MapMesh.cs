@@ -32,14 +32,14 @@ namespace Briritor.LiveMap
         /// </summary>
         public void Batch(bool noOverlap)
         {
-            MapBatch l = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
-            if (l != null && !l.Text && l.Count == 0)
+            MapBatch last = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
+            if (last != null && !last.Text && last.Count == 0)
             {
-                l.NoOverlap = noOverlap;
+                last.NoOverlap = noOverlap;
                 return;
             }
 
-            if (l != null && !l.Text && !noOverlap && !l.NoOverlap)
+            if (last != null && !last.Text && !noOverlap && !last.NoOverlap)
                 return;
 
             Batches.Add(new MapBatch { Start = Indices, NoOverlap = noOverlap });
@@ -52,35 +52,35 @@ namespace Briritor.LiveMap
 
             // An empty trailing shape batch is dropped so it does not split runs of labels.
             // Consecutive labels share one text batch.
-            MapBatch l = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
-            if (l != null && !l.Text && l.Count == 0)
+            MapBatch last = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
+            if (last != null && !last.Text && last.Count == 0)
             {
                 Batches.RemoveAt(Batches.Count - 1);
-                l = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
+                last = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
             }
 
-            if (l == null || !l.Text)
+            if (last == null || !last.Text)
             {
                 // A text batch's Start and Count index Labels; a shape batch's index I, counting 3
                 // per triangle.
-                l = new MapBatch { Start = Labels.Count, Text = true };
-                Batches.Add(l);
+                last = new MapBatch { Start = Labels.Count, Text = true };
+                Batches.Add(last);
             }
 
             Labels.Add(label);
-            l.Count++;
+            last.Count++;
         }
 
         private MapBatch ShapeBatch()
         {
-            MapBatch l = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
-            if (l == null || l.Text)
+            MapBatch last = Batches.Count > 0 ? Batches[Batches.Count - 1] : null;
+            if (last == null || last.Text)
             {
-                l = new MapBatch { Start = Indices };
-                Batches.Add(l);
+                last = new MapBatch { Start = Indices };
+                Batches.Add(last);
             }
 
-            return l;
+            return last;
         }
 
         /// <summary>
