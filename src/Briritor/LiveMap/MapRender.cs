@@ -27,9 +27,9 @@ internal sealed class MapBaked
     private readonly List<Color> _colors = new List<Color>();
     private readonly List<Vector2> _uvs = new List<Vector2>();
     private readonly List<List<int>> _indices = new List<List<int>>();
-    private readonly List<Vector3> _lp = new List<Vector3>();
-    private readonly List<Vector2> _luv = new List<Vector2>();
-    private readonly List<uint> _lc = new List<uint>();
+    private readonly List<Vector3> _letterPositions = new List<Vector3>();
+    private readonly List<Vector2> _letterUvs = new List<Vector2>();
+    private readonly List<uint> _letterColors = new List<uint>();
     private readonly Dictionary<Font, List<int>> _byFont = new Dictionary<Font, List<int>>();
     private readonly List<Font> _fontOrder = new List<Font>();
 
@@ -135,25 +135,25 @@ internal sealed class MapBaked
 
             foreach (Font font in _fontOrder)
             {
-                _lp.Clear();
-                _luv.Clear();
-                _lc.Clear();
-                foreach (int k in _byFont[font]) fonts.Letters(m.Labels[k], _lp, _luv, _lc);
+                _letterPositions.Clear();
+                _letterUvs.Clear();
+                _letterColors.Clear();
+                foreach (int k in _byFont[font]) fonts.Letters(m.Labels[k], _letterPositions, _letterUvs, _letterColors);
                 // A font that produced no letters adds no sub-mesh and no draw, keeping the two in
                 // step.
-                if (_lp.Count == 0) continue;
+                if (_letterPositions.Count == 0) continue;
 
                 List<int> sub = NewSubmesh();
                 int start = _positions.Count;
-                for (int k = 0; k < _lp.Count; k++)
+                for (int k = 0; k < _letterPositions.Count; k++)
                 {
-                    _positions.Add(_lp[k]);
-                    _uvs.Add(_luv[k]);
-                    _colors.Add(ColorOf(_lc[k], linear));
+                    _positions.Add(_letterPositions[k]);
+                    _uvs.Add(_letterUvs[k]);
+                    _colors.Add(ColorOf(_letterColors[k], linear));
                 }
                 // Letters come as quads of four vertices; each becomes two triangles (0,1,2) and
                 // (0,2,3). Eight letter vertices give twelve indices.
-                for (int k = 0; k < _lp.Count; k += 4)
+                for (int k = 0; k < _letterPositions.Count; k += 4)
                 {
                     sub.Add(start + k);
                     sub.Add(start + k + 1);
