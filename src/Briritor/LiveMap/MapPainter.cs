@@ -1157,8 +1157,8 @@ namespace Briritor.LiveMap
             foreach (var e in visible)
             {
                 if (e.Car.Train == e.Car.Id) continue; // the loco carries the train's name.
-                var a = Model.Info(e.Car.Id);
-                if (a == null || string.IsNullOrEmpty(a.Name)) continue;
+                var info = Model.Info(e.Car.Id);
+                if (info == null || string.IsNullOrEmpty(info.Name)) continue;
                 var dx = e.Fx - e.Rx;
                 var dy = e.Fy - e.Ry;
                 var len = (float) Math.Sqrt(dx * dx + dy * dy);
@@ -1171,7 +1171,7 @@ namespace Briritor.LiveMap
                 if (oy > 0) { ox = -ox; oy = -oy; }
                 // The number sits at least 13 pixels off the car's middle.
                 var gap = Math.Max(9, 3.1f * (float) v.Scale) + 4;
-                Moving.Label(Text(a.Name, (e.Fx + e.Rx) / 2 + ox * gap, (e.Fy + e.Ry) / 2 + oy * gap,
+                Moving.Label(Text(info.Name, (e.Fx + e.Rx) / 2 + ox * gap, (e.Fy + e.Ry) / 2 + oy * gap,
                     11.5f, MapColor.Haze, 600, true, outline: MapColor.Night, outlineWidth: 1.75f));
             }
         }
