@@ -209,10 +209,10 @@ namespace Briritor.LiveMap
                 case MapKind.Player: {
                     // Players are matched by name, so with two of the same name the first one
                     // wins.
-                    var n = m.Players.FirstOrDefault(q => q.Name == target.Name);
-                    if (n == null) return null;
-                    tip.Title = n.Name;
-                    tip.Line(m.PlayerPlace(n, out _));
+                    var player = m.Players.FirstOrDefault(q => q.Name == target.Name);
+                    if (player == null) return null;
+                    tip.Title = player.Name;
+                    tip.Line(m.PlayerPlace(player, out _));
                     return tip;
                 }
                 case MapKind.Sign: {
@@ -405,9 +405,9 @@ namespace Briritor.LiveMap
                     X = lead != null ? lead.Fx : 0, Z = lead != null ? lead.Fz : 0 });
             }
             if (players)
-                foreach (var n in m.Players)
+                foreach (var player in m.Players)
                 {
-                    items.Add(new SearchItem { Kind = "player", Name = n.Name, Detail = "Player, " + m.PlayerPlace(n, out _).ToLowerInvariant(), X = n.X, Z = n.Z });
+                    items.Add(new SearchItem { Kind = "player", Name = player.Name, Detail = "Player, " + m.PlayerPlace(player, out _).ToLowerInvariant(), X = player.X, Z = player.Z });
                 }
             for (var i = 0; i < m.Stations.Count; i++)
                 items.Add(new SearchItem { Kind = "station", Name = m.Stations[i].Name, Detail = m.Stations[i].Total > 0 ? "Station, " + Plural(m.Stations[i].Total, "passenger", "passengers") + " waiting" : "Station", Index = i, X = m.Stations[i].X, Z = m.Stations[i].Z });
