@@ -1309,10 +1309,9 @@ namespace Briritor.LiveMap
                 var tw = Measure(text, 15, 600, false);
                 var w = 35 + tw + 18;
                 var x = v.W / 2 - w / 2;
-                var box = MapChrome.Search(v);
                 // The pill is centred at the top unless it would reach within 8 pixels of the
                 // search box's right edge; then it drops 10 pixels below the box.
-                var y = x < box.X + box.W + 8 ? box.Y + box.H + 10 : 16f;
+                var y = x < search.X + search.W + 8 ? search.Y + search.H + 10 : 16f;
                 Moving.Batch(true);
                 Moving.RoundRect(x, y, w, 42, 21, MapColor.Rgba(0x0c, 0x07, 0x1e, 0.8f));
                 Outline(x, y, w, 42, 21, MapColor.Rgba(0xff, 0xc3, 0x5c, 0.34f));
