@@ -454,7 +454,7 @@ namespace Briritor.LiveMap
             // Following stops when the train is no longer in the model.
             if (_follow != 0 && !model.TrainById.ContainsKey(_follow)) SetFollow(0, false);
 
-            _chrome.Following = _follow != 0 && model.TrainById.TryGetValue(_follow, out var followed) ? followed.N : null;
+            _chrome.Following = _follow != 0 && model.TrainById.TryGetValue(_follow, out var followed) ? followed.Name : null;
             _chrome.LayersOpen = _layersOpen;
             _chrome.SearchFocused = _searchFocused;
             _chrome.SearchText = _search;

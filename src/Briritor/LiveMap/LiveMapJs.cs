@@ -5,10 +5,10 @@ namespace Briritor.LiveMap
     // One train as the map sees it.
     internal sealed class MapTrain
     {
-        public int I, S, C, U, Ft, Mx;
-        public string N, M, To, Cw, Tt;
-        public int[] Gr, Ids;
-        public double[] Wp;
+        public int Id, Speed, CarCount, Units, Feet, MaxMph;
+        public string Name, Mode, To, Crew, Symbol;
+        public int[] Grade, Ids;
+        public double[] Waypoint;
     }
 
     // One player as the map sees it.

@@ -123,11 +123,11 @@ namespace Briritor.LiveMap
                     // Train 0 means the car is in no train.
                     if (c.Train != 0 && m.TrainById.TryGetValue(c.Train, out train))
                     {
-                        var run = train.S > 0 ? string.Format("{0} mph", train.S) : "stopped";
+                        var run = train.Speed > 0 ? string.Format("{0} mph", train.Speed) : "stopped";
                         // A train's id is its lead car's id, which tells the lead car from the
                         // rest.
-                        tip.Line(train.I == c.Id ? "Leading " + Plural(train.C, "car", "cars") + ", " + run :
-                            "In " + train.N + "'s train, " + run, TipLineKind.Train);
+                        tip.Line(train.Id == c.Id ? "Leading " + Plural(train.CarCount, "car", "cars") + ", " + run :
+                            "In " + train.Name + "'s train, " + run, TipLineKind.Train);
                     }
                     return tip;
                 }
@@ -178,13 +178,13 @@ namespace Briritor.LiveMap
                     MapTrain t;
                     // A waypoint target carries the train id. A train with no waypoint gives no
                     // tooltip.
-                    if (!m.TrainById.TryGetValue(target.Index, out t) || t.Wp == null) return null;
-                    tip.Title = t.N + "'s waypoint";
-                    tip.Model = t.Mx > 0 ? string.Format("Auto Engineer is driving it here, up to {0} mph", t.Mx) :
+                    if (!m.TrainById.TryGetValue(target.Index, out t) || t.Waypoint == null) return null;
+                    tip.Title = t.Name + "'s waypoint";
+                    tip.Model = t.MaxMph > 0 ? string.Format("Auto Engineer is driving it here, up to {0} mph", t.MaxMph) :
                         "Auto Engineer is driving it here";
                     var lead = m.LeadOf(t);
                     if (lead != null)
-                        tip.Line(DistanceWords(MapModel.Hypot(t.Wp[0] - lead.Fx, t.Wp[1] - lead.Fz)) + " as the crow flies");
+                        tip.Line(DistanceWords(MapModel.Hypot(t.Waypoint[0] - lead.Fx, t.Waypoint[1] - lead.Fz)) + " as the crow flies");
                     return tip;
                 }
                 case MapKind.Place: {
@@ -298,14 +298,14 @@ namespace Briritor.LiveMap
             {
                 var row = new TrainRow
                 {
-                    Id = t.I,
-                    Name = t.N,
-                    Speed = t.S > 0 ? string.Format("{0} mph", t.S) : "Stopped",
-                    Moving = t.S > 0,
+                    Id = t.Id,
+                    Name = t.Name,
+                    Speed = t.Speed > 0 ? string.Format("{0} mph", t.Speed) : "Stopped",
+                    Moving = t.Speed > 0,
                     To = string.IsNullOrEmpty(t.To) ? null : "To " + t.To
                 };
                 List<Tuple<int, string, string>> list;
-                if (problems.TryGetValue(t.I, out list) && list.Count > 0)
+                if (problems.TryGetValue(t.Id, out list) && list.Count > 0)
                 {
                     // The worst level comes first. List.Sort is not stable, so the order among
                     // equal levels is not fixed.
@@ -317,7 +317,7 @@ namespace Briritor.LiveMap
                 }
 
                 (double, int, List<(string, int)>) w;
-                if (wear.TryGetValue(t.I, out w) && w.Item3.Count > 0)
+                if (wear.TryGetValue(t.Id, out w) && w.Item3.Count > 0)
                 {
                     // The lowest condition comes first, so "down to" gives the worst one.
                     w.Item3.Sort((a, b) => a.Item2.CompareTo(b.Item2));
@@ -327,12 +327,12 @@ namespace Briritor.LiveMap
 
                 List<KeyValuePair<string, double>> lowest;
                 // Only trains with a locomotive that has details get readouts here.
-                if (gauges.TryGetValue(t.I, out lowest))
+                if (gauges.TryGetValue(t.Id, out lowest))
                     foreach (var g in lowest)
                         row.Gauges.Add(new TipLine { Kind = TipLineKind.Gauge, Text = g.Key, Percent = (float)g.Value,
                             Tone = LevelColor(GaugeLevel(g.Value)), Empty = GaugeLevel(g.Value) == 2 });
                 (double, int, List<(string, int)>) totals;
-                if (wear.TryGetValue(t.I, out totals) && totals.Item2 > 0)
+                if (wear.TryGetValue(t.Id, out totals) && totals.Item2 > 0)
                 {
                     // This averages every car with a known condition, not just worn ones, so a
                     // train with no worn car still gets it. 50, 71 and 90 give 70, which is green.
@@ -344,14 +344,14 @@ namespace Briritor.LiveMap
 
                 var line = new List<string>();
                 string mode;
-                if (t.M != null && Modes.TryGetValue(t.M, out mode))
-                    line.Add(t.Mx > 0 && t.M != "Off" ? string.Format("{0} up to {1} mph", mode, t.Mx) : mode);
-                if (!string.IsNullOrEmpty(t.Cw)) line.Add(t.Cw);
+                if (t.Mode != null && Modes.TryGetValue(t.Mode, out mode))
+                    line.Add(t.MaxMph > 0 && t.Mode != "Off" ? string.Format("{0} up to {1} mph", mode, t.MaxMph) : mode);
+                if (!string.IsNullOrEmpty(t.Crew)) line.Add(t.Crew);
                 // The locomotive count is given only for two or more.
-                if (t.U > 1) line.Add(Plural(t.U, "locomotive", "locomotives"));
+                if (t.Units > 1) line.Add(Plural(t.Units, "locomotive", "locomotives"));
                 // A train with no cars reads "Light engine".
-                line.Add(t.C > 0 ? Plural(t.C, "car", "cars") : "Light engine");
-                if (t.Ft > 0) line.Add(N(t.Ft) + " ft");
+                line.Add(t.CarCount > 0 ? Plural(t.CarCount, "car", "cars") : "Light engine");
+                if (t.Feet > 0) line.Add(N(t.Feet) + " ft");
                 var grade = MapModel.GradeWords(t);
                 if (!string.IsNullOrEmpty(grade)) line.Add(grade);
                 row.Meta = string.Join(", ", line);
@@ -401,7 +401,7 @@ namespace Briritor.LiveMap
             foreach (var t in m.Trains)
             {
                 var lead = m.LeadOf(t);
-                items.Add(new SearchItem { Kind = "train", Name = t.N, Detail = "Train, " + (t.S > 0 ? string.Format("{0} mph", t.S) : "stopped"), Index = t.I,
+                items.Add(new SearchItem { Kind = "train", Name = t.Name, Detail = "Train, " + (t.Speed > 0 ? string.Format("{0} mph", t.Speed) : "stopped"), Index = t.Id,
                     X = lead != null ? lead.Fx : 0, Z = lead != null ? lead.Fz : 0 });
             }
             if (players)
@@ -434,7 +434,7 @@ namespace Briritor.LiveMap
                 // A lead car is covered by its train's own entry.
                 if (c.Train == d.Key && m.TrainById.ContainsKey(d.Key)) continue;
                 var train = c.Train != 0 && m.TrainById.TryGetValue(c.Train, out holder) ? holder : null;
-                items.Add(new SearchItem { Kind = "car", Name = d.Value.Name, Detail = train != null ? "Car in " + train.N + "'s train" :
+                items.Add(new SearchItem { Kind = "car", Name = d.Value.Name, Detail = train != null ? "Car in " + train.Name + "'s train" :
                     string.IsNullOrEmpty(d.Value.Destination) ? "Car" : d.Value.Destination,
                     Index = d.Key, X = (c.Fx + c.Rx) / 2, Z = (c.Fz + c.Rz) / 2 });
             }
@@ -494,7 +494,7 @@ namespace Briritor.LiveMap
                 MapTrain t;
                 var train = m.Cars.TryGetValue(id, out c) && c.Train != 0 && m.TrainById.TryGetValue(c.Train, out t) ? t : null;
                 // The train is named only for cars other than its lead car.
-                tip.Line(train != null && train.I != id ? m.CarLabel(id) + ", in " + train.N + "'s train" : m.CarLabel(id));
+                tip.Line(train != null && train.Id != id ? m.CarLabel(id) + ", in " + train.Name + "'s train" : m.CarLabel(id));
             }
             if (ids.Count > 5) tip.Line("and " + Plural(ids.Count - 5, "more car", "more cars"));
         }

@@ -260,19 +260,19 @@ namespace Briritor.LiveMap
             {
                 JObject o = token as JObject;
                 if (o == null) continue;
-                MapTrain x = new MapTrain
+                MapTrain train = new MapTrain
                 {
-                    I = Int(o["i"]), N = Str(o["n"]) ?? "", S = Int(o["s"]), M = Str(o["m"]), C = Int(o["c"]), U = Int(o["u"]), Ft = Int(o["ft"]), To = Str(o["to"]),
-                    Mx = Int(o["mx"]), Cw = Str(o["cw"]), Tt = Str(o["tt"]),
+                    Id = Int(o["i"]), Name = Str(o["n"]) ?? "", Speed = Int(o["s"]), Mode = Str(o["m"]), CarCount = Int(o["c"]), Units = Int(o["u"]), Feet = Int(o["ft"]), To = Str(o["to"]),
+                    MaxMph = Int(o["mx"]), Crew = Str(o["cw"]), Symbol = Str(o["tt"]),
                 };
                 JArray gr = Arr(o["gr"]);
-                if (gr != null && gr.Count >= 2 && IsNum(gr[0])) x.Gr = new[] { Int(gr[0]), Int(gr[1]) };
+                if (gr != null && gr.Count >= 2 && IsNum(gr[0])) train.Grade = new[] { Int(gr[0]), Int(gr[1]) };
                 JArray ids = Arr(o["ids"]);
-                if (ids != null) x.Ids = ids.Select(v => Int(v)).ToArray();
+                if (ids != null) train.Ids = ids.Select(v => Int(v)).ToArray();
                 JArray wp = Arr(o["wp"]);
-                if (wp != null && wp.Count >= 2) x.Wp = new[] { Num(wp[0]) * scale, Num(wp[1]) * scale };
-                Trains.Add(x);
-                TrainById[x.I] = x;
+                if (wp != null && wp.Count >= 2) train.Waypoint = new[] { Num(wp[0]) * scale, Num(wp[1]) * scale };
+                Trains.Add(train);
+                TrainById[train.Id] = train;
             }
             SwitchStates = Str(data["sw"]); BlockStates = Str(data["bo"]); SignalStates = Str(data["sa"]);
 
@@ -593,8 +593,8 @@ namespace Briritor.LiveMap
             if (problem == 2) return 1;                   // needs oil
             if (problem == 3)                             // handbrake dragging
             {
-                // A dragging handbrake counts only on a car in a known train whose S is above 0.
-                MapTrain t; return car.Train != 0 && TrainById.TryGetValue(car.Train, out t) && t.S > 0 ? 2 : 0;
+                // A dragging handbrake counts only on a car in a known train whose Speed is above 0.
+                MapTrain t; return car.Train != 0 && TrainById.TryGetValue(car.Train, out t) && t.Speed > 0 ? 2 : 0;
             }
             return 0;
         }
@@ -644,7 +644,7 @@ namespace Briritor.LiveMap
         public MapCar LeadOf(MapTrain t)
         {
             MapCar lead;
-            return Cars.TryGetValue(t.I, out lead) ? lead : null;
+            return Cars.TryGetValue(t.Id, out lead) ? lead : null;
         }
 
         public bool TrainMiddle(int id, out double x, out double z)
@@ -674,12 +674,12 @@ namespace Briritor.LiveMap
                 // Ordered by distance between front ends. Without a lead car every distance ties
                 // at 0, and the stable sort keeps dictionary order.
                 MapCar lead = LeadOf(t);
-                cars = Cars.Values.Where(c => c.Train == t.I)
+                cars = Cars.Values.Where(c => c.Train == t.Id)
                            .OrderBy(c => lead != null ? Hypot(c.Fx - lead.Fx, c.Fz - lead.Fz) : 0)
                            .Select(c => c.Id).ToList();
             }
             // the lead sits in the back half: turn the list round
-            if (cars.IndexOf(t.I) > (cars.Count - 1) / 2.0) cars.Reverse();
+            if (cars.IndexOf(t.Id) > (cars.Count - 1) / 2.0) cars.Reverse();
             return cars;
         }
 
@@ -700,7 +700,7 @@ namespace Briritor.LiveMap
             if (nearest != null && nearest.Train != 0)
             {
                 MapTrain t;
-                if (TrainById.TryGetValue(nearest.Train, out t)) { train = t.I; return "Riding " + t.N; }
+                if (TrainById.TryGetValue(nearest.Train, out t)) { train = t.Id; return "Riding " + t.Name; }
             }
             if (Track != null)
             {
@@ -720,15 +720,15 @@ namespace Briritor.LiveMap
 
         public static string GradeWords(MapTrain t)
         {
-            if (t.Gr == null) return "";
-            double pct = Math.Abs(t.Gr[0]) / 10.0;
+            if (t.Grade == null) return "";
+            double pct = Math.Abs(t.Grade[0]) / 10.0;
             string p = pct.ToString("0.0", CultureInfo.InvariantCulture) + "%";
             // Grade comes in tenths of a percent: 15 reads as 1.5%. The moving wording, used when
-            // Gr[1] is 1 and S is above 0, starts at 0.3%; the standing wording starts at 0.5%.
-            if (t.Gr[1] == 1 && t.S > 0)
+            // Grade[1] is 1 and Speed is above 0, starts at 0.3%; the standing wording starts at 0.5%.
+            if (t.Grade[1] == 1 && t.Speed > 0)
             {
                 if (pct < 0.3) return "";
-                return t.Gr[0] > 0 ? "climbing " + p : "going down " + p;
+                return t.Grade[0] > 0 ? "climbing " + p : "going down " + p;
             }
             return pct >= 0.5 ? "standing on a " + p + " grade" : "";
         }

@@ -945,7 +945,7 @@ namespace Briritor.LiveMap
         {
             if (!Layers.waypoints) return Enumerable.Empty<MapTrain>();
             // Wp holds x then z.
-            return Model.Trains.Where(t => t.Wp != null);
+            return Model.Trains.Where(t => t.Waypoint != null);
         }
 
         private void DrawWaypoints(MapView v, MapTarget picked, int follow)
@@ -955,12 +955,12 @@ namespace Briritor.LiveMap
             Moving.Batch(false);
             foreach (var t in WaypointTrains())
             {
-                if (!InBox(x0, x1, z0, z1, t.Wp[0], t.Wp[1])) continue;
-                var x = v.SX(t.Wp[0]);
-                var y = v.SY(t.Wp[1]);
+                if (!InBox(x0, x1, z0, z1, t.Waypoint[0], t.Waypoint[1])) continue;
+                var x = v.SX(t.Waypoint[0]);
+                var y = v.SY(t.Waypoint[1]);
                 // A flag on a pole standing on the waypoint.
                 Moving.Segment(x, y, x, y - 18, 3.5f, MapColor.Night);
-                Moving.Segment(x, y, x, y - 18, 1.8f, t.I == idx ? MapColor.Moon : MapColor.Haze);
+                Moving.Segment(x, y, x, y - 18, 1.8f, t.Id == idx ? MapColor.Moon : MapColor.Haze);
                 Moving.Tri(x + 1, y - 18, x + 13, y - 14, x + 1, y - 10, MapColor.Amber);
                 _pts.Clear();
                 _pts.Add(x + 1); _pts.Add(y - 18);
@@ -971,8 +971,8 @@ namespace Briritor.LiveMap
                 Moving.Stroke(_pts, 1.2f, MapColor.Night, false, null);
                 Moving.Disc(x, y, 2.6f, MapColor.Amber);
                 // The name shows from scale 0.08, and always for the picked or followed train.
-                if (v.Scale >= 0.08 || t.I == idx || t.I == follow)
-                    _later.Add(Text(t.N, x + 16, y - 14, 12, MapColor.Amber, 700, false,
+                if (v.Scale >= 0.08 || t.Id == idx || t.Id == follow)
+                    _later.Add(Text(t.Name, x + 16, y - 14, 12, MapColor.Amber, 700, false,
                         outline: MapColor.Night, outlineWidth: 2));
             }
             Flush(Moving);
@@ -1180,10 +1180,10 @@ namespace Briritor.LiveMap
         // the one under the cursor or pinned.
         private int Rank(MapTrain t, MapTarget hover, MapTarget pinned, int follow)
         {
-            if (t.I == follow) return 2;
-            if (hover != null && hover.Kind == MapKind.Car && hover.Train == t.I) return 1;
+            if (t.Id == follow) return 2;
+            if (hover != null && hover.Kind == MapKind.Car && hover.Train == t.Id) return 1;
             if (pinned != null && pinned.Kind == MapKind.Car
-                && Model.Cars.TryGetValue(pinned.Index, out var pc) && pc.Train == t.I) return 1;
+                && Model.Cars.TryGetValue(pinned.Index, out var pc) && pc.Train == t.Id) return 1;
             return 0;
         }
 
@@ -1210,8 +1210,8 @@ namespace Briritor.LiveMap
                 var ox = -dy / len;
                 var oy = dx / len;
                 if (oy > 0) { ox = -ox; oy = -oy; }
-                riders.TryGetValue(t.I, out var crew);
-                var name = crew != null ? t.N + " · " + string.Join(", ", crew) : t.N;
+                riders.TryGetValue(t.Id, out var crew);
+                var name = crew != null ? t.Name + " · " + string.Join(", ", crew) : t.Name;
                 var gap = Math.Max(14, 3.1f * (float) v.Scale + 12);
                 var w = Measure(name, 13.5f, 700, false) + 8;
                 // The candidate spots are above the lead car, then below it, then beyond its front
@@ -1237,7 +1237,7 @@ namespace Briritor.LiveMap
                 if (at == null) continue;
                 taken.Add(new MapRect(at.Value.Item1 - w / 2, at.Value.Item2 - 9, w, 18));
                 Moving.Label(Text(name, at.Value.Item1, at.Value.Item2, 13.5f,
-                    t.I == follow ? MapColor.Amber : MapColor.Moon, 700, true,
+                    t.Id == follow ? MapColor.Amber : MapColor.Moon, 700, true,
                     outline: MapColor.Night, outlineWidth: 2));
             }
             // Players are drawn after this, so their labels avoid these boxes.
@@ -1542,13 +1542,13 @@ namespace Briritor.LiveMap
             int train = int.MinValue;
             foreach (var t in waypoints)
             {
-                var bx = v.SX(t.Wp[0]);
-                var by = v.SY(t.Wp[1]);
+                var bx = v.SX(t.Waypoint[0]);
+                var by = v.SY(t.Waypoint[1]);
                 // The flag as well as the mark on the track.
                 var d = Math.Min(Dist(bx, by, px, py), Dist(bx + 6, by - 14, px, py));
                 if (d >= bestT) continue;
                 bestT = d;
-                train = t.I;
+                train = t.Id;
             }
             if (train != int.MinValue) return new MapTarget { Kind = MapKind.Waypoint, Index = train, X = px, Y = py };
             if (SignalsShown(v))
@@ -1690,7 +1690,7 @@ namespace Briritor.LiveMap
                     // Players are kept by name and are gone once no one has it.
                     return !PlayersShown() || Model.Players.All(p => p.Name != t.Name);
                 case MapKind.Waypoint:
-                    return !Layers.waypoints || !Model.TrainById.TryGetValue(t.Index, out var tw) || tw.Wp == null;
+                    return !Layers.waypoints || !Model.TrainById.TryGetValue(t.Index, out var tw) || tw.Waypoint == null;
                 case MapKind.Place:
                     return !PlacesShown(v);
                 case MapKind.Sign:
@@ -1742,9 +1742,9 @@ namespace Briritor.LiveMap
                     y = v.SY(p.Z);
                     return true;
                 case MapKind.Waypoint:
-                    if (!Model.TrainById.TryGetValue(target.Index, out var t) || t.Wp == null) return false;
-                    x = v.SX(t.Wp[0]);
-                    y = v.SY(t.Wp[1]);
+                    if (!Model.TrainById.TryGetValue(target.Index, out var t) || t.Waypoint == null) return false;
+                    x = v.SX(t.Waypoint[0]);
+                    y = v.SY(t.Waypoint[1]);
                     return true;
                 case MapKind.Place:
                     if (target.Index < 0 || target.Index >= Model.Track.Places.Count) return false;
