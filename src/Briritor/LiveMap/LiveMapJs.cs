@@ -67,7 +67,7 @@ namespace Briritor.LiveMap
     // One segment of run a slow order covers.
     internal sealed class MapStep
     {
-        public MapSeg Q;
+        public MapSeg Segment;
         public bool Back;
     }
 

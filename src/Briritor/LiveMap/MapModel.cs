@@ -476,7 +476,7 @@ namespace Briritor.LiveMap
             {
                 if (seen[q0.Index] || !eligible(q0)) continue;
                 seen[q0.Index] = true;
-                List<MapStep> all = new List<MapStep> { new MapStep { Q = q0, Back = false } };
+                List<MapStep> all = new List<MapStep> { new MapStep { Segment = q0, Back = false } };
                 foreach (bool fwd in new[] { true, false })
                 {
                     MapSeg cur = q0;
@@ -499,8 +499,8 @@ namespace Briritor.LiveMap
                         bool back = q.KeyB == key;
                         // The backward walk prepends, so each inserted step's direction is flipped
                         // to read forward across the whole list.
-                        if (fwd) all.Add(new MapStep { Q = q, Back = back });
-                        else all.Insert(0, new MapStep { Q = q, Back = !back });
+                        if (fwd) all.Add(new MapStep { Segment = q, Back = back });
+                        else all.Insert(0, new MapStep { Segment = q, Back = !back });
                         // Entering a segment at its B end means it is ridden B to A, so the walk
                         // leaves by its A end.
                         key = back ? q.KeyA : q.KeyB;
@@ -515,21 +515,21 @@ namespace Briritor.LiveMap
         // The point a fraction of the way along a run, travel direction.
         private static double[] RunPoint(List<MapStep> run, double fraction)
         {
-            double goal = run.Sum(step => step.Q.Length) * fraction;
+            double goal = run.Sum(step => step.Segment.Length) * fraction;
             for (int n = 0; n < run.Count; n++)
             {
                 MapStep step = run[n];
-                if (goal <= step.Q.Length || n == run.Count - 1)
+                if (goal <= step.Segment.Length || n == run.Count - 1)
                 {
                     // t grows in proportion to distance within a segment, so on a curve the point
                     // is near, not exactly at, that distance. A zero-length segment gives its
                     // midpoint. The last step also catches overshoot from rounding.
-                    double t = step.Q.Length > 0 ? Math.Max(0, Math.Min(1, goal / step.Q.Length)) : 0.5;
-                    return BezierAt(step.Q, step.Back ? 1 - t : t);
+                    double t = step.Segment.Length > 0 ? Math.Max(0, Math.Min(1, goal / step.Segment.Length)) : 0.5;
+                    return BezierAt(step.Segment, step.Back ? 1 - t : t);
                 }
-                goal -= step.Q.Length;
+                goal -= step.Segment.Length;
             }
-            return BezierAt(run[0].Q, 0.5);
+            return BezierAt(run[0].Segment, 0.5);
         }
 
         public void BuildRuns()
@@ -541,7 +541,7 @@ namespace Briritor.LiveMap
             foreach (List<MapStep> run in RunsOf(q => q.State == 0 && (q.Flags & 2) == 0 && (q.Flags & 4) == 0 && q.Kind != 2 && SpeedOf(q) > 0,
                                                  (a, b) => SpeedOf(a) == SpeedOf(b)))
             {
-                double length = run.Sum(step => step.Q.Length);
+                double length = run.Sum(step => step.Segment.Length);
                 // Runs under 300 units get no marker. Longer ones get one per whole 2500 units, at
                 // least one, each at the centre of an equal slice: 6000 units gives two markers,
                 // at 25% and 75%.
@@ -550,7 +550,7 @@ namespace Briritor.LiveMap
                 for (int n = 0; n < panels; n++)
                 {
                     double[] p = RunPoint(run, (n + 0.5) / panels);
-                    Zones.Add(new MapZone { Mph = SpeedOf(run[0].Q), X = p[0], Z = p[1] });
+                    Zones.Add(new MapZone { Mph = SpeedOf(run[0].Segment), X = p[0], Z = p[1] });
                 }
             }
 
@@ -566,18 +566,18 @@ namespace Briritor.LiveMap
                 int posted = 9, built = 0;
                 foreach (MapStep s in run)
                 {
-                    int? r = Restricted[s.Q.Index];
+                    int? r = Restricted[s.Segment.Index];
                     if (r != null && (order == null || r.Value < order.Value)) order = r;
-                    int c = Digit(PostedClasses, s.Q.Index);
+                    int c = Digit(PostedClasses, s.Segment.Index);
                     posted = Math.Min(posted, c > 0 ? c : 9);
-                    built = Math.Max(built, Digit(BuiltClasses, s.Q.Index));
+                    built = Math.Max(built, Digit(BuiltClasses, s.Segment.Index));
                 }
-                List<int> limits = run.Select(step => SpeedOf(step.Q)).Where(v => v > 0).ToList();
+                List<int> limits = run.Select(step => SpeedOf(step.Segment)).Where(v => v > 0).ToList();
                 double[] mid = RunPoint(run, 0.5);
                 // Mph is the lowest known speed in the run. With none, the posted class sets it,
                 // and 9 reads as 120.
                 SlowRuns.Add(new MapSlow { Run = run, Mph = limits.Count > 0 ? limits.Min() : ClassSpeed(posted), Posted = posted, Built = built,
-                    Condition = order, Length = run.Sum(step => step.Q.Length), X = mid[0], Z = mid[1] });
+                    Condition = order, Length = run.Sum(step => step.Segment.Length), X = mid[0], Z = mid[1] });
             }
         }
 

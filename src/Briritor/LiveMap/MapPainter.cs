@@ -1648,7 +1648,7 @@ namespace Briritor.LiveMap
                         // its run the answer; the nearest over all runs wins.
                         for (var k = 0; k <= 12; k++)
                         {
-                            var t = MapModel.BezierAt(seg.Q, k / 12.0);
+                            var t = MapModel.BezierAt(seg.Segment, k / 12.0);
                             float x = v.SX(t[0]);
                             float y = v.SY(t[1]);
                             if (k > 0)
