@@ -371,16 +371,16 @@ namespace Briritor.LiveMap
             // Fingerprint of posted classes and restrictions before this read, compared with the
             // one after. For classes "3401" and restrictions {2: 10, 5: none} it reads
             // "3401|2=10;5=". Runs are rebuilt only when it changes.
-            string sidings = PostedClasses + "|" + string.Join(";", Restricted.Select(r => r.Key + "=" + r.Value));
+            string before = PostedClasses + "|" + string.Join(";", Restricted.Select(r => r.Key + "=" + r.Value));
             // one digit per segment, kept only for the track version and segment count it was cut for
-            string need = Str(data["pc"]);
+            string posted = Str(data["pc"]);
             // Classes count only when shipped for the loaded track version with exactly one digit
             // per segment. Otherwise PostedClasses is null, BuiltClasses empty and no restrictions
             // are kept.
-            bool same = Track != null && Int(data["track"], -1) == Track.Version && need != null && need.Length == Track.Segments.Count;
-            PostedClasses = same ? need : null;
-            string gear = Str(data["gc"]);
-            BuiltClasses = same && gear != null && gear.Length == need.Length ? gear : "";
+            bool same = Track != null && Int(data["track"], -1) == Track.Version && posted != null && posted.Length == Track.Segments.Count;
+            PostedClasses = same ? posted : null;
+            string graded = Str(data["gc"]);
+            BuiltClasses = same && graded != null && graded.Length == posted.Length ? graded : "";
             Restricted.Clear();
             if (same)
             {
@@ -398,8 +398,8 @@ namespace Briritor.LiveMap
                             Restricted[index] = t.Count > 1 && IsNum(t[1]) && Num(t[1]) >= 0 ? (int?)Int(t[1]) : null;
                     }
             }
-            string gears = PostedClasses + "|" + string.Join(";", Restricted.Select(r => r.Key + "=" + r.Value));
-            if (sidings != gears) { BuildRuns(); StaticVersion++; }  // the runs depend on the posted classes and restrictions
+            string after = PostedClasses + "|" + string.Join(";", Restricted.Select(r => r.Key + "=" + r.Value));
+            if (before != after) { BuildRuns(); StaticVersion++; }  // the runs depend on the posted classes and restrictions
         }
         public string Switches()
         {
@@ -764,14 +764,14 @@ namespace Briritor.LiveMap
             foreach (KeyValuePair<int, MapCarInfo> p in Details)
             {
                 string dest;
-                bool handling;
-                if (!WaybillOf(p.Value, out dest, out handling)) continue;
+                bool arrived;
+                if (!WaybillOf(p.Value, out dest, out arrived)) continue;
                 string to = Fold(dest);
                 // Exact folded match, or the destination starting with the place's name when that
                 // name is over four characters. "coaldock" takes "coaldockno2", while a name of
                 // four characters or fewer must match exactly.
                 if (to != name && !(to.StartsWith(name, StringComparison.Ordinal) && name.Length > 4)) continue;
-                (handling ? spotted : coming).Add(p.Key);
+                (arrived ? spotted : coming).Add(p.Key);
             }
         }
 
