@@ -145,7 +145,7 @@ namespace Briritor.LiveMap
                     var fields = new List<KeyValuePair<string, string>>
                     {
                         new KeyValuePair<string, string>("key", key),
-                        new KeyValuePair<string, string>("mod", "railcom-0.6.25"),
+                        new KeyValuePair<string, string>("mod", LiveMapMod.Version),
                         new KeyValuePair<string, string>("listed", listed ? "1" : "0"),
                     };
                     // The save field is sent only when there is a name.
@@ -219,7 +219,7 @@ namespace Briritor.LiveMap
                 request.redirectLimit = 0;
                 request.SetRequestHeader("Content-Type", contentType);
                 // If this header can't be set, the upload goes on without it.
-                try { request.SetRequestHeader("User-Agent", "BriritorLiveMap/railcom-0.6.25 (Railroader " + Application.version + ")"); }
+                try { request.SetRequestHeader("User-Agent", "BriritorLiveMap/" + LiveMapMod.Version + " (Railroader " + Application.version + ")"); }
                 catch (Exception) { }
 
                 request.SendWebRequest();

@@ -132,7 +132,7 @@ namespace Briritor.LiveMap
             Field(body, "key", settings.key);
             Field(body, "railroad", courier.Railroad);
             Field(body, "role", role);
-            Field(body, "mod", "railcom-0.6.25");
+            Field(body, "mod", LiveMapMod.Version);
             if (_sending.Count > 0)
             {
                 Field(body, "results", ResultsJson(_sending));
@@ -155,7 +155,7 @@ namespace Briritor.LiveMap
                 // A header that can't be set mustn't stop the ask, so it gets its own try.
                 try
                 {
-                    request.SetRequestHeader("User-Agent", "BriritorLiveMap/railcom-0.6.25" +
+                    request.SetRequestHeader("User-Agent", "BriritorLiveMap/" + LiveMapMod.Version +
                                                            " (Railroader " + Application.version + ")");
                 }
                 catch (Exception)

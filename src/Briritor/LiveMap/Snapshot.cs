@@ -53,8 +53,7 @@ namespace Briritor.LiveMap
             SpottedValue = 0.6f;
 
         /// <summary>
-        /// These kind codes go out in each car row. KindOf returns the same numbers as literals, so
-        /// the two must change together.
+        /// These kind codes go out in each car row.
         /// </summary>
         private const int Freight = 0;
         private const int Locomotive = 1;
@@ -228,7 +227,7 @@ namespace Briritor.LiveMap
             JsonOut json = new JsonOut(1048576);
             json.Obj().Name("v").Val(Format).Name("kind").Val("track").Name("version").Val(version)
                 .Name("sent").Val(NowMs()).Name("scale").Val(Scale).Name("game").Val(Application.version)
-                .Name("mod").Val("railcom-0.6.25").Name("name").Val(RailroadName());
+                .Name("mod").Val(LiveMapMod.Version).Name("name").Val(RailroadName());
             // Bounds cover only the end points of built segments (state 0); curve handles are left
             // out.
             int minX = int.MaxValue, minZ = int.MaxValue, maxX = int.MinValue, maxZ = int.MinValue;
@@ -757,14 +756,14 @@ namespace Briritor.LiveMap
         /// </summary>
         private static double RunLength(Graph graph, TrackNode from, TrackSegment leg)
         {
-            double n = 0;
+            double meters = 0;
             TrackNode node = from;
             TrackSegment t = leg;
             TrackSegment next;
             for (int steps = 0; t != null && steps < 64; t = next, steps++)
             {
-                n += t.GetLength();
-                if (n >= 80)
+                meters += t.GetLength();
+                if (meters >= 80)
                     break;
                 TrackNode other = t.GetOtherNode(node);
                 if (other == null)
@@ -776,7 +775,7 @@ namespace Briritor.LiveMap
                 // The segment at the node that isn't the one just walked.
                 next = ReferenceEquals(connected[0], t) ? connected[1] : connected[0];
             }
-            return n;
+            return meters;
         }
 
         /// <summary>
@@ -1397,10 +1396,10 @@ namespace Briritor.LiveMap
             }
             try
             {
-                if (CtcMachine.States(trackVersion, out int machine, out string locks, out string levers))
+                if (CtcMachine.States(trackVersion, out int machine, out string levers, out string lamps))
                 {
-                    json.Name("cm").Val(machine).Name("ck").Val(locks).Name("cl").Val(levers);
-                    hash = Protocol.Mix(Protocol.Mix(Protocol.Mix(hash, machine + 15484), Protocol.Fnv(locks)), Protocol.Fnv(levers));
+                    json.Name("cm").Val(machine).Name("ck").Val(levers).Name("cl").Val(lamps);
+                    hash = Protocol.Mix(Protocol.Mix(Protocol.Mix(hash, machine + 15484), Protocol.Fnv(levers)), Protocol.Fnv(lamps));
                 }
             }
             catch (Exception) { }
@@ -1687,17 +1686,17 @@ namespace Briritor.LiveMap
         private static int KindOf(Car car)
         {
             if (car is BaseLocomotive)
-                return 1;
+                return Locomotive;
             CarType t = car.CarType;
             if (t.IsTender)
-                return 2;
+                return Tender;
             if (t.IsCaboose)
-                return 4;
+                return Caboose;
             if (t.IsCoach || t.IsBaggage)
-                return 3;
+                return Passenger;
             if (t.IsMaintenanceOfWay)
-                return 5;
-            return 0;
+                return Maintenance;
+            return Freight;
         }
 
         /// <summary>
@@ -1930,7 +1929,7 @@ namespace Briritor.LiveMap
 
         private static int ReachableIndustries()
         {
-            int n = 0;
+            int count = 0;
             IEnumerable<Area> areas = OpsController.Shared?.Areas;
             if (areas == null)
                 return 0;
@@ -1938,10 +1937,10 @@ namespace Briritor.LiveMap
                 if (area?.Industries != null)
                     foreach (Industry industry in area.Industries)
                     {
-                        try { if (industry != null && industry.IsEnabledReachable) n++; }
+                        try { if (industry != null && industry.IsEnabledReachable) count++; }
                         catch (Exception) { }
                     }
-            return n;
+            return count;
         }
 
         /// <summary>
@@ -1961,21 +1960,21 @@ namespace Briritor.LiveMap
                 spottedAt = name;
             if (area == null)
                 return null;
-            Color base_ = area.tagColor;
+            Color color = area.tagColor;
             if (!arrived)
             {
                 // On its way: the area's colour at full brightness.
-                float max = Mathf.Max(base_.r, Mathf.Max(base_.g, base_.b));
-                base_ = max < 0.01f ? Color.white
-                    : new Color(base_.r / max, base_.g / max, base_.b / max);
+                float max = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
+                color = max < 0.01f ? Color.white
+                    : new Color(color.r / max, color.g / max, color.b / max);
             }
             else
             {
                 // Spotted: the area's colour dimmed.
-                Color.RGBToHSV(base_, out float h, out float s, out float v);
-                base_ = Color.HSVToRGB(h, s, v * SpottedValue);
+                Color.RGBToHSV(color, out float h, out float s, out float v);
+                color = Color.HSVToRGB(h, s, v * SpottedValue);
             }
-            return "#" + ColorUtility.ToHtmlStringRGB(base_);
+            return "#" + ColorUtility.ToHtmlStringRGB(color);
         }
 
         private static string DestinationText(OpsController ops, Car car)
