@@ -228,7 +228,7 @@ namespace Briritor.LiveMap
             // Otherwise Windows' voice says the words.
             if (!RadioTap.CanSpeakText) { _say.Dequeue(); return; }
             // The report leaves the queue only once the radio has taken it.
-            if (RadioTap.TransmitTextOn(channel, line.Speaker, line.Words, "Microsoft David Desktop"))
+            if (RadioTap.TransmitTextOn(channel, line.Speaker, line.Words, DetectorWatch.Voice))
                 _say.Dequeue();
             // Otherwise the reports stayed queued, and the next call to Say says them.
         }

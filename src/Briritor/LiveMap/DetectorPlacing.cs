@@ -36,7 +36,7 @@ namespace Briritor.LiveMap {
           continue;
         var prior = MapModel.BezierAt(segment, 0);
         for (var step = 1; step <= Steps; step++) {
-          var next = MapModel.BezierAt(segment, step / 24.0);
+          var next = MapModel.BezierAt(segment, step / (double)Steps);
           var dx = next[0] - prior[0];
           var dz = next[1] - prior[1];
           var lengthSquared = dx * dx + dz * dz;
@@ -52,7 +52,7 @@ namespace Briritor.LiveMap {
             best = distanceSquared;
             spot = new TrackSpot {
               Segment = segment.Index,
-              T = ((step - 1) + t) / 24.0,
+              T = ((step - 1) + t) / Steps,
               X = fx,
               Z = fz,
               Heading = HeadingOf(dx, dz),
@@ -86,7 +86,7 @@ namespace Briritor.LiveMap {
       double meters = 0;
       var prior = MapModel.BezierAt(segment, 0);
       for (var step = 1; step <= Steps; step++) {
-        var mid = step / 24.0;
+        var mid = step / (double)Steps;
         var done = mid >= t;
         var point = MapModel.BezierAt(segment, done ? t : mid);
         meters += Math.Sqrt((point[0] - prior[0]) * (point[0] - prior[0])

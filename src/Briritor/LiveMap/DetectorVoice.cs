@@ -38,7 +38,7 @@ namespace Briritor.LiveMap {
       if (!Ready) return null;
       List<string> words = null;
       // If no brevity fits, the briefest words come back, and Line cuts them at 29 s.
-      for (var brevity = 0; brevity <= 8; brevity++) {
+      for (var brevity = 0; brevity <= DetectorWatch.Briefest; brevity++) {
         words = DetectorWatch.Clips(railroad, report, brevity);
         var seconds = Seconds(words);
         // A word with no clip ends the search with nothing.

@@ -326,7 +326,7 @@ namespace Briritor.LiveMap
                     clips.Add("you_have_a_defect");
                     clips.Add(stop);
                 }
-                int most = brief >= 8 ? 1 : brief >= 7 ? 2 : MostDefects;
+                int most = brief >= Briefest ? 1 : brief >= 7 ? 2 : MostDefects;
                 for (int i = 0; i < defects.Count && i < most; i++)
                 {
                     DefectClips(clips, defects[i], detector);
@@ -384,9 +384,9 @@ namespace Briritor.LiveMap
         {
             // For example, 12.34 rounds to 12.3, which gives whole 12 and tenth 3. The check below
             // keeps a tenth that comes out as 10 from being spoken as two digits.
-            var hundredths = Math.Round(milepost, 1);
-            whole = (long)Math.Floor(hundredths);
-            tenth = (int)Math.Round((hundredths - whole) * 10);
+            var rounded = Math.Round(milepost, 1);
+            whole = (long)Math.Floor(rounded);
+            tenth = (int)Math.Round((rounded - whole) * 10);
             if (tenth == 10) { whole++; tenth = 0; }
         }
 
