@@ -351,13 +351,13 @@ namespace Briritor.LiveMap
                 string ours = LiveMapMod.Directory;
                 // An existing settings file is never overwritten, so the import happens at most
                 // once.
-                if (File.Exists(Path.Combine(ours, "settings.json")))
+                if (File.Exists(Path.Combine(ours, Settings.FileName)))
                 {
                     return;
                 }
 
                 string other = SeparateModFolder();
-                if (other == null || !File.Exists(Path.Combine(other, "settings.json")))
+                if (other == null || !File.Exists(Path.Combine(other, Settings.FileName)))
                 {
                     return;
                 }
@@ -365,7 +365,7 @@ namespace Briritor.LiveMap
                 Directory.CreateDirectory(ours);
                 // settings.json is copied last, so it exists here only after the files before it
                 // were copied.
-                foreach (string name in new[] { "map.json", "news.json", "today.json", "settings.json" })
+                foreach (string name in new[] { "map.json", News.FileName, Today.FileName, Settings.FileName })
                 {
                     string from = Path.Combine(other, name);
                     // A file of that name already here (from an interrupted import, or written by

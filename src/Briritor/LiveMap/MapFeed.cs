@@ -77,8 +77,7 @@ namespace Briritor.LiveMap
                 if (now >= _nextState)
                 {
                     _nextState = now + StateSeconds;
-                    int _sparse;
-                    Model.ReadState(Snapshot.StateJson(_ids, _trackVersion, StateSeconds, out _sparse, false, _moves, false));
+                    Model.ReadState(Snapshot.StateJson(_ids, _trackVersion, StateSeconds, out int _, false, _moves, false));
                     FindCars();
                 }
 

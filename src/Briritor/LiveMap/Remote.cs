@@ -323,20 +323,20 @@ namespace Briritor.LiveMap
         /// Turns the switch at this index in the current track the way it was asked for, as the host. Returns why
         /// it couldn't, or null when the switch is set (or already was).
         /// </summary>
-        private string SetSwitch(int index, bool thrown, int trackVersion, int currentVersion, string by)
+        private string SetSwitch(int index, bool thrown, int askedVersion, int currentVersion, string by)
         {
             // Checked again per turn because the host can switch it off between asks.
             if (!Settings.Current.webControl)
             {
                 return "The host turned website control off.";
             }
-            TrainController boss = TrainController.Shared;
-            if (boss == null || !StateManager.IsHost)
+            TrainController controller = TrainController.Shared;
+            if (controller == null || !StateManager.IsHost)
             {
                 return "Only the host's game can set switches.";
             }
             // An index picked on another version of the track may name a different switch now.
-            if (trackVersion != currentVersion)
+            if (askedVersion != currentVersion)
             {
                 return "The track changed. Reload the map and try again.";
             }
@@ -351,7 +351,7 @@ namespace Briritor.LiveMap
                 return null;
             }
             // The game records the turn under "Website " and the cleaned name.
-            if (!boss.TrySetSwitch(node.id, thrown, "Website " + by, out string whyNot))
+            if (!controller.TrySetSwitch(node.id, thrown, "Website " + by, out string whyNot))
             {
                 return string.IsNullOrEmpty(whyNot) ? "The game wouldn't set it." : whyNot + ".";
             }

@@ -146,12 +146,12 @@ namespace Briritor.LiveMap
             {
                 foreach (KeyValuePair<string, string> pair in settings.saveKeys)
                 {
-                    string keyAnswer = (pair.Value ?? "").Trim();
+                    string key = (pair.Value ?? "").Trim();
                     // Entries with an empty save name or a key under 24 characters are dropped
                     // here.
-                    if (!string.IsNullOrEmpty(pair.Key) && keyAnswer.Length >= MinimumKeyLength)
+                    if (!string.IsNullOrEmpty(pair.Key) && key.Length >= MinimumKeyLength)
                     {
-                        saved[pair.Key] = keyAnswer;
+                        saved[pair.Key] = key;
                     }
                 }
             }
@@ -176,23 +176,23 @@ namespace Briritor.LiveMap
             {
                 return false;                          // no settings or no save: the key stays as it is
             }
-            string keyAnswer;
+            string key;
             if (settings.saveKeys.TryGetValue(save, out string own))
             {
-                keyAnswer = own;
+                key = own;
             }
             else
             {
                 // A save without its own key takes the spare. When that's empty, key becomes empty
                 // and Problem reports that there's no key.
-                keyAnswer = settings.spareKey;
+                key = settings.spareKey;
             }
             // Returning false when nothing changed lets callers skip acting on an unchanged key.
-            if (keyAnswer == settings.key)
+            if (key == settings.key)
             {
                 return false;
             }
-            settings.key = keyAnswer;
+            settings.key = key;
             return true;
         }
 

@@ -164,7 +164,7 @@ namespace Briritor.LiveMap
             }
             _heard = HubMapWire.TakeTalk(_heard, last, _pieces, _talks, _play, _ended);
             int channel = Radio.Channel;
-            if (channel < 1 || channel > 9) channel = Math.Max(1, Math.Min(9, RadioTap.DetectorChannel));
+            if (channel < 1 || channel > ChannelPlan.Channels) channel = Math.Max(1, Math.Min(ChannelPlan.Channels, RadioTap.DetectorChannel));
             foreach (HubMapWire.TalkPiece piece in _play)
             {
                 byte[] bytes;
