@@ -696,7 +696,7 @@ namespace Briritor.LiveMap
                 tr = train,
                 c = car,
             };
-            if (at != null) { item.x = Snapshot.D(at.Value.x); item.z = Snapshot.D(at.Value.z); }
+            if (at != null) { item.x = Snapshot.Tenths(at.Value.x); item.z = Snapshot.Tenths(at.Value.z); }
             Items.Add(item);
             // Trimmed on every add, so the list never holds more than Keep.
             if (Items.Count > Keep) Items.RemoveRange(0, Items.Count - Keep);

@@ -164,7 +164,7 @@ namespace Briritor.LiveMap
         /// Metres to whole tenths: 12.34 gives 123. Math.Round rounds halves to even, so 0.25 gives
         /// 2, not 3. NaN and infinity give 0 so the JSON stays numeric.
         /// </summary>
-        internal static int D(float meters)
+        internal static int Tenths(float meters)
         {
             if (float.IsNaN(meters) || float.IsInfinity(meters))
                 return 0;
@@ -250,14 +250,14 @@ namespace Briritor.LiveMap
                     // Remaps game flag bits to the map's own bit order: game bit 2 becomes 1, 8
                     // becomes 2, 16 becomes 4 and 4 becomes 8. Other game bits are dropped.
                     flags = ((bits & 2) != 0 ? 1 : 0) | ((bits & 8) != 0 ? 2 : 0) | ((bits & 16) != 0 ? 4 : 0) | ((bits & 4) != 0 ? 8 : 0);
-                    ax = D(a.x);
-                    az = D(a.z);
-                    hax = D(handleA.x);
-                    haz = D(handleA.z);
-                    hbx = D(handleB.x);
-                    hbz = D(handleB.z);
-                    bx = D(b.x);
-                    bz = D(b.z);
+                    ax = Tenths(a.x);
+                    az = Tenths(a.z);
+                    hax = Tenths(handleA.x);
+                    haz = Tenths(handleA.z);
+                    hbx = Tenths(handleB.x);
+                    hbz = Tenths(handleB.z);
+                    bx = Tenths(b.x);
+                    bz = Tenths(b.z);
                     limit = 0;
                     // A negative limit is sent as 0.
                     try { limit = Math.Max(0, segment.EffectiveSpeedLimitMph); }
@@ -338,9 +338,9 @@ namespace Briritor.LiveMap
                         if (area == null || string.IsNullOrEmpty(area.name))
                             continue;
                         name = area.name;
-                        x = D(area.Position.x);
-                        z = D(area.Position.z);
-                        radius = D(area.radius);
+                        x = Tenths(area.Position.x);
+                        z = Tenths(area.Position.z);
+                        radius = Tenths(area.radius);
                         color = "#" + ColorUtility.ToHtmlStringRGB(area.tagColor);
                         active = area.Industries != null
                             && area.Industries.Any(industry => industry != null && industry.IsEnabledReachable) ? 1 : 0;
@@ -374,9 +374,9 @@ namespace Briritor.LiveMap
                     for (int i = 0; i < points.Count; i++)
                     {
                         Vector3 at = WorldTransformer.WorldToGame(points[i].position);
-                        line[i * 3] = D(at.x);
-                        line[i * 3 + 1] = D(at.z);
-                        line[i * 3 + 2] = D(Mathf.Max(0.5f, points[i].width));
+                        line[i * 3] = Tenths(at.x);
+                        line[i * 3 + 1] = Tenths(at.z);
+                        line[i * 3 + 2] = Tenths(Mathf.Max(0.5f, points[i].width));
                     }
                     j.Arr();
                     foreach (int v in line)
@@ -483,7 +483,7 @@ namespace Briritor.LiveMap
                             byte kind = disp is PassengerStop ? (byte)1 : disp is Interchange ? (byte)2 : (byte)0;
                             places.Add(new PlaceInfo
                             {
-                                Name = name, Town = area.name, X = D(at.x), Z = D(at.z), Kind = kind,
+                                Name = name, Town = area.name, X = Tenths(at.x), Z = Tenths(at.z), Kind = kind,
                             });
                         }
                     }
@@ -714,7 +714,7 @@ namespace Briritor.LiveMap
                     failed++;
                     continue;
                 }
-                j.Arr().Val(D(at.x)).Val(D(at.z)).Val(ctc).Val(normalIndex).Val(reverseIndex);
+                j.Arr().Val(Tenths(at.x)).Val(Tenths(at.z)).Val(ctc).Val(normalIndex).Val(reverseIndex);
                 SwitchShape.WriteLeg(j, at.x, at.z, normal, pivot, Scale);
                 SwitchShape.WriteLeg(j, at.x, at.z, reverse, pivot, Scale);
                 j.EndArr();
@@ -859,7 +859,7 @@ namespace Briritor.LiveMap
                         int lastX = 0, lastZ = 0;
                         foreach (Vector3 p in points)
                         {
-                            int px = D(p.x), pz = D(p.z);
+                            int px = Tenths(p.x), pz = Tenths(p.z);
                             if (line.Count == 0)
                             {
                                 line.Add(px);
@@ -902,8 +902,8 @@ namespace Briritor.LiveMap
                     if (!TryPlaceSignal(sg, out Vector3 at, out Vector3 forward, out bool fromMarker))
                     { missed++; j.Null(); continue; }
                     if (fromMarker) marked++; else placed++;
-                    x = D(at.x);
-                    z = D(at.z);
+                    x = Tenths(at.x);
+                    z = Tenths(at.z);
                     // Degrees clockwise from +z in the range -180 to 180. A forward of (1, 0, 0)
                     // gives 90.
                     heading = (int)Math.Round(Math.Atan2(forward.x, forward.z) * 180 / Math.PI);
@@ -1025,8 +1025,8 @@ namespace Briritor.LiveMap
             List<string> names = new List<string>(players.Count);
             foreach (KeyValuePair<string, Vector3> player in players)
             {
-                int x = D(player.Value.x);
-                int z = D(player.Value.z);
+                int x = Tenths(player.Value.x);
+                int z = Tenths(player.Value.z);
                 j.Arr().Val(player.Key).Val(x).Val(z).EndArr();
                 hash = Protocol.Mix(Protocol.Mix(Protocol.Mix(hash, Protocol.Fnv(player.Key)), x / Scale), z / Scale);
                 names.Add(player.Key);
@@ -1117,8 +1117,8 @@ namespace Briritor.LiveMap
                             continue;
                         name = ((IIndustryTrackDisplayable)stop).DisplayName;
                         Vector3 at = ((IIndustryTrackDisplayable)stop).CenterPoint;
-                        x = D(at.x);
-                        z = D(at.z);
+                        x = Tenths(at.x);
+                        z = Tenths(at.z);
                         foreach (KeyValuePair<string, PassengerStop.WaitingInfo> group in stop.Waiting)
                         {
                             int count = group.Value.Total;
@@ -1238,11 +1238,11 @@ namespace Briritor.LiveMap
                     id = ids.Of(car.id);
                     // 0 when the car is in no locomotive's consist.
                     lead = leadOf.TryGetValue(car, out leader) && leader != null ? ids.Of(leader.id) : 0;
-                    x0 = D(body[0].x);
-                    z0 = D(body[0].z);
-                    x1 = D(body[1].x);
-                    z1 = D(body[1].z);
-                    length = D(car.carLength);
+                    x0 = Tenths(body[0].x);
+                    z0 = Tenths(body[0].z);
+                    x1 = Tenths(body[1].x);
+                    z1 = Tenths(body[1].z);
+                    length = Tenths(car.carLength);
                 }
                 catch (Exception) { continue; }
                 // The row is id, x0, z0, x1, z1, length, kind, freight colour or null, lead id.
@@ -1650,8 +1650,8 @@ namespace Briritor.LiveMap
                         : ps.Kind == "SpeedResume" ? "g" : "o";
                     text = ps.Text ?? "";
                     mph = ps.Mph;
-                    x = D(ps.Position.x);
-                    z = D(ps.Position.z);
+                    x = Tenths(ps.Position.x);
+                    z = Tenths(ps.Position.z);
                 }
                 catch (Exception) { continue; }
                 j.Arr().Val(kind).Val(text);
@@ -1723,8 +1723,8 @@ namespace Briritor.LiveMap
                     return;
                 Location location = Graph.Shared.ResolveLocationString(spot);
                 Vector3 at = Graph.Shared.GetPosition(location);
-                x = D(at.x);
-                z = D(at.z);
+                x = Tenths(at.x);
+                z = Tenths(at.z);
                 hasWaypoint = true;
             }
             catch (Exception) { hasWaypoint = false; }
@@ -1811,8 +1811,8 @@ namespace Briritor.LiveMap
                             if (ps != null)
                             {
                                 Vector3 at = ((IIndustryTrackDisplayable)ps).CenterPoint;
-                                x = D(at.x);
-                                z = D(at.z);
+                                x = Tenths(at.x);
+                                z = Tenths(at.z);
                             }
                             stations.Add(new object[] { st.code, label, x, z });
                         }

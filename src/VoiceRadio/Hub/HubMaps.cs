@@ -493,8 +493,8 @@ namespace VoiceRadio.Hub
                     // Car numbers come from _ids, which ResetWorld renews for each world.
                     var id = _ids.Of(car.id);
                     _carsNow.Add(id);
-                    _moves.Car(id, Briritor.LiveMap.Snapshot.D(body[0].x), Briritor.LiveMap.Snapshot.D(body[0].z),
-                        Briritor.LiveMap.Snapshot.D(body[1].x), Briritor.LiveMap.Snapshot.D(body[1].z));
+                    _moves.Car(id, Briritor.LiveMap.Snapshot.Tenths(body[0].x), Briritor.LiveMap.Snapshot.Tenths(body[0].z),
+                        Briritor.LiveMap.Snapshot.Tenths(body[1].x), Briritor.LiveMap.Snapshot.Tenths(body[1].z));
                     var loco = car as BaseLocomotive;
                     // Speed is sent in whole mph: 10 m/s gives 22.37, sent as 22.
                     if (loco != null) _moves.Speed(id, Mathf.RoundToInt(Mathf.Abs(loco.velocity) * MetersPerSecondToMph));
