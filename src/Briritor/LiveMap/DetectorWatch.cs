@@ -759,10 +759,10 @@ namespace Briritor.LiveMap
                 if (File.Exists(FilePath))
                 {
                     // An empty or "null" file deserialises to null, which falls back to defaults.
-                    var p = Newtonsoft.Json.JsonConvert.DeserializeObject<MapPrefs>(File.ReadAllText(FilePath)) ?? new MapPrefs();
-                    if (p.layers == null) p.layers = new MapLayers();
-                    p.layers.Fix();
-                    return p;
+                    var prefs = Newtonsoft.Json.JsonConvert.DeserializeObject<MapPrefs>(File.ReadAllText(FilePath)) ?? new MapPrefs();
+                    if (prefs.layers == null) prefs.layers = new MapLayers();
+                    prefs.layers.Fix();
+                    return prefs;
                 }
             }
             catch (Exception e)

@@ -480,7 +480,7 @@ namespace Briritor.LiveMap
                             if (string.IsNullOrEmpty(name) || !seen.Add(area.name + "|" + name))
                                 continue;
                             Vector3 at = disp.CenterPoint;
-                            byte kind = disp is PassengerStop ? (byte)1 : disp is Interchange ? (byte)2 : (byte)0;
+                            int kind = disp is PassengerStop ? 1 : disp is Interchange ? 2 : 0;
                             places.Add(new PlaceInfo
                             {
                                 Name = name, Town = area.name, X = Tenths(at.x), Z = Tenths(at.z), Kind = kind,
