@@ -206,14 +206,6 @@ namespace Helpers
     }
 }
 
-namespace Map.Runtime
-{
-    // src names this namespace but none of its types.
-    internal static class Namespace
-    {
-    }
-}
-
 namespace Map.Runtime.MaskComponents
 {
     public class RiverPath : MonoBehaviour
