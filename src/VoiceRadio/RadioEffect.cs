@@ -228,7 +228,7 @@ namespace VoiceRadio
             if (_flutter >= 1) _flutter -= 1;
             // The gain swings between 1 and 1-0.3·t, so 0.7 at its lowest in the middle of the
             // tunnel.
-            float wobble = 1 - 0.30f * t * (float)(0.5 + 0.5 * Math.Sin(6.283185307179586 * _flutter));
+            float wobble = 1 - 0.30f * t * (float)(0.5 + 0.5 * Math.Sin(Math.Tau * _flutter));
 
             _signal += (_signalTarget - _signal) * _signalEase;
             float s = _signal * wobble;
@@ -278,12 +278,12 @@ namespace VoiceRadio
         /// </summary>
         public void ProcessVoice(float[] buf, int offset, int count)
         {
-            const double attackMs = 0.003;
-            const double releaseMs = 0.150;
+            const double attackSeconds = 0.003;
+            const double releaseSeconds = 0.150;
             // These follow _fs. At 16 kHz, attack is about 0.021 per sample and release about
             // 0.99958.
-            float inAttack = 1 - (float)Math.Exp(-1.0 / (attackMs * _fs));
-            float inRelease = (float)Math.Exp(-1.0 / (releaseMs * _fs));
+            float inAttack = 1 - (float)Math.Exp(-1.0 / (attackSeconds * _fs));
+            float inRelease = (float)Math.Exp(-1.0 / (releaseSeconds * _fs));
 
             for (int n = offset; n < offset + count; n++)
             {
