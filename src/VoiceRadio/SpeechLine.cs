@@ -75,17 +75,17 @@ namespace VoiceRadio
         }
 
         /// <summary>
-        /// The sound is ready (any rate, brought to 16 kHz here) or, with samples null, channelsOrError
+        /// The sound is ready (any rate, brought to 16 kHz here) or, with samples null, problem
         /// says why not. Called on a pool thread.
         /// </summary>
-        public void Complete(float[] samples, int rate, string channelsOrError, string stdout)
+        public void Complete(float[] samples, int rate, string problem, string stdout)
         {
             float[] pcm = samples == null ? null : Resample(samples, rate, ModLine.Rate);
             lock (_lock)
             {
                 _voiceUsed = (stdout ?? "").Trim();
                 _samples = pcm;
-                _error = pcm == null ? channelsOrError ?? "Windows made no sound." : null;
+                _error = pcm == null ? problem ?? "Windows made no sound." : null;
                 _step = pcm == null ? SpeechStep.Failed : SpeechStep.Waiting;
             }
         }
@@ -124,15 +124,15 @@ namespace VoiceRadio
 
         /// <summary>
         /// A mono or stereo 16-bit PCM wav as mono samples, -1..1. On anything else it returns null and
-        /// channels says what is wrong; otherwise channels is null.
+        /// problem says what is wrong; otherwise problem is null.
         /// </summary>
-        public static float[] ReadWav(byte[] wav, out int rate, out string channels)
+        public static float[] ReadWav(byte[] wav, out int rate, out string problem)
         {
             rate = 0;
-            channels = null;
+            problem = null;
             if (wav == null || wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF" || Encoding.ASCII.GetString(wav, 8, 4) != "WAVE")
             {
-                channels = "Windows' voice file isn't a wav.";
+                problem = "Windows' voice file isn't a wav.";
                 return null;
             }
             int count = 0, bits = 0;
@@ -151,12 +151,12 @@ namespace VoiceRadio
                 {
                     if (bits != 16 || rate <= 0)
                     {
-                        channels = "Windows' voice file isn't 16-bit PCM.";
+                        problem = "Windows' voice file isn't 16-bit PCM.";
                         return null;
                     }
                     if (count != 1 && count != 2)
                     {
-                        channels = "Windows' voice file has " + count + " channels.";
+                        problem = "Windows' voice file has " + count + " channels.";
                         return null;
                     }
                     int frames = (int)(Math.Min(size, wav.Length - pos) / (2 * count));
@@ -171,7 +171,7 @@ namespace VoiceRadio
                 }
                 pos += (int)Math.Min(size + (size & 1), wav.Length);
             }
-            channels = "Windows' voice file has no sound in it.";
+            problem = "Windows' voice file has no sound in it.";
             return null;
         }
     }

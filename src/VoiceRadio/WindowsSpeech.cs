@@ -96,10 +96,10 @@ namespace VoiceRadio
                             stdout);
                         return;
                     }
-                    int rate; string channels;
+                    int rate; string problem;
                     float[] samples = SpeechLine.ReadWav(File.ReadAllBytes(wavFile),
-                                                          out rate, out channels);
-                    line.Complete(samples, rate, channels, stdout);
+                                                          out rate, out problem);
+                    line.Complete(samples, rate, problem, stdout);
                 }
             }
             catch (Exception e)
