@@ -157,7 +157,7 @@ internal sealed class UnityMicCapture
 
 	private int _readPos;
 
-	private float[] _read = new float[16000];
+	private float[] _read = new float[Rate];
 
 	private readonly Dictionary<int, float[]> _readPool = new Dictionary<int, float[]>();
 
@@ -165,7 +165,7 @@ internal sealed class UnityMicCapture
 
 	private int _pendingCount;
 
-	private readonly float[] _preRoll = new float[1920];
+	private readonly float[] _preRoll = new float[PreRollSamples];
 
 	private int _preRollPos;
 
@@ -237,12 +237,12 @@ internal sealed class UnityMicCapture
 		{
 			// A looping one-second clip, so it holds 16000 samples and the write position wraps
 			// every second.
-			_clip = Microphone.Start(_device, loop: true, 1, 16000);
+			_clip = Microphone.Start(_device, loop: true, 1, Rate);
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
 			_clip = null;
-			Problem = "Microphone failed to start (" + ex2.GetType().Name + ")";
+			Problem = "Microphone failed to start (" + ex.GetType().Name + ")";
 			return false;
 		}
 		if (_clip == null)
@@ -289,11 +289,11 @@ internal sealed class UnityMicCapture
 		}
 		// Once the ring is full, the oldest sample sits at `_preRollPos`, so copying from there
 		// keeps time order.
-		int count = (_preRollFull ? 1920 : _preRollPos);
+		int count = (_preRollFull ? PreRollSamples : _preRollPos);
 		int start = (_preRollFull ? _preRollPos : 0);
 		for (int n = 0; n < count; n++)
 		{
-			_pending[_pendingCount++] = _preRoll[(start + n) % 1920];
+			_pending[_pendingCount++] = _preRoll[(start + n) % PreRollSamples];
 		}
 	}
 
@@ -307,7 +307,7 @@ internal sealed class UnityMicCapture
 		if (_pendingCount > 0)
 		{
 			// The tail is padded with silence to a whole 320-sample frame so it is not lost.
-			while (_pendingCount % 320 != 0 && _pendingCount < _pending.Length)
+			while (_pendingCount % FrameSamples != 0 && _pendingCount < _pending.Length)
 			{
 				_pending[_pendingCount++] = 0f;
 			}
@@ -373,9 +373,9 @@ internal sealed class UnityMicCapture
 				v = -1f;
 			}
 			_read[n] = v;
-			sum += (double)(v * v);
+			sum += v * v;
 		}
-		float chunkLevel = (float)Math.Sqrt(sum / (double)available);
+		float chunkLevel = (float)Math.Sqrt(sum / available);
 		// Peak hold that decays by 0.85 each poll.
 		Level = Math.Max(chunkLevel, Level * 0.85f);
 		if (_transmitting)
@@ -393,7 +393,7 @@ internal sealed class UnityMicCapture
 		{
 			_preRoll[_preRollPos] = _read[n];
 			_preRollPos++;
-			if (_preRollPos >= 1920)
+			if (_preRollPos >= PreRollSamples)
 			{
 				_preRollPos = 0;
 				_preRollFull = true;
@@ -420,11 +420,11 @@ internal sealed class UnityMicCapture
 	private void DrainFrames(List<byte[]> frames)
 	{
 		int pos = 0;
-		while (_pendingCount - pos >= 320)
+		while (_pendingCount - pos >= FrameSamples)
 		{
 			// A new array per frame, because callers keep the frames after this returns.
-			byte[] encoded = new byte[Adpcm.EncodedSize(320)];
-			Adpcm.Encode(_pending, pos, 320, ref _state, encoded, 0);
+			byte[] encoded = new byte[Adpcm.EncodedSize(FrameSamples)];
+			Adpcm.Encode(_pending, pos, FrameSamples, ref _state, encoded, 0);
 			if (!GateEnabled)
 			{
 				frames.Add(encoded);
@@ -432,15 +432,15 @@ internal sealed class UnityMicCapture
 			else
 			{
 				double sum = 0.0;
-				for (int n = 0; n < 320; n++)
+				for (int n = 0; n < FrameSamples; n++)
 				{
 					float v = _pending[pos + n];
-					sum += (double)(v * v);
+					sum += v * v;
 				}
 				// The gate receives the frame's RMS and decides which frames reach the output.
-				_gate.Process(encoded, Math.Sqrt(sum / 320.0), frames);
+				_gate.Process(encoded, Math.Sqrt(sum / FrameSamples), frames);
 			}
-			pos += 320;
+			pos += FrameSamples;
 		}
 		if (pos > 0)
 		{
