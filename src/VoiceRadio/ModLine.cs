@@ -23,7 +23,7 @@ namespace VoiceRadio {
 
 		// How long after the first input the initial gather gives up waiting, and how long without input ends the line.
 		public float StartWithin = 2.0f;
-		public float IdleEndSeconds = 1.5f;
+		public float IdleEndSeconds = IdleEnd;
 
 		// How many of the largest pieces seen the initial gather waits for.
 		public int StartPieces;

@@ -55,7 +55,7 @@ namespace VoiceRadio {
 		private static void Add(Notice notice, bool send) {
 			Shown.Insert( 0, notice);
 			// Newest first, keeping the latest three.
-			if( Shown.Count > 3) Shown.RemoveAt(Shown.Count - 1);
+			if( Shown.Count > MostShown) Shown.RemoveAt(Shown.Count - 1);
 
 			if( !send ) return;
 			// Only sent notices queue. The oldest are dropped past MostWaiting.

@@ -39,7 +39,7 @@ namespace VoiceRadio {
 				// Frames are queued by reference, so the caller must not reuse a buffer after
 				// passing it in.
 				_held.Enqueue(frame);
-				while( _held.Count > 3) _held.Dequeue();
+				while( _held.Count > PreRollFrames) _held.Dequeue();
 			}
 		}
 	}
