@@ -66,7 +66,7 @@ namespace VoiceRadio
             // The check reserves one length byte plus a full 48-byte name whatever the real name
             // length. An empty payload is refused because TryParse rejects a mod voice packet with
             // nothing after the name.
-            if (payloadLength <= 0 || (VoiceHeaderSize + 1 + 48 + payloadLength) > buf.Length) return 0;
+            if (payloadLength <= 0 || (VoiceHeaderSize + 1 + MaxNameBytes + payloadLength) > buf.Length) return 0;
             // WriteControl zeroes codec and flags, so both are set again after it.
             WriteControl(buf, TypeModVoice, ModeRadio, channel, seq, txId);
             buf[6] = CodecAdpcm16;
@@ -130,15 +130,15 @@ namespace VoiceRadio
             // A detector channel outside 1..9 is written as 1, the same fallback TryParse uses. In
             // the flag byte, radio on with talk and channel 3 gives 1 | 2 | 0x30 = 0x33. With
             // radio off the whole byte is 0 and talk and channel are dropped.
-            buf[4] = (byte)((detectorChannel >= 1 && detectorChannel <= 9) ? detectorChannel : 1);
+            buf[4] = (byte)((detectorChannel >= 1 && detectorChannel <= ChannelPlan.Channels) ? detectorChannel : 1);
             // bit 0 is the radio flag, bit 1 is whether talk goes over the hub too, bits 4 and up are the radio channel
             buf[5] = (byte)((radioOnHub ? 1 : 0) | (radioOnHub && talkOnHub ? 2 : 0)
-                | (radioOnHub && radioChannel >= 1 && radioChannel <= 9 ? radioChannel << 4 : 0));
+                | (radioOnHub && radioChannel >= 1 && radioChannel <= ChannelPlan.Channels ? radioChannel << 4 : 0));
             // The count is always nine, with blank names sent as zero-length strings. The largest
             // plan is 7 + 9 * 49 = 448 bytes.
-            buf[6] = 9;
+            buf[6] = ChannelPlan.Channels;
             int pos = 7;
-            for (int n = 1; n <= 9; n++)
+            for (int n = 1; n <= ChannelPlan.Channels; n++)
                 pos = WriteShortString(buf, pos, ChannelPlan.CleanName(ChannelPlan.Name(names, n)), MaxNameBytes);
             return pos;
         }
@@ -179,14 +179,14 @@ namespace VoiceRadio
         public static int WriteOrder(byte[] buf, int number, byte state, string to, string text, string by, string ackBy, System.Collections.Generic.IList<string> locos)
         {
             Header(buf, TypeOrder);
-            int count = locos == null ? 0 : System.Math.Min(4, locos.Count);
+            int count = locos == null ? 0 : System.Math.Min(Orders.MostLocos, locos.Count);
             buf[4] = state;
             buf[5] = (byte)(number & 0xFF); buf[6] = (byte)((number >> 8) & 0xFF);
             buf[7] = (byte)count;
             int pos = 8;
             pos = WriteShortString(buf, pos, to ?? "", MaxNameBytes);
             // 250 bytes at most, a longer text is cut off here rather than throw
-            pos = WriteShortString(buf, pos, text ?? "", 250);
+            pos = WriteShortString(buf, pos, text ?? "", Orders.MaxTextBytes);
             pos = WriteShortString(buf, pos, by ?? "", MaxNameBytes);
             pos = WriteShortString(buf, pos, ackBy ?? "", MaxNameBytes);
             for (int n = 0; n < count; n++) pos = WriteShortString(buf, pos, locos[n] ?? "", 64);
@@ -311,14 +311,14 @@ namespace VoiceRadio
                 case TypePlan:
                 {
                     if (len < 7) return false;
-                    m.DetectorChannel = (buf[4] >= 1 && buf[4] <= 9) ? buf[4] : 1;
+                    m.DetectorChannel = (buf[4] >= 1 && buf[4] <= ChannelPlan.Channels) ? buf[4] : 1;
                     m.Flags = buf[5];
                     int n = buf[6];
                     // More than nine names is refused. Fewer fills the rest with empty names.
-                    if (n > 9) return false;
-                    var names = new string[9];
+                    if (n > ChannelPlan.Channels) return false;
+                    var names = new string[ChannelPlan.Channels];
                     int pos = 7;
-                    for (int i = 0; i < 9; i++)
+                    for (int i = 0; i < ChannelPlan.Channels; i++)
                     {
                         string t = "";
                         if (i < n && !ReadShortString(buf, len, ref pos, out t)) return false;
@@ -359,7 +359,7 @@ namespace VoiceRadio
                 {
                     // Twelve bytes is the smallest order: eight fixed bytes plus four length
                     // bytes. The state is kept in Flags and the addressee lands in Place.
-                    if (len < VoiceHeaderSize || buf[4] < 1 || buf[4] > 3 || buf[7] > 4) return false;
+                    if (len < VoiceHeaderSize || buf[4] < Orders.Active || buf[4] > Orders.Cancelled || buf[7] > Orders.MostLocos) return false;
                     m.Flags = buf[4];
                     m.Number = buf[5] | (buf[6] << 8);
                     int count = buf[7];
