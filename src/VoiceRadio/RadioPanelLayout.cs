@@ -81,7 +81,7 @@ namespace VoiceRadio
 
             if (keypad)
             {
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < ChannelPlan.Channels; i++)
                 {
                     // Keys 1 to 9 in a 3×3 grid: 38 wide with 6 between, at columns 12, 56 and
                     // 100. The last column ends at 138, leaving the same 12 margin as on the left.
@@ -170,8 +170,8 @@ namespace VoiceRadio
             // exactly one channel.
             int next = channel + (delta < 0 ? -1 : 1);
             // A channel outside 1..9 also lands back in range. 12 steps to 13, which wraps to 1.
-            if (next < 1) next = 9;
-            if (next > 9) next = 1;
+            if (next < 1) next = ChannelPlan.Channels;
+            if (next > ChannelPlan.Channels) next = 1;
             return next;
         }
 

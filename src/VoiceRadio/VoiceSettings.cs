@@ -150,9 +150,9 @@ namespace VoiceRadio
 
             if (string.IsNullOrEmpty(radioPanelKey)) radioPanelKey = "Key:F7";
             // 1..9 matches the panel's wrap in RadioPanelLayout.Step.
-            radioChannel = Mathf.Clamp(radioChannel, 1, 9);
+            radioChannel = Mathf.Clamp(radioChannel, 1, ChannelPlan.Channels);
             channelNames = ChannelPlan.Clean(channelNames);
-            detectorChannel = Mathf.Clamp(detectorChannel, 1, 9);
+            detectorChannel = Mathf.Clamp(detectorChannel, 1, ChannelPlan.Channels);
             radioSfxVolume = float.IsNaN(radioSfxVolume) ? 1f : Mathf.Clamp(radioSfxVolume, 0f, 2f);
             radioStaticVolume = float.IsNaN(radioStaticVolume) ? 1f : Mathf.Clamp(radioStaticVolume, 0f, 2f);
             // If either coordinate is NaN, both are reset. Place treats negatives as unset, so the
