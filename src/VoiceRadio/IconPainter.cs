@@ -122,11 +122,10 @@ namespace VoiceRadio {
 			// Half-extent and corner radius are both set by radius, so the shape fills the square
 			// with a pixel of margin each side. Example: radius 8 gives 18 px.
 			size = radius * 2 + 2;
-			int side = size;
-			byte[] bytes = new byte[side * side * 4];
-			float mid = side * 0.5f;
-			for ( int row = 0; row < side; row++ ) {
-				for ( int col = 0; col < side; col++ ) {
+			byte[] bytes = new byte[size * size * 4];
+			float mid = size * 0.5f;
+			for ( int row = 0; row < size; row++ ) {
+				for ( int col = 0; col < size; col++ ) {
 					float distance = RoundedBox( col + 0.5f, row + 0.5f, mid, mid, radius, radius, radius );
 					float outside = Clamp01( 0.5f - distance );
 					// Fill cover is the shape pulled in by borderWidth, and the border is the band
@@ -142,7 +141,7 @@ namespace VoiceRadio {
 						g = ( fill.G * fill.A * inside + border.G * border.A * ring ) / a;
 						b = ( fill.B * fill.A * inside + border.B * border.A * ring ) / a;
 					}
-					Put( bytes, ( row * side + col ) * 4, r, g, b, a );
+					Put( bytes, ( row * size + col ) * 4, r, g, b, a );
 				}
 			}
 			return bytes;
@@ -252,7 +251,7 @@ namespace VoiceRadio {
 
 		// A signal: a pole with a base, and a head with two lamp holes in it.
 		public static float SignalHead( float x, float y) {
-			float lamp = Subtract(
+			return Subtract(
 				Subtract(
 					Union(
 						Union( Capsule( x, y, 0.5f, 0.10f, 0.5f, 0.50f, 0.065f ),
@@ -260,7 +259,6 @@ namespace VoiceRadio {
 						RoundedBox( x, y, 0.5f, 0.68f, 0.18f, 0.25f, 0.13f ) ),
 					Circle( x, y, 0.5f, 0.79f, 0.085f ) ),
 				Circle( x, y, 0.5f, 0.57f, 0.085f ) );
-			return lamp;
 		}
 
 		// A filled triangle.
