@@ -91,8 +91,8 @@ namespace VoiceRadio
         {
             GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             if (selected == null) return false;
-            TMP_InputField tmp = selected.GetComponent<TMP_InputField>();
-            if (tmp != null && tmp.isFocused) return true;
+            TMP_InputField tmpField = selected.GetComponent<TMP_InputField>();
+            if (tmpField != null && tmpField.isFocused) return true;
             UnityEngine.UI.InputField field = selected.GetComponent<UnityEngine.UI.InputField>();
             return field != null && field.isFocused;
         }

@@ -325,22 +325,22 @@ namespace VoiceRadio
             Skin.horizontalSliderThumb = Thumb;
 
             // A thin rounded scrollbar without a track background
-            Texture2D thumbPixel = Rounded(3f, 0f, new Color(1f, 1f, 1f, 0.22f), Color.clear);
+            Texture2D gripTex = Rounded(3f, 0f, new Color(1f, 1f, 1f, 0.22f), Color.clear);
             // The same slice formula as Boxed. For a 9-pixel texture, unit is 4, so only the
             // centre column and row stretch.
-            int unit = (thumbPixel.width - 2) / 2 + 1;
+            int unit = (gripTex.width - 2) / 2 + 1;
 
             GUIStyle track = new GUIStyle(baseSkin.verticalScrollbar);
             track.normal.background = null;
             // The scrollbar is exactly as wide as its grip texture.
-            track.fixedWidth = thumbPixel.width;
+            track.fixedWidth = gripTex.width;
             track.border = new RectOffset(0, 0, 0, 0);
             track.padding = new RectOffset(0, 0, 0, 0);
             track.margin = new RectOffset(Px(4f), 0, 0, 0);
             Skin.verticalScrollbar = track;
 
             GUIStyle grip = new GUIStyle(baseSkin.verticalScrollbarThumb);
-            grip.normal.background = grip.hover.background = grip.active.background = thumbPixel;
+            grip.normal.background = grip.hover.background = grip.active.background = gripTex;
             grip.border = new RectOffset(unit, unit, unit, unit);
             // A fixedWidth of 0 means not fixed, so the grip fills the track width.
             grip.fixedWidth = 0;
