@@ -1,6 +1,6 @@
 namespace VoiceRadio;
 
-// 読み上げ要求の、いま手間取っているところ
+// Where a line to be spoken stands now
 internal enum SpeechStep
 {
     /// <summary>
