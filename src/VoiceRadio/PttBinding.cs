@@ -52,8 +52,8 @@ namespace VoiceRadio
                 if (!IsCtrlKey(key) && kb.ctrlKey.isPressed) return false;
                 return true;
             }
-            var mouse = MouseButton(binding);
-            return mouse != null && mouse.isPressed;
+            var button = MouseButton(binding);
+            return button != null && button.isPressed;
         }
 
         public static bool WasPressedThisFrame(string binding)
@@ -67,8 +67,8 @@ namespace VoiceRadio
                 if (!IsCtrlKey(key) && kb.ctrlKey.isPressed) return false; // same rule as IsHeld
                 return true;
             }
-            var mouse = MouseButton(binding);
-            return mouse != null && mouse.wasPressedThisFrame;
+            var button = MouseButton(binding);
+            return button != null && button.wasPressedThisFrame;
         }
 
         // While assigning the key, the first key or extra mouse button pressed this frame.
@@ -137,10 +137,10 @@ namespace VoiceRadio
                 }
             }
             if (!binding.StartsWith("Key:", System.StringComparison.Ordinal)) return binding;
-            string n = binding.Substring(4);
+            string name = binding.Substring(4);
             // Only single digits match, so "Digit1" shows as "1".
-            if (n.StartsWith("Digit", System.StringComparison.Ordinal) && n.Length == 6) return n.Substring(5);
-            switch (n)
+            if (name.StartsWith("Digit", System.StringComparison.Ordinal) && name.Length == 6) return name.Substring(5);
+            switch (name)
             {
                 case "Backquote": return "`";
                 case "Minus": return "-";
@@ -157,10 +157,10 @@ namespace VoiceRadio
             // A space goes only before a capital that follows a non-capital, so a run of capitals
             // stays together.
             var sb = new System.Text.StringBuilder();
-            for (int i = 0; i < n.Length; i++)
+            for (int i = 0; i < name.Length; i++)
             {
-                char c = n[i];
-                if (i > 0 && char.IsUpper(c) && !char.IsUpper(n[i - 1])) sb.Append(' '); // LeftShift→Left Shift, LeftAlt→Left Alt
+                char c = name[i];
+                if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1])) sb.Append(' '); // LeftShift→Left Shift, LeftAlt→Left Alt
                 sb.Append(c);
             }
             return sb.ToString();
