@@ -349,7 +349,7 @@ namespace VoiceRadio
             Array.Copy(samples, buffer, count);
             // The previous flag is restored rather than cleared. A nested call then leaves the
             // outer call's scratch still marked busy.
-            bool was = _cleanBusy;
+            bool wasBusy = _cleanBusy;
             _cleanBusy = true;
             try
             {
@@ -364,7 +364,7 @@ namespace VoiceRadio
             }
             finally
             {
-                _cleanBusy = was;
+                _cleanBusy = wasBusy;
             }
         }
 
