@@ -1,6 +1,6 @@
 // Stands in for the hub web site that src/VoiceRadio/Hub talks to: a small local web server that
 // keeps everything in memory. It answers the account link and career stats calls
-// (VoiceRadio.RailroaderHub.cs) and the live map calls (HubMaps.cs, HubMapWire.cs), and its plain
+// (HubLink.cs) and the live map calls (HubMaps.cs, HubMapWire.cs), and its plain
 // HTML pages approve link codes, make map keys, show a map's state and queue dispatchers' commands,
 // orders and talk. The mod finds it through RAILCOM_HUB_SITE.
 //
